@@ -109,7 +109,7 @@ namespace TobiramaSenju
             KitVfx.effects.Add(new EffectDef(prefab));
         }
 
-        public static void Emit(Vector3 foot) => KitVfx.Emit(prefab, foot);
+        public static void Emit(Vector3 foot) => KitVfx.Emit(prefab, foot, 1f);
 
         void OnEnable()
         {

@@ -12,7 +12,7 @@ namespace TobiramaSenju
     // loadout slot and keep the matching base skin.
     public static class SkinVoiceMigration13
     {
-        const string BodyName = "HenryTobiramaBody";
+        const string BodyName = "GarvedexTobiramaBody";
 
         static string ListFile { get { return Path.Combine(Paths.ConfigPath, "Tellanix.Tobirama.SkinVoiceMigrated.txt"); } }
 
@@ -80,7 +80,7 @@ namespace TobiramaSenju
             {
                 status = "no saved Tobirama loadout (defaults)";
             }
-            else if (body.Groups[1].Value.Contains("skillFamily=\"HenryTobiramaBodyVoiceLoadoutFamily\""))
+            else if (body.Groups[1].Value.Contains("skillFamily=\"GarvedexTobiramaBodyVoiceLoadoutFamily\""))
             {
                 status = "already has a Voices choice (0.25.0+ save)";
             }

@@ -318,7 +318,7 @@ namespace TobiramaSenju
                 try
                 {
                     if (loadoutField.GetValue(slot) is Loadout lo)
-                        Show((int)lo.bodyLoadoutManager.GetSkinIndex(RoR2.BodyCatalog.FindBodyIndex("HenryTobiramaBody")));
+                        Show((int)lo.bodyLoadoutManager.GetSkinIndex(RoR2.BodyCatalog.FindBodyIndex("GarvedexTobiramaBody")));
                 }
                 catch (Exception) { /* reflection is best effort */ }
             }

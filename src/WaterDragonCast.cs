@@ -45,7 +45,7 @@ namespace TobiramaSenju
             if (Physics.Raycast(b.corePosition + Vector3.up * .5f, Vector3.down, out RaycastHit hit, 4f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 foot = hit.point;
             Vector3 p = SourcePoint(b.corePosition, foot, flat);
-            KitVfx.Emit(KitVfx.emerge, p, scale, rotation: Util.QuaternionSafeLookRotation(flat), time: release);
+            KitVfx.Emit(KitVfx.emerge, p, scale, rotation: Util.QuaternionSafeLookRotation(flat), generic: release);
         }
         uint relayCast;
         bool released, surged, castGround;
