@@ -161,7 +161,7 @@ namespace UnityEngine
             // First distance t in [0,max] at which segment p0-p1 (moved by d*t) comes within R of the shape; the
             // caller has checked that it does not start within R. Sphere vs sphere/capsule: exact (ray vs the capsule
             // inflated by R). Otherwise: the distance along the sweep is convex in t, so its minimum is found by
-            // ternary search and the first contact by bisection (to float precision).
+            // golden-section search and the first contact by bisection (to float precision).
             public bool Sweep(Vector3 p0, Vector3 p1, float R, Vector3 d, float max, out float t)
             {
                 t = 0f;
@@ -170,16 +170,18 @@ namespace UnityEngine
                 float hiT = Math.Min(max, (c - p0).magnitude + Extent + (p1 - p0).magnitude + R + 1f);
                 var self = this;
                 float F(float x) => (point ? self.Dist(p0 + d * x) : self.SegDist(p0 + d * x, p1 + d * x, out _)) - R;
-                float lo = 0f, hi = hiT;
-                for (int i = 0; i < 48; i++)
+                // Golden-section search for the minimum, stopping at the first point found in contact.
+                const float g = 0.381966f;
+                float lo = 0f, hi = hiT, x1 = hi * g, x2 = hi - hi * g, f1 = F(x1), f2 = F(x2), tin = -1f;
+                for (int i = 0; i < 40 && tin < 0f; i++)
                 {
-                    float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
-                    if (F(m1) < F(m2)) hi = m2; else lo = m1;
+                    if (f1 <= 0f) tin = x1; else if (f2 <= 0f) tin = x2;
+                    else if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = lo + (hi - lo) * g; f1 = F(x1); }
+                    else { lo = x1; x1 = x2; f1 = f2; x2 = hi - (hi - lo) * g; f2 = F(x2); }
                 }
-                float tmin = (lo + hi) * 0.5f;
-                if (F(tmin) > 0f) return false;
-                lo = 0f; hi = tmin;
-                for (int i = 0; i < 48; i++) { float m = (lo + hi) * 0.5f; if (F(m) > 0f) lo = m; else hi = m; }
+                if (tin < 0f) { tin = (lo + hi) * 0.5f; if (F(tin) > 0f) return false; }
+                lo = 0f; hi = tin;
+                for (int i = 0; i < 32; i++) { float m = (lo + hi) * 0.5f; if (F(m) > 0f) lo = m; else hi = m; }
                 t = lo;
                 return t <= max;
             }
