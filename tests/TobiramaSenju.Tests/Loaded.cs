@@ -33,6 +33,7 @@ namespace TobiramaSenju.Tests
         public static CharacterBody Run(int skin = 0)
         {
             Boot();
+            if (RoR2.Run.instance) Game.EndRun();
             Game.SelectBody("GarvedexTobiramaBody");
             Game.SetSkin(skin);
             Game.StartRun();
