@@ -71,7 +71,8 @@ namespace RoR2
                 map.Add(new XElement("ActionElementMap", new XAttribute("actionId", m.actionId), new XAttribute("elementIdentifierId", m.elementIdentifierId),
                     new XAttribute("key", m.keyboardKeyCode), new XAttribute("pole", m.axisContribution), new XAttribute("modifiers", (int)m.modifierKeyFlags)));
             var doc = new XDocument(new XElement("UserProfile", new XElement("name", name), loadout.ToXml(), map));
-            using (var s = fs.OpenFile(PathOf(fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite)) doc.Save(s);
+            using (var s = fs.OpenFile(PathOf(fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            using (var w = System.Xml.XmlWriter.Create(s, new System.Xml.XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) })) doc.Save(w);
             saveCount++;
         }
 
