@@ -236,6 +236,10 @@ namespace StandIn
                     h ? h.health : 0, h ? h.fullHealth : 0, h && !h.alive ? " dead" : "", p.x, p.y, p.z, b.characterMotor && b.characterMotor.isGrounded ? " grounded" : ""));
                 var machines = b.GetComponents<EntityStateMachine>();
                 if (machines.Length > 0) sb.AppendLine("   states: " + string.Join(", ", machines.Select(m => m.customName + "=" + (m.state != null ? m.state.GetType().Name : "-"))));
+                // The motor's velocity and the clips the model's Animation plays (weight and speed), strongest first.
+                var anim = b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponentInChildren<Animation>() : null;
+                if (b.characterMotor || anim) sb.AppendLine("   motion:" + (b.characterMotor ? string.Format(c, " velocity ({0:0.00}, {1:0.00}, {2:0.00})", b.characterMotor.velocity.x, b.characterMotor.velocity.y, b.characterMotor.velocity.z) : "")
+                    + (anim ? " animation " + string.Join(", ", anim.Cast<AnimationState>().Where(s => s.enabled).OrderByDescending(s => s.weight).Select(s => string.Format(c, "{0} {1:0.00} x{2:0.00}", s.name, s.weight, s.speed))) : ""));
                 var loc = b.skillLocator; var extra = b.GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
                 foreach (var s in b.GetComponents<GenericSkill>())
                 {

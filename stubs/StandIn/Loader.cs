@@ -37,10 +37,14 @@ namespace StandIn
             if (loaded) { log.LogWarning($"Skipping [{meta.Name} {meta.Version}] because it is already loaded"); return loaded; }
             log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             if (!manager) { manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(manager); }
-            BaseUnityPlugin plugin;
+            BaseUnityPlugin plugin; bool failed = false; Action<string> watch = l => failed |= l.StartsWith("EXCEPTION");
+            Log.Written += watch;
             try { plugin = (BaseUnityPlugin)manager.AddComponent(type); }
             catch (Exception e) { log.LogError($"Error loading [{meta.Name} {meta.Version}] : {(e is TargetInvocationException t && t.InnerException != null ? t.InnerException : e)}"); return null; }
+            finally { Log.Written -= watch; }
             Plugins.Add(plugin);
+            if (failed) log.LogError($"[{meta.Name} {meta.Version}] Awake threw; the plugin is only partly loaded");
+            else log.LogMessage($"[{meta.Name} {meta.Version}] Awake completed");
             log.LogMessage("Chainloader startup complete");
             return plugin;
         }

@@ -26,7 +26,8 @@ namespace TobiramaSenju.Tests
             Assert.True(skills.passiveSkill.enabled);
             Assert.NotEmpty(Kit.projectiles);
             Assert.NotEmpty(KitVfx.effects);
-            Assert.True(Loaded.Logged("Chainloader startup complete"));
+            Assert.Contains(Loaded.BootLines, l => l.EndsWith("Awake completed"));
+            Assert.Contains(Loaded.BootLines, l => l.Contains("Content pack " + Plugin.Id + " loaded"));
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace TobiramaSenju.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "tobirama-tests-" + Guid.NewGuid().ToString("N"));
         public static string ConfigFile => Path.Combine(Root, "BepInEx", "config", Plugin.Id + ".cfg");
-        public static readonly List<string> Lines = new List<string>();
+        public static readonly List<string> Lines = new List<string>(), BootLines = new List<string>();
         static bool booted;
 
         public static void Boot()
@@ -27,6 +27,7 @@ namespace TobiramaSenju.Tests
             Log.ToConsole = false;
             Log.Written += l => { lock (Lines) Lines.Add(l); };
             Host.Program.Boot(Root);
+            lock (Lines) BootLines.AddRange(Lines);
         }
 
         /// <summary>A fresh run with the survivor picked in the lobby; returns the player's body.</summary>

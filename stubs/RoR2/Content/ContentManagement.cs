@@ -109,7 +109,7 @@ namespace RoR2.ContentManagement
                 packs.Add(args.output);
             }
             foreach (var p in providers) RunToEnd(p.FinalizeAsync(new FinalizeAsyncArgs()));
-            foreach (var pack in packs) Catalogs.Add(pack);
+            foreach (var pack in packs) { Catalogs.Add(pack); StandIn.Log.Write($"[Info   :       RoR2] Content pack {pack.identifier} loaded: {pack.bodyPrefabs.Count()} bodies, {pack.survivorDefs.Count()} survivors, {pack.skillDefs.Count()} skills, {pack.projectilePrefabs.Count()} projectiles, {pack.effectDefs.Count()} effects, {pack.entityStateTypes.Count()} entity states"); }
             Catalogs.Finish();
         }
 
