@@ -246,15 +246,6 @@ namespace EntityStates
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
     }
 
-    // A body's first state: waits `duration` and then hands over to the machine's main state (so a main state set on a prefab,
-    // like the plugin's, takes over after spawning).
-    public partial class GenericCharacterSpawnState : BaseState
-    {
-        public float duration;
-        public override void FixedUpdate() { base.FixedUpdate(); if (fixedAge >= duration && isAuthority) outer.SetNextStateToMain(); }
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
-    }
-
     // Stun: no movement or skills until the duration ends.
     public partial class StunState : BaseState
     {

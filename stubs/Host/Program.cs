@@ -80,6 +80,7 @@ namespace Host
                 case "key": Game.Key(w[1]); World.Step(0.1f); return "key " + w[1];
                 case "wait": World.Step(F(w[1])); return "waited " + w[1] + " s";
                 case "status": return Game.Status();
+                case "signin": foreach (var u in LocalUserManager.readOnlyLocalUsersList.ToArray()) Game.SignOut(u.userProfile.fileName); Game.SignIn(w[1]); World.Step(0.1f); return "signed in " + w[1];
                 default: return "unknown command; type help";
             }
         }

@@ -42,6 +42,18 @@ namespace StandIn
             return user;
         }
 
+        // Signs a profile out: its lobby slot and network user go at once; with no one left signed in the lobby closes (back to the title screen).
+        public static void SignOut(string profileName)
+        {
+            var user = LocalUserManager.readOnlyLocalUsersList.FirstOrDefault(u => u.userProfile.fileName == profileName);
+            if (user == null) return;
+            var nu = user.currentNetworkUser;
+            if (PreGameController.instance) foreach (var slot in PreGameController.instance.GetComponentsInChildren<SurvivorMannequinSlotController>(true)) if (slot.networkUser == nu) UnityEngine.Object.DestroyImmediate(slot.gameObject);
+            if (nu) UnityEngine.Object.DestroyImmediate(nu.gameObject);
+            LocalUserManager.SignOut(user);
+            if (!LocalUserManager.isAnyUserSignedIn && PreGameController.instance) UnityEngine.Object.DestroyImmediate(PreGameController.instance.gameObject);
+        }
+
         public static void OpenLobby()
         {
             if (PreGameController.instance) return;
@@ -223,12 +235,14 @@ namespace StandIn
             }
         }
 
-        // Each body: name, team, health, feet position, state of each machine, and each skill slot's stock and cooldown.
+        // Each body: name, team, health, feet position, state of each machine, its model (skin, shown renderers, item displays), its items,
+        // and each skill slot's stock and cooldown; in the lobby, each mannequin's display model.
         public static string Status()
         {
             var c = CultureInfo.InvariantCulture; var sb = new StringBuilder();
             sb.AppendLine(string.Format(c, "time {0:0.00}s{1}", Time.time, Run.instance ? string.Format(c, " run {0:0.00}s", Run.instance.fixedTime) : PreGameController.instance ? " lobby" : ""));
             int n = 0;
+            if (PreGameController.instance) foreach (var slot in PreGameController.instance.GetComponentsInChildren<SurvivorMannequinSlotController>()) if (slot.mannequinInstanceTransform) sb.AppendLine("lobby " + slot.networkUser?.userName + ": " + Model(slot.mannequinInstanceTransform));
             foreach (var b in Bodies)
             {
                 var h = b.healthComponent; var p = b.footPosition; var team = b.teamComponent ? b.teamComponent.teamIndex.ToString() : "?";
@@ -236,6 +250,12 @@ namespace StandIn
                     h ? h.health : 0, h ? h.fullHealth : 0, h && !h.alive ? " dead" : "", p.x, p.y, p.z, b.characterMotor && b.characterMotor.isGrounded ? " grounded" : ""));
                 var machines = b.GetComponents<EntityStateMachine>();
                 if (machines.Length > 0) sb.AppendLine("   states: " + string.Join(", ", machines.Select(m => m.customName + "=" + (m.state != null ? m.state.GetType().Name : "-"))));
+                if (b.modelLocator && b.modelLocator.modelTransform) sb.AppendLine("   " + Model(b.modelLocator.modelTransform));
+                // Components added to the body since it spawned (those its prefab does not have), e.g. a mod's running parts.
+                var had = BodyCatalog.GetBodyPrefab(b.bodyIndex)?.GetComponents<Component>().GroupBy(x => x.GetType()).ToDictionary(g => g.Key, g => g.Count()) ?? new Dictionary<Type, int>();
+                var added = b.GetComponents<Component>().GroupBy(x => x.GetType()).Select(g => (g.Key.Name, n: g.Count() - (had.TryGetValue(g.Key, out int k) ? k : 0))).Where(a => a.n > 0).Select(a => a.n > 1 ? a.Name + " x" + a.n : a.Name).ToArray();
+                if (added.Length > 0) sb.AppendLine("   added: " + string.Join(", ", added));
+                if (b.inventory) { var items = ItemCatalog.allItemDefs.Where(d => b.inventory.GetItemCount(d) > 0).Select(d => d.name + " x" + b.inventory.GetItemCount(d)).ToArray(); if (items.Length > 0) sb.AppendLine("   items: " + string.Join(", ", items)); }
                 // The motor's velocity and the clips the model's Animation plays (weight and speed), strongest first.
                 var anim = b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponentInChildren<Animation>() : null;
                 if (b.characterMotor || anim) sb.AppendLine("   motion:" + (b.characterMotor ? string.Format(c, " velocity ({0:0.00}, {1:0.00}, {2:0.00})", b.characterMotor.velocity.x, b.characterMotor.velocity.y, b.characterMotor.velocity.z) : "")
@@ -251,7 +271,18 @@ namespace StandIn
                     sb.AppendLine(string.Format(c, "   {0} {1}: stock {2}/{3} cooldown {4:0.0}s", role, label, s.stock, s.maxStock, cd));
                 }
             }
+            // Every other spawned networked object of the run (projectiles, objects a mod spawns): name and position.
+            foreach (var id in NetworkServer.objects.Values.Where(i => i && i.gameObject.activeInHierarchy && !i.GetComponent<CharacterBody>() && !i.GetComponent<CharacterMaster>() && !i.GetComponent<Run>() && !i.GetComponent<NetworkUser>() && !i.GetComponent<PreGameController>()).ToArray())
+                sb.AppendLine(string.Format(c, "object {0} at ({1:0.00}, {2:0.00}, {3:0.00})", id.name, id.transform.position.x, id.transform.position.y, id.transform.position.z));
             return sb.ToString().TrimEnd();
+        }
+
+        // A model (or lobby display): its name, skin, the renderers it shows (not those of item displays) and its item displays.
+        static string Model(Transform model)
+        {
+            var msc = model.GetComponentInChildren<ModelSkinController>(true); var displays = model.GetComponentsInChildren<ItemDisplay>(true).Where(d => d.gameObject.activeInHierarchy).ToArray();
+            var shown = model.GetComponentsInChildren<Renderer>(true).Where(r => r.isVisible && !r.GetComponentInParent<ItemDisplay>()).Select(r => r.name).ToArray();
+            return "model " + model.name + " skin " + (msc ? msc.currentSkinIndex : -1) + ": shows " + shown.Length + " renderers (" + string.Join(", ", shown) + "); item displays: " + (displays.Length > 0 ? string.Join(", ", displays.Select(d => d.name)) : "none");
         }
     }
 }

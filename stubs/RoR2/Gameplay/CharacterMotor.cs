@@ -73,17 +73,21 @@ namespace RoR2
             bottom = center + Vector3.down * (half - r); top = center + Vector3.up * (half - r);
         }
 
-        // A capsule that starts inside the world (placed or spawned into the floor) is lifted onto the surface above it.
+        // A capsule that starts inside the world (placed or spawned into the floor, or set into a wall) is pushed out the shortest
+        // way: up onto the surface above it or sideways out of a wall (as KCC resolves overlaps); velocity into the surface goes.
+        static readonly Vector3[] Outs = { Vector3.up, Vector3.forward, Vector3.back, Vector3.right, Vector3.left };
         void Depenetrate()
         {
             Capsule(out var bottom, out var top, out float r);
             if (!Physics.CheckCapsule(bottom, top, r - Skin * 0.5f, WorldMask, QueryTriggerInteraction.Ignore)) return;
-            float lift = (top - bottom).magnitude + 2f * r + 0.5f;
-            if (Physics.CapsuleCast(bottom + Vector3.up * lift, top + Vector3.up * lift, r, Vector3.down, out var hit, lift, WorldMask, QueryTriggerInteraction.Ignore) && hit.distance > 0f)
-            {
-                transform.position += Vector3.up * (lift - hit.distance + Skin);
-                if (velocity.y < 0f) velocity.y = 0f;
-            }
+            float lift = (top - bottom).magnitude + 2f * r + 0.5f, best = float.PositiveInfinity; var way = Vector3.zero;
+            foreach (var d in Outs)
+                if (!Physics.CheckCapsule(bottom + d * lift, top + d * lift, r, WorldMask, QueryTriggerInteraction.Ignore)
+                    && Physics.CapsuleCast(bottom + d * lift, top + d * lift, r, -d, out var hit, lift, WorldMask, QueryTriggerInteraction.Ignore) && hit.distance > 0f && lift - hit.distance < best)
+                { best = lift - hit.distance; way = d; }
+            if (way == Vector3.zero) return;
+            transform.position += way * (best + Skin);
+            float into = Vector3.Dot(velocity, way); if (into < 0f) velocity -= way * into;
         }
 
         // Each fixed step: accelerate toward moveDirection * moveSpeed (air control in the air), gravity while airborne, then move

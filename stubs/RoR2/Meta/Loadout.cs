@@ -61,6 +61,13 @@ namespace RoR2
             return new XElement("Loadout", bodies);
         }
 
+        static uint SkinCount(BodyIndex i)
+        {
+            var g = BodyCatalog.GetBodyPrefab(i); var ml = g ? g.GetComponent<ModelLocator>() : null;
+            var msc = ml && ml.modelTransform ? ml.modelTransform.GetComponent<ModelSkinController>() : null;
+            return msc && msc.skins != null ? (uint)msc.skins.Length : 1u;
+        }
+
         internal void FromXml(XElement e)
         {
             bodyLoadoutManager.bodies.Clear();
@@ -69,7 +76,8 @@ namespace RoR2
             {
                 var index = BodyCatalog.FindBodyIndex((string)b.Attribute("bodyName") ?? "");
                 if (index == BodyIndex.None) continue;
-                if (uint.TryParse((string)b.Element("Skin") ?? "0", out var skin)) bodyLoadoutManager.SetSkinIndex(index, skin);
+                // A skin index the body no longer has (beyond its model's skins) loads as the default skin.
+                if (uint.TryParse((string)b.Element("Skin") ?? "0", out var skin)) bodyLoadoutManager.SetSkinIndex(index, skin < SkinCount(index) ? skin : 0u);
                 var slots = BodyCatalog.GetBodyPrefabSkillSlots(index);
                 foreach (var p in b.Elements("SkillPreference"))
                 {

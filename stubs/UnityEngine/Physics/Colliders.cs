@@ -7,6 +7,7 @@ namespace UnityEngine
     {
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        internal override bool EnabledSelf => m_Enabled;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         // World-space axis-aligned box around the shape (transform position, rotation and lossyScale applied).
