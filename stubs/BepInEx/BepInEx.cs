@@ -1,8 +1,6 @@
 // Stand-in for BepInEx (BaseUnityPlugin, plugin attributes, Paths, PluginInfo): not the real BepInEx; written for the TobiramaSenju plugin's host example.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -26,19 +24,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => $"{Metadata?.Name} {Metadata?.Version}";
     }
 
     // The game folder is StandIn.Loader.GameRoot (set by the host; the current directory when unset); BepInEx lives under it.
@@ -47,8 +40,6 @@ namespace BepInEx
         public static string GameRootPath => StandIn.Loader.GameRoot ?? Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
     }
 
     public abstract partial class BaseUnityPlugin : MonoBehaviour
@@ -60,7 +51,7 @@ namespace BepInEx
             var meta = type.GetCustomAttribute<BepInPlugin>();
             if (meta == null) throw new InvalidOperationException("Can't create an instance of " + type.FullName + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
             string location = StandIn.Loader.locations.TryGetValue(type.Assembly, out var l) ? l : type.Assembly.Location;
-            Info = new PluginInfo { Metadata = meta, Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(), Location = location, Instance = this };
+            Info = new PluginInfo { Metadata = meta, Location = location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

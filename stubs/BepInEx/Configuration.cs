@@ -25,30 +25,20 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition o) => o != null && string.Equals(Key, o.Key) && string.Equals(Section, o.Section);
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => (Key.GetHashCode() * 397) ^ Section.GetHashCode();
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => Equals(a, b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !Equals(a, b);
         public override string ToString() => Section + "." + Key;
     }
 
     public partial class ConfigDescription
     {
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description ?? throw new ArgumentNullException(nameof(description)); Tags = tags ?? new object[0]; }
+        public ConfigDescription(string description) { Description = description ?? throw new ArgumentNullException(nameof(description)); }
         public string Description { get; }
-        public object[] Tags { get; }
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
-    }
-
-    public sealed partial class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract partial class ConfigEntryBase
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
-            ConfigFile = configFile; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = configDescription ?? ConfigDescription.Empty;
+            ConfigFile = configFile; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = configDescription;
         }
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
@@ -83,9 +73,7 @@ namespace BepInEx.Configuration
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
             typed = defaultValue;
-            configFile.SettingChanged += (sender, args) => { if (args.ChangedSetting == this) SettingChanged?.Invoke(sender, args); };
         }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => typed;
@@ -104,10 +92,7 @@ namespace BepInEx.Configuration
         protected internal Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -116,22 +101,9 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count { get { lock (ioLock) return Entries.Count; } }
-        public ICollection<ConfigDefinition> Keys { get { lock (ioLock) return Entries.Keys.ToList(); } }
-        public bool ContainsKey(ConfigDefinition key) { lock (ioLock) return Entries.ContainsKey(key); }
-        public ConfigEntryBase this[ConfigDefinition key] { get { lock (ioLock) return Entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (ioLock) { entry = Entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null; return entry != null; }
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description ?? ""));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
-            => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system. Supported types: string, bool, numbers, enums");
             lock (ioLock)
@@ -165,7 +137,6 @@ namespace BepInEx.Configuration
                     else OrphanedEntries[def] = value;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()
@@ -202,11 +173,6 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
             if (SaveOnConfigSet) Save();
-            var args = new SettingChangedEventArgs(changed);
-            var handlers = SettingChanged;
-            if (handlers == null) return;
-            foreach (EventHandler<SettingChangedEventArgs> h in handlers.GetInvocationList())
-                try { h(sender, args); } catch (Exception e) { Logger.LogError(e); }
         }
     }
 
@@ -228,8 +194,6 @@ namespace BepInEx.Configuration
             if (t.IsEnum) return Enum.Parse(t, value, true);
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
         private static string Escape(string s)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;

@@ -6,14 +6,13 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Stun, Frozen, Death }
 
     [Serializable]
     public partial struct SerializableEntityStateType
     {
         [SerializeField] Type _stateType;
         public SerializableEntityStateType(Type stateType) { _stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { _stateType = string.IsNullOrEmpty(typeName) ? null : Type.GetType(typeName); }
         public Type stateType { get => _stateType != null && typeof(EntityState).IsAssignableFrom(_stateType) ? _stateType : null; set => _stateType = value; }
         public string typeName { get => _stateType?.FullName ?? ""; set => _stateType = string.IsNullOrEmpty(value) ? null : Type.GetType(value); }
         public override string ToString() => typeName;
@@ -31,12 +30,7 @@ namespace EntityStates
         public CharacterDirection characterDirection => outer ? outer.commonComponents.characterDirection : null;
         public InputBankTest inputBank => outer ? outer.commonComponents.inputBank : null;
         public SkillLocator skillLocator => outer ? outer.commonComponents.skillLocator : null;
-        public HealthComponent healthComponent => outer ? outer.commonComponents.healthComponent : null;
-        public ModelLocator modelLocator => outer ? outer.commonComponents.modelLocator : null;
-        public TeamComponent teamComponent => outer ? outer.commonComponents.teamComponent : null;
-        public Rigidbody rigidbody => outer ? outer.commonComponents.rigidbody : null;
         public bool isAuthority => true;
-        public bool isGrounded => characterMotor && characterMotor.isGrounded;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -45,32 +39,21 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
-        public virtual void ModifyNextState(EntityState nextState) { }
 
         public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
-        public Component GetComponent(Type type) => outer ? outer.GetComponent(type) : null;
         public static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
-        public Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
-        public Transform GetModelBaseTransform() => modelLocator ? modelLocator.modelBaseTransform : null;
-        public Animator GetModelAnimator() { var t = GetModelTransform(); return t ? t.GetComponent<Animator>() : null; }
-        public ChildLocator GetModelChildLocator() { var t = GetModelTransform(); return t ? t.GetComponent<ChildLocator>() : null; }
-        // Animation calls are inert: the plugin drives its own Animation component.
-        public void PlayAnimation(string layerName, string animationStateName) { }
-        public void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f) { }
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) { }
-        public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration) { }
     }
 
     public partial class Idle : EntityState { }
 
     public partial class BaseState : EntityState
     {
-        public float attackSpeedStat = 1f, damageStat, critStat, moveSpeedStat;
+        public float attackSpeedStat = 1f;
         public override void OnEnter()
         {
             base.OnEnter();
             var b = characterBody;
-            if (b) { attackSpeedStat = b.attackSpeed; damageStat = b.damage; critStat = b.crit; moveSpeedStat = b.moveSpeed; }
+            if (b) attackSpeedStat = b.attackSpeed;
         }
         public Ray GetAimRay()
         {
@@ -78,52 +61,15 @@ namespace EntityStates
             if (i) return new Ray(i.aimOrigin, i.aimDirection);
             var t = transform; return t ? new Ray(t.position, t.forward) : new Ray(Vector3.zero, Vector3.forward);
         }
-        public bool RollCrit() => characterBody && characterBody.RollCrit();
-        public void StartAimMode(float duration = 2f, bool snap = false) => StartAimMode(GetAimRay(), duration, snap);
-        public void StartAimMode(Ray aimRay, float duration = 2f, bool snap = false)
-        {
-            if (characterBody) characterBody.SetAimTimer(duration);
-            if (snap && characterDirection) { var f = Vector3.ProjectOnPlane(aimRay.direction, Vector3.up); if (f.sqrMagnitude > 1e-4f) characterDirection.forward = f.normalized; }
-        }
     }
 
-    public partial class BaseSkillState : BaseState
-    {
-        public GenericSkill activatorSkillSlot { get; set; }
-        // The button of the slot that activated this state.
-        public bool IsKeyDownAuthority()
-        {
-            var s = activatorSkillSlot; var l = skillLocator; var i = inputBank;
-            if (!s || !i) return false;
-            if (l)
-            {
-                if (s == l.primary) return i.skill1.down;
-                if (s == l.secondary) return i.skill2.down;
-                if (s == l.utility) return i.skill3.down;
-                if (s == l.special) return i.skill4.down;
-            }
-            var extra = GetComponent<ExtraSkillSlots.ExtraSkillLocator>(); var ei = GetComponent<ExtraSkillSlots.ExtraInputBankTest>();
-            if (extra && ei)
-            {
-                if (s == extra.extraFirst) return ei.extraSkill1.down;
-                if (s == extra.extraSecond) return ei.extraSkill2.down;
-                if (s == extra.extraThird) return ei.extraSkill3.down;
-                if (s == extra.extraFourth) return ei.extraSkill4.down;
-            }
-            return false;
-        }
-    }
+    public partial class BaseSkillState : BaseState { }
 
     // The body's main state: movement, facing, sprint and jump from the InputBankTest, and the skill slots from their buttons.
     public partial class GenericCharacterMain : BaseState
     {
         protected Vector3 moveVector, aimDirection;
         protected bool jumpInputReceived, sprintInputReceived;
-        protected bool hasCharacterMotor => characterMotor;
-        protected bool hasCharacterDirection => characterDirection;
-        protected bool hasCharacterBody => characterBody;
-        protected bool hasInputBank => inputBank;
-        protected bool hasSkillLocator => skillLocator;
 
         public override void FixedUpdate()
         {
@@ -215,7 +161,6 @@ namespace EntityStates
         {
             if (button.down && slot && (!slot.mustKeyPress || button.justPressed)) slot.ExecuteIfReady();
         }
-        protected virtual void UpdateAnimationParameters() { }
     }
 
     // Death: stops movement, plays the death animation (a hook for subclasses), turns the hurtboxes off, and destroys the body

@@ -45,7 +45,7 @@ namespace Host
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "game");
             Boot(Path.GetFullPath(root), args.Length > 1 ? args[1] : "Player");
-            Console.WriteLine("Ready. Commands: help, select, skin, variant, start, spawn, place, hit, give, move, aim, press, hold, release, key, wait, status, quit.");
+            Console.WriteLine("Ready. Commands: help, signin, select, skin, variant, start, spawn, place, hit, give, move, aim, press, hold, release, key, wait, status, quit.");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -63,7 +63,7 @@ namespace Host
         {
             switch (w[0])
             {
-                case "help": return "select NAME | skin N | variant SLOT N | start | spawn small|large X Y Z | place BODY X Y Z | hit BODY DAMAGE [fall] | give BODY ITEM [N] | move X Z (relative to the aim) | aim X Y Z | press|hold|release BUTTON | key K | wait SECONDS | status | quit\n  BODY is 'player' or a number from status; BUTTON is primary, secondary, utility, special, extra1, jump or sprint.";
+                case "help": return "signin PROFILE | select NAME | skin N | variant SLOT N | start | spawn small|large X Y Z | place BODY X Y Z | hit BODY DAMAGE [fall] | give BODY ITEM [N] | move X Z (relative to the aim) | aim X Y Z | press|hold|release BUTTON | key K | wait SECONDS | status | quit\n  BODY is 'player' or a number from status; BUTTON is primary, secondary, utility, special, extra1, jump or sprint.";
                 case "select": Game.SelectBody(w[1]); World.Step(0.5f); return "selected " + w[1];
                 case "skin": Game.SetSkin(int.Parse(w[1])); return "skin " + w[1];
                 case "variant": Game.SetVariant(w[1], int.Parse(w[2])); return "variant " + w[1] + " " + w[2];

@@ -1,5 +1,4 @@
 // Stand-in for MMHOOK's On.RoR2.HealthComponent hooks: not the real MMHOOK; written for the TobiramaSenju plugin's host example.
-using System;
 using System.Collections.Generic;
 
 namespace On.RoR2

@@ -27,20 +27,15 @@ namespace R2API.Networking
 
 namespace R2API.Networking.Interfaces
 {
-    public interface ISerializableObject
+    public interface INetMessage
     {
         void Serialize(NetworkWriter writer);
         void Deserialize(NetworkReader reader);
-    }
-
-    public interface INetMessage : ISerializableObject
-    {
         void OnReceived();
     }
 
     public static partial class NetMessageExtensions
     {
-        internal static int sent, received;
         public static void Send(this INetMessage message, NetworkDestination destination)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));
@@ -49,7 +44,6 @@ namespace R2API.Networking.Interfaces
             // Clients from the server reaches the host's local client; Server from the host is handled by its own server.
             bool toClients = (destination & NetworkDestination.Clients) != 0 && NetworkServer.active && NetworkClient.active;
             bool toServer = (destination & NetworkDestination.Server) != 0 && NetworkServer.active;
-            sent++;
             if (toClients) Deliver(message, type);
             if (toServer) Deliver(message, type);
         }
@@ -59,7 +53,6 @@ namespace R2API.Networking.Interfaces
             message.Serialize(writer);
             var copy = (INetMessage)Activator.CreateInstance(type);
             copy.Deserialize(new NetworkReader(writer.ToArray()));
-            received++;
             copy.OnReceived();
         }
     }

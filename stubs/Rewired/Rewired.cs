@@ -7,8 +7,7 @@ using UnityEngine;
 namespace Rewired
 {
     public enum Pole { Positive = 0, Negative = 1 }
-    public enum ControllerElementType { Axis = 0, Button = 1 }
-    public enum ControllerType { Keyboard = 0, Mouse = 1, Joystick = 2 }
+    public enum ControllerElementType { Button = 1 }
     public enum ModifierKey { None = 0, Control = 1, Alt = 2, Shift = 3, Command = 4 }
     [Flags] public enum ModifierKeyFlags { None = 0, Control = 1, Alt = 2, Shift = 4, Command = 8 }
 
@@ -37,10 +36,7 @@ namespace Rewired
         public ModifierKey modifierKey1 { get; internal set; }
         public ModifierKey modifierKey2 { get; internal set; }
         public ModifierKey modifierKey3 { get; internal set; }
-        public ControllerMap controllerMap { get; internal set; }
-        public string elementIdentifierName => keyboardKeyCode.ToString();
 
-        public ActionElementMap() { }
         public ActionElementMap(int actionId, Pole axisContribution, KeyCode key, ModifierKeyFlags modifiers = ModifierKeyFlags.None)
         {
             this.actionId = actionId; this.axisContribution = axisContribution; keyboardKeyCode = (KeyboardKeyCode)(int)key;
@@ -54,7 +50,6 @@ namespace Rewired
         }
         // The keyboard element a key is: its place in the key table (0 for no key).
         public static int ElementIdOf(KeyboardKeyCode key) => key == KeyboardKeyCode.None ? 0 : Array.IndexOf(order, key);
-        public static KeyboardKeyCode KeyOfElement(int elementId) => elementId > 0 && elementId < order.Length ? order[elementId] : KeyboardKeyCode.None;
         public ModifierKeyFlags modifierKeyFlags
         {
             get
@@ -72,19 +67,13 @@ namespace Rewired
     {
         internal readonly List<ActionElementMap> maps = new List<ActionElementMap>();
         internal int nextId = 1;
-        public int id { get; internal set; }
         public bool enabled = true;
-        public virtual ControllerType controllerType => ControllerType.Keyboard;
         public IEnumerable<ActionElementMap> AllMaps => maps.ToArray();
-        public IEnumerable<ActionElementMap> ButtonMaps => maps.Where(m => m.elementType == ControllerElementType.Button).ToArray();
-        public IEnumerable<ActionElementMap> GetElementMapsWithAction(int actionId) => maps.Where(m => m.actionId == actionId).ToArray();
         public IEnumerable<ActionElementMap> GetElementMapsWithElement(int elementIdentifierId) => maps.Where(m => m.elementIdentifierId == elementIdentifierId).ToArray();
-        public bool ContainsAction(int actionId) => maps.Any(m => m.actionId == actionId);
         public bool DeleteElementMap(int elementMapId) => maps.RemoveAll(m => m.id == elementMapId) > 0;
         public void DeleteElementMapsWithAction(int actionId) => maps.RemoveAll(m => m.actionId == actionId);
-        public void ClearElementMaps() => maps.Clear();
         // Adds a binding as it is (element id included, even a stale one); gives it a fresh id.
-        internal ActionElementMap Add(ActionElementMap m) { m.id = nextId++; m.controllerMap = this; maps.Add(m); return m; }
+        internal ActionElementMap Add(ActionElementMap m) { m.id = nextId++; maps.Add(m); return m; }
     }
 
     public partial class KeyboardMap : ControllerMap
@@ -92,8 +81,8 @@ namespace Rewired
         public KeyboardMap() { }
         public KeyboardMap(KeyboardMap source)
         {
-            id = source.id; nextId = source.nextId; enabled = source.enabled;
-            foreach (var m in source.maps) { var c = m.Copy(); c.controllerMap = this; maps.Add(c); }
+            nextId = source.nextId; enabled = source.enabled;
+            foreach (var m in source.maps) maps.Add(m.Copy());
         }
         public bool CreateElementMap(int actionId, Pole axisContribution, KeyCode keyCode, ModifierKeyFlags modifierKeyFlags)
         {
@@ -107,12 +96,9 @@ namespace Rewired
     // held actions and one-step presses (a key press goes through the maps: key -> element -> bindings -> actions).
     public partial class Player
     {
-        public int id; public string name;
         public readonly List<ControllerMap> maps = new List<ControllerMap>();
         internal Vector3 moveInput, aimDirection = Vector3.forward;
         internal readonly HashSet<int> heldActions = new HashSet<int>(), pulsedActions = new HashSet<int>();
-        public Player(int id, string name) { this.id = id; this.name = name; }
-        public KeyboardMap keyboardMap => maps.OfType<KeyboardMap>().FirstOrDefault();
         // The actions a key (without modifiers) fires: the bindings on that key's element.
         public int[] ActionsOfKey(KeyCode key)
         {
@@ -126,8 +112,7 @@ namespace Rewired
     public static partial class ReInput
     {
         static readonly List<Player> players = new List<Player>();
-        public static IList<Player> playerList => players;
-        public static Player GetPlayer(int id) { while (players.Count <= id) players.Add(new Player(players.Count, "Player" + players.Count)); return players[id]; }
+        public static Player GetPlayer(int id) { while (players.Count <= id) players.Add(new Player()); return players[id]; }
     }
 }
 

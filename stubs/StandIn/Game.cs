@@ -23,13 +23,12 @@ namespace StandIn
         public static GameObject Stage { get; private set; }
         static Rewired.Player Input => User?.inputPlayer ?? throw new InvalidOperationException("no profile is signed in");
 
-        // The game's content load: ContentManager collects the providers and fills the catalogs; then RoR2Application.onLoad.
+        // The game's content load: ContentManager collects the providers and fills the catalogs.
         public static void LoadContent()
         {
             if (ContentManager.loaded) return;
             if (!RoR2Application.instance) { var app = new GameObject("RoR2Application"); app.AddComponent<RoR2Application>(); UnityEngine.Object.DontDestroyOnLoad(app); }
             ContentManager.LoadContent();
-            RoR2Application.RaiseOnLoad();
         }
 
         // Loads the profile from cloud storage (or makes it), signs it in (the sign-in hooks run) and opens the lobby.
@@ -113,7 +112,6 @@ namespace StandIn
             LoadContent();
             if (PreGameController.instance) UnityEngine.Object.Destroy(PreGameController.instance.gameObject);
             var run = new GameObject("Run"); run.AddComponent<NetworkIdentity>(); run.AddComponent<Run>();
-            var info = run.AddComponent<SceneInfo>(); info.sceneDef = ScriptableObject.CreateInstance<SceneDef>(); info.sceneDef.name = "flatstage"; info.sceneDef.cachedName = "flatstage";
             NetworkServer.Spawn(run);
             BuildStage();
             foreach (var nu in NetworkUser.readOnlyInstancesList.Where(n => n.localUser != null).ToArray())
@@ -126,7 +124,6 @@ namespace StandIn
                 Input.aimDirection = Vector3.forward; Input.moveInput = Vector3.zero;
                 var rig = new GameObject("CameraRig"); var cam = new GameObject("SceneCamera"); cam.transform.SetParent(rig.transform, false);
                 var crc = rig.AddComponent<CameraRigController>(); crc.sceneCam = cam.AddComponent<Camera>(); crc.target = body.gameObject; crc.localUserViewer = nu.localUser;
-                nu.localUser.cameraRigController = crc;
             }
         }
 

@@ -1,7 +1,6 @@
 // Stand-in for the Unity player loop: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -9,12 +8,11 @@ namespace StandIn
 {
     // The frame loop. Each frame is one fixed step (Time.fixedDeltaTime, 1/60 s): time advances; Start (once) for new
     // behaviours; FixedUpdate; coroutines waiting for WaitForFixedUpdate; FixedTick; Start; Update; coroutines (null,
-    // WaitForSeconds, finished Coroutine); LateUpdate; WaitForEndOfFrame coroutines; then the Destroy()s that are due.
+    // finished Coroutine); LateUpdate; WaitForEndOfFrame coroutines; then the Destroy()s that are due.
     public static partial class World
     {
         static double carry;
         public static event Action FixedTick;
-        public static int Frame => Time.frameCount;
 
         public static void Step(float seconds)
         {
@@ -52,14 +50,6 @@ namespace StandIn
                 var cs = g.components;
                 for (int j = 0; j < cs.Count; j++) if (cs[j] is T t && !t.destroyed) yield return t;
             }
-        }
-
-        // For tests: destroys every live scene object (prefabs and DontDestroyOnLoad objects stay).
-        public static void Reset()
-        {
-            foreach (var g in GameObject.all.ToArray())
-                if (!g.destroyed && g.transform.parent is null && !g.dontDestroy && !g.IsPrefabContext) Object.DestroyImmediate(g);
-            GameObject.all.RemoveAll(g => g.destroyed);
         }
     }
 }

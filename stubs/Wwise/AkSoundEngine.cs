@@ -4,31 +4,16 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_PartialSuccess = 3, AK_NotCompatible = 4, AK_IDNotFound = 15, AK_InvalidParameter = 31 }
+public enum AKRESULT { AK_Success = 1, AK_Fail = 2, AK_InvalidParameter = 31 }
 
 [Flags]
-public enum AkCallbackType
-{
-    AK_EndOfEvent = 0x1, AK_EndOfDynamicSequenceItem = 0x2, AK_Marker = 0x4, AK_Duration = 0x8, AK_SpeakerVolumeMatrix = 0x10,
-    AK_Starvation = 0x20, AK_MusicPlaylistSelect = 0x40, AK_MusicPlayStarted = 0x80, AK_MusicSyncBeat = 0x100, AK_MusicSyncBar = 0x200,
-    AK_MusicSyncEntry = 0x400, AK_MusicSyncExit = 0x800, AK_MusicSyncGrid = 0x1000, AK_MusicSyncUserCue = 0x2000, AK_MusicSyncPoint = 0x4000,
-    AK_MIDIEvent = 0x10000, AK_CallbackBits = 0xfffff, AK_EnableGetSourcePlayPosition = 0x100000,
-}
+public enum AkCallbackType { AK_Duration = 0x8 }
 
 public partial class AkCallbackInfo { }
-public partial class AkEventCallbackInfo : AkCallbackInfo
-{
-    public uint playingID { get; internal set; }
-    public uint eventID { get; internal set; }
-    public ulong gameObjID { get; internal set; }
-}
-public partial class AkDurationCallbackInfo : AkEventCallbackInfo
+public partial class AkDurationCallbackInfo : AkCallbackInfo
 {
     public float fDuration { get; internal set; }
-    public float fEstimatedDuration { get; internal set; }
-    public uint audioNodeID { get; internal set; }
     public uint mediaID { get; internal set; }
-    public bool bStreaming { get; internal set; }
 }
 
 public static partial class AkCallbackManager
@@ -56,8 +41,6 @@ public static partial class AkSoundEngine
     public const float StandInDurationMs = 1000f;
     private static uint lastPlayingId;
     internal static readonly Dictionary<uint, string> playing = new Dictionary<uint, string>();
-    internal static readonly List<string> posted = new List<string>();
-    internal static string outputCapture;
 
     // Wwise event ids are the FNV-1 32-bit hash of the lower-cased name.
     public static uint GetIDFromString(string name)
@@ -74,12 +57,11 @@ public static partial class AkSoundEngine
         // An invalid (null or destroyed) game object makes Wwise refuse the event: AK_INVALID_PLAYING_ID.
         if (!in_gameObjectID || string.IsNullOrEmpty(in_pszEventName)) return 0;
         uint id = ++lastPlayingId;
-        playing[id] = in_pszEventName; posted.Add(in_pszEventName);
+        playing[id] = in_pszEventName;
         StandIn.Log.Write("SOUND " + in_pszEventName);
         if (in_pfnCallback != null && (in_uFlags & (uint)AkCallbackType.AK_Duration) != 0)
         {
-            var info = new AkDurationCallbackInfo { playingID = id, eventID = GetIDFromString(in_pszEventName), gameObjID = (ulong)in_gameObjectID.GetInstanceID(),
-                fDuration = StandInDurationMs, fEstimatedDuration = StandInDurationMs, mediaID = GetIDFromString(in_pszEventName) };
+            var info = new AkDurationCallbackInfo { fDuration = StandInDurationMs, mediaID = GetIDFromString(in_pszEventName) };
             AkCallbackManager.Enqueue(() => in_pfnCallback(in_pCookie, AkCallbackType.AK_Duration, info));
         }
         return id;
@@ -87,12 +69,6 @@ public static partial class AkSoundEngine
 
     public static AKRESULT StopPlayingID(uint in_playingID, int in_uTransitionDuration) => playing.Remove(in_playingID) ? AKRESULT.AK_Success : AKRESULT.AK_Fail;
     public static AKRESULT StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0);
-    public static void StopAll() { playing.Clear(); }
     public static AKRESULT SetGameObjectOutputBusVolume(GameObject in_emitterID, GameObject in_listenerID, float in_fControlValue)
         => in_emitterID ? AKRESULT.AK_Success : AKRESULT.AK_InvalidParameter;
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => AKRESULT.AK_Success;
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value) => AKRESULT.AK_Success;
-    public static AKRESULT RegisterGameObj(GameObject gameObject) => gameObject ? AKRESULT.AK_Success : AKRESULT.AK_InvalidParameter;
-    public static AKRESULT StartOutputCapture(string in_CaptureFileName) { outputCapture = in_CaptureFileName; return AKRESULT.AK_Success; }
-    public static AKRESULT StopOutputCapture() { outputCapture = null; return AKRESULT.AK_Success; }
 }

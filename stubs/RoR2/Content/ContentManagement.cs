@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using RoR2;
 using RoR2.Skills;
 using UnityEngine;
 
@@ -12,14 +11,8 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> items = new List<T>();
-        public int Count => items.Count;
-        public T this[int i] => items[i];
         public void Add(T[] newItems) { if (newItems != null) foreach (var x in newItems) if (x != null && !items.Contains(x)) items.Add(x); }
-        public void Clear() => items.Clear();
-        public T[] ToArray() => items.ToArray();
         public void CopyFrom(NamedAssetCollection<T> src) { items.Clear(); items.AddRange(src.items); }
-        public static string NameOf(T x) => x is UnityEngine.Object o ? o.name : x is Type t ? t.FullName : x?.ToString();
-        public T Find(string name) => items.FirstOrDefault(x => NameOf(x) == name);
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -28,41 +21,29 @@ namespace RoR2.ContentManagement
     {
         public string identifier { get; internal set; }
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> gameModePrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
         public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
-        public NamedAssetCollection<SceneDef> sceneDefs = new NamedAssetCollection<SceneDef>();
         public NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
         public NamedAssetCollection<EquipmentDef> equipmentDefs = new NamedAssetCollection<EquipmentDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
-        public NamedAssetCollection<UnlockableDef> unlockableDefs = new NamedAssetCollection<UnlockableDef>();
         public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
             dest.identifier = src.identifier;
-            dest.bodyPrefabs.CopyFrom(src.bodyPrefabs); dest.masterPrefabs.CopyFrom(src.masterPrefabs); dest.projectilePrefabs.CopyFrom(src.projectilePrefabs);
-            dest.gameModePrefabs.CopyFrom(src.gameModePrefabs); dest.networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
-            dest.skillDefs.CopyFrom(src.skillDefs); dest.skillFamilies.CopyFrom(src.skillFamilies); dest.sceneDefs.CopyFrom(src.sceneDefs);
+            dest.bodyPrefabs.CopyFrom(src.bodyPrefabs); dest.projectilePrefabs.CopyFrom(src.projectilePrefabs); dest.networkedObjectPrefabs.CopyFrom(src.networkedObjectPrefabs);
+            dest.skillDefs.CopyFrom(src.skillDefs); dest.skillFamilies.CopyFrom(src.skillFamilies);
             dest.itemDefs.CopyFrom(src.itemDefs); dest.equipmentDefs.CopyFrom(src.equipmentDefs); dest.survivorDefs.CopyFrom(src.survivorDefs);
-            dest.unlockableDefs.CopyFrom(src.unlockableDefs); dest.entityStateTypes.CopyFrom(src.entityStateTypes); dest.effectDefs.CopyFrom(src.effectDefs);
+            dest.entityStateTypes.CopyFrom(src.entityStateTypes); dest.effectDefs.CopyFrom(src.effectDefs);
         }
     }
 
-    public partial class ReadOnlyContentPack
-    {
-        readonly ContentPack src;
-        public ReadOnlyContentPack(ContentPack src) { this.src = src; }
-        public string identifier => src.identifier;
-    }
-
-    public partial class LoadStaticContentAsyncArgs { public float progress; public void ReportProgress(float f) { progress = f; } }
-    public partial class GetContentPackAsyncArgs { public ContentPack output = new ContentPack(); public int retriesRemaining; public float progress; public void ReportProgress(float f) { progress = f; } }
-    public partial class FinalizeAsyncArgs { public float progress; public void ReportProgress(float f) { progress = f; } }
+    public partial class LoadStaticContentAsyncArgs { public void ReportProgress(float f) { } }
+    public partial class GetContentPackAsyncArgs { public ContentPack output = new ContentPack(); public void ReportProgress(float f) { } }
+    public partial class FinalizeAsyncArgs { public void ReportProgress(float f) { } }
 
     public interface IContentPackProvider
     {
@@ -78,7 +59,6 @@ namespace RoR2.ContentManagement
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
         static readonly List<ContentPack> packs = new List<ContentPack>();
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => packs;
         public static bool loaded { get; private set; }
 
         // Runs an enumerator to its end, entering nested enumerators (and AsyncOperation-like yields are just skipped).
@@ -122,7 +102,6 @@ namespace RoR2.ContentManagement
             {
                 var o = args.output; o.identifier = identifier;
                 o.bodyPrefabs.Add(new[] { VanillaPrefabs.Get("Prefabs/CharacterBodies/CommandoBody"), VanillaPrefabs.Get("Prefabs/CharacterBodies/LemurianBody"), VanillaPrefabs.Get("Prefabs/CharacterBodies/GolemBody") });
-                o.masterPrefabs.Add(new[] { VanillaPrefabs.Get("Prefabs/CharacterMasters/CommandoMaster"), VanillaPrefabs.Get("Prefabs/CharacterMasters/LemurianMaster"), VanillaPrefabs.Get("Prefabs/CharacterMasters/GolemMaster") });
                 o.projectilePrefabs.Add(new[] { VanillaPrefabs.Get("Prefabs/Projectiles/CommandoGrenadeProjectile") });
                 o.networkedObjectPrefabs.Add(new[] { VanillaPrefabs.Get("Prefabs/NetworkedObjects/SurvivorPod") });
                 o.survivorDefs.Add(new[] { VanillaPrefabs.CommandoSurvivor });

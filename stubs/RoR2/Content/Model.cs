@@ -17,21 +17,16 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
 
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public bool autoPopulateLightInfos = true;
-        public bool disableFade;
-        public int invisibilityCount;
         [NonSerialized] readonly Dictionary<ItemIndex, List<GameObject>> itemDisplays = new Dictionary<ItemIndex, List<GameObject>>();
         [NonSerialized] readonly List<GameObject> equipmentDisplays = new List<GameObject>();
         [NonSerialized] EquipmentIndex currentEquipmentDisplayIndex = EquipmentIndex.None;
 
-        public IEnumerable<ItemIndex> shownItemDisplays => itemDisplays.Keys.ToArray();
-        public void UpdateForCamera(CameraRigController cameraRigController) { }
 
         // Item displays follow the body's inventory: an item gained shows the rule set's displays (if there is a rule set then); an item gone loses them.
         void Update()
@@ -96,22 +91,20 @@ namespace RoR2
         public Rule[] rules = new Rule[0];
         public IEnumerable<Rule> GetItemRules(ItemIndex i) => rules.Where(r => r.item == i && i != ItemIndex.None);
         public IEnumerable<Rule> GetEquipmentRules(EquipmentIndex i) => rules.Where(r => r.equipment == i && i != EquipmentIndex.None);
-        public bool isEmpty => rules.Length == 0;
     }
 
     public partial class ItemDisplay : MonoBehaviour
     {
         public ItemIndex itemIndex = ItemIndex.None;
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
-        public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
     }
 
     public partial class SkinDef : ScriptableObject
     {
         [Serializable] public partial struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public partial struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public partial struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
-        [Serializable] public partial struct ProjectileGhostReplacement { public GameObject projectilePrefab; public GameObject projectileGhostReplacementPrefab; }
+        [Serializable] public partial struct MinionSkinReplacement { }
+        [Serializable] public partial struct ProjectileGhostReplacement { }
 
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;
@@ -185,13 +178,10 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public SkinDef.MeshReplacement[] meshReplacements = new SkinDef.MeshReplacement[0];
         public SkinDef.GameObjectActivation[] gameObjectActivations = new SkinDef.GameObjectActivation[0];
-        public SkinDef.ProjectileGhostReplacement[] projectileGhostReplacements = new SkinDef.ProjectileGhostReplacement[0];
-        public SkinDef.MinionSkinReplacement[] minionSkinReplacements = new SkinDef.MinionSkinReplacement[0];
         public static SkinDefParams FromSkinDef(SkinDef skin)
         {
             var p = CreateInstance<SkinDefParams>(); p.name = skin.name + "Params";
             p.rendererInfos = skin.rendererInfos; p.meshReplacements = skin.meshReplacements; p.gameObjectActivations = skin.gameObjectActivations;
-            p.projectileGhostReplacements = skin.projectileGhostReplacements; p.minionSkinReplacements = skin.minionSkinReplacements;
             return p;
         }
     }
@@ -211,12 +201,8 @@ namespace RoR2
     public partial class FootstepHandler : MonoBehaviour
     {
         public string baseFootstepString = "Play_player_footstep";
-        public string sprintFootstepOverrideString;
-        public GameObject footstepDustPrefab;
-        public int footstepCount { get; private set; }
         public void Footstep(string childName, GameObject footstepEffect)
         {
-            footstepCount++;
             if (!string.IsNullOrEmpty(baseFootstepString)) AkSoundEngine.PostEvent(baseFootstepString, gameObject);
         }
     }
@@ -224,11 +210,10 @@ namespace RoR2
     // The lobby preview: plays responses when the shown skin or skill changes.
     public partial class CharacterSelectSurvivorPreviewDisplayController : MonoBehaviour
     {
-        [Serializable] public partial class SkillChangeResponse { public SkillFamily triggerSkillFamily; public SkillDef triggerSkill; public UnityEvent response; }
+        [Serializable] public partial class SkillChangeResponse { public SkillDef triggerSkill; public UnityEvent response; }
         [Serializable] public partial class SkinChangeResponse { public SkinDef triggerSkin; public UnityEvent response; }
         public SkillChangeResponse[] skillChangeResponses = new SkillChangeResponse[0];
         public SkinChangeResponse[] skinChangeResponses = new SkinChangeResponse[0];
-        public NetworkUser networkUser;
         internal void OnSkinChanged(SkinDef skin) { foreach (var r in skinChangeResponses ?? new SkinChangeResponse[0]) if (r != null && r.triggerSkin == skin) r.response?.Invoke(); }
         internal void OnSkillChanged(SkillDef def) { foreach (var r in skillChangeResponses ?? new SkillChangeResponse[0]) if (r != null && r.triggerSkill == def) r.response?.Invoke(); }
     }

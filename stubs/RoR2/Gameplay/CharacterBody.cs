@@ -9,11 +9,7 @@ namespace RoR2
 {
     public partial class CharacterBody : NetworkBehaviour
     {
-        [Flags] public enum BodyFlags : uint
-        {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, ImmuneToExecutes = 16,
-            SprintAnyDirection = 32, ResistantToAOE = 64, HasBackstabPassive = 128, ImmuneToVoidDeath = 256, OverheatImmune = 512
-        }
+        [Flags] public enum BodyFlags : uint { IgnoreFallDamage = 1, SprintAnyDirection = 32 }
 
         static readonly List<CharacterBody> instances = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instances.AsReadOnly();
@@ -34,7 +30,6 @@ namespace RoR2
         public float levelMaxHealth = 30f, levelRegen = 0.2f, levelMaxShield, levelMoveSpeed, levelJumpPower, levelDamage = 2.4f,
             levelAttackSpeed, levelCrit, levelArmor;
         public float sprintingSpeedMultiplier = 1.45f;
-        public bool autoCalculateLevelStats;
 
         public float maxHealth { get; private set; }
         public float regen { get; private set; }
@@ -56,15 +51,12 @@ namespace RoR2
 
         [NonSerialized] bool sprinting, statsDone;
         public bool isSprinting { get => sprinting; set { if (sprinting == value) return; sprinting = value; RecalculateStats(); } }
-        public bool hasEffectiveAuthority => true;
-        public bool hasAuthority => true;
         public bool isPlayerControlled => master && master.GetComponent<PlayerCharacterMasterController>();
-        public GameObject masterObject => master ? master.gameObject : null;
 
         T Get<T>(ref T cache) where T : Component { if (!cache) cache = GetComponent<T>(); return cache; }
         [NonSerialized] CharacterMotor _motor; [NonSerialized] CharacterDirection _direction; [NonSerialized] HealthComponent _health;
         [NonSerialized] InputBankTest _input; [NonSerialized] SkillLocator _skills; [NonSerialized] ModelLocator _model; [NonSerialized] TeamComponent _team;
-        [NonSerialized] Rigidbody _rigidbody; [NonSerialized] EquipmentSlot _equipment; [NonSerialized] CharacterDeathBehavior _death;
+        [NonSerialized] Rigidbody _rigidbody;
         public CharacterMotor characterMotor => Get(ref _motor);
         public CharacterDirection characterDirection => Get(ref _direction);
         public HealthComponent healthComponent => Get(ref _health);
@@ -73,8 +65,6 @@ namespace RoR2
         public ModelLocator modelLocator => Get(ref _model);
         public TeamComponent teamComponent => Get(ref _team);
         public new Rigidbody rigidbody => Get(ref _rigidbody);
-        public EquipmentSlot equipmentSlot => Get(ref _equipment);
-        public CharacterDeathBehavior characterDeathBehavior => Get(ref _death);
         public HurtBoxGroup hurtBoxGroup
         {
             get
@@ -169,7 +159,5 @@ namespace RoR2
             }
             statsDone = true;
         }
-
-        public string GetDisplayName() => string.IsNullOrEmpty(baseNameToken) ? name : Language.GetString(baseNameToken);
     }
 }

@@ -13,8 +13,6 @@ namespace RoR2
             // Gravity is off while the granters outnumber the neutralizers.
             public bool CheckShouldUseGravity() => environmentalAntiGravityGranterCount + channeledAntiGravityGranterCount <= antiGravityNeutralizerCount;
         }
-        public struct HitGroundInfo { public Vector3 velocity, position; public bool isValidForEffect; }
-        public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
 
         public const float Gravity = -30f;           // the game's gravity for bodies
         public const float Skin = 0.01f;             // gap kept between the capsule and the world
@@ -23,7 +21,7 @@ namespace RoR2
         // capped at full health, as FallDamage | NonLethal.
         public const float FallSafeSpeed = 38f, FallLethalSpan = 60f;
 
-        public Vector3 velocity, lastVelocity, rootMotion;
+        public Vector3 velocity, rootMotion;
         public float mass = 100f, airControl = 0.25f, gravityScale = 1f;
         public int jumpCount;
         public bool disableAirControlUntilCollision;
@@ -32,9 +30,6 @@ namespace RoR2
         public bool isGrounded { get; private set; }
         public bool useGravity => gravityParameters.CheckShouldUseGravity();
         public GravityParameters gravityParameters { get; set; }
-        public Vector3 estimatedGroundNormal { get; private set; } = Vector3.up;
-        public event HitGroundDelegate onHitGroundServer, onHitGroundAuthority;
-        public event Action<Collider> onMovementHit;
 
         [NonSerialized] CharacterBody _body;
         CharacterBody body { get { if (!_body) _body = GetComponent<CharacterBody>(); return _body; } }
@@ -95,7 +90,6 @@ namespace RoR2
         protected virtual void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            lastVelocity = velocity;
             Depenetrate();
             var b = body;
             bool alive = !b || !b.healthComponent || b.healthComponent.alive;
@@ -123,7 +117,6 @@ namespace RoR2
                 float move = Mathf.Max(0f, hit.distance - Skin);
                 transform.position += dir * move;
                 hitSomething = true;
-                onMovementHit?.Invoke(hit.collider);
                 var rest = dir * (dist - move);
                 rest -= hit.normal * Vector3.Dot(rest, hit.normal);
                 float into = Vector3.Dot(velocity, hit.normal);
@@ -140,7 +133,7 @@ namespace RoR2
                 if (Physics.CapsuleCast(bottom + Vector3.up * lift, top + Vector3.up * lift, r, Vector3.down, out var g, lift + probe, WorldMask, QueryTriggerInteraction.Ignore)
                     && g.normal.y > GroundNormalY)
                 {
-                    grounded = true; estimatedGroundNormal = g.normal;
+                    grounded = true;
                     transform.position += Vector3.down * (g.distance - lift - Skin);
                     if (velocity.y < 0f) velocity.y = 0f;
                 }
@@ -153,9 +146,6 @@ namespace RoR2
         {
             jumpCount = 0;
             disableAirControlUntilCollision = false;
-            var info = new HitGroundInfo { velocity = new Vector3(lastVelocity.x, -speed, lastVelocity.z), position = body ? body.footPosition : transform.position, isValidForEffect = true };
-            onHitGroundServer?.Invoke(ref info);
-            onHitGroundAuthority?.Invoke(ref info);
             var b = body; var h = b ? b.healthComponent : null;
             if (speed <= FallSafeSpeed || !h || !h.alive || (b.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0) return;
             float amount = h.fullHealth * Mathf.Min(1f, (speed - FallSafeSpeed) / FallLethalSpan);
@@ -178,7 +168,6 @@ namespace RoR2
             get => Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             set { var f = Vector3.ProjectOnPlane(value, Vector3.up); if (f.sqrMagnitude > 1e-6f) yaw = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg; }
         }
-        public Vector3 animatorForward => forward;
         Transform Target
         {
             get
@@ -208,11 +197,10 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
         public Vector3 moveVector;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         [SerializeField] Vector3 _aimDirection;
         public Vector3 aimDirection
         {
@@ -221,6 +209,5 @@ namespace RoR2
         }
         public Vector3 aimOrigin { get { var b = GetComponent<CharacterBody>(); return b ? b.aimOrigin : transform.position; } }
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || jump.down || sprint.down || interact.down || activateEquipment.down || ping.down;
     }
 }

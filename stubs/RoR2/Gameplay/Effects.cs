@@ -5,24 +5,19 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum EffectIndex { Invalid = -1 }
-
     public partial class EffectData
     {
         public Vector3 origin, start;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f, genericFloat;
         public uint genericUInt;
-        public bool genericBool;
         public Color32 color = new Color32(255, 255, 255, 255);
         public short modelChildIndex = -1;
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         NetworkInstanceId rootId;
         GameObject rootRef;
 
         // The reference travels as a network id; a host resolves it through NetworkServer.FindLocalObject (an object without a
         // network id is kept as a direct reference).
-        public GameObject rootObject { get => ResolveNetworkedObjectReference(); set => SetNetworkedObjectReference(value); }
         public void SetNetworkedObjectReference(GameObject networkedObject)
         {
             rootRef = networkedObject;
@@ -34,23 +29,13 @@ namespace RoR2
             if (!rootId.IsEmpty()) { var o = NetworkServer.active ? NetworkServer.FindLocalObject(rootId) : ClientScene.FindLocalObject(rootId); if (o) return o; }
             return rootRef ? rootRef : null;
         }
-        public void SetHurtBoxReference(HurtBox hurtBox) { SetNetworkedObjectReference(hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : null); modelChildIndex = hurtBox ? hurtBox.indexInGroup : (short)-1; }
-        public void SetHurtBoxReference(GameObject g) => SetNetworkedObjectReference(g);
         public EffectData Clone() => (EffectData)MemberwiseClone();
-        public static void Copy(EffectData src, EffectData dest)
-        {
-            dest.origin = src.origin; dest.start = src.start; dest.rotation = src.rotation; dest.scale = src.scale; dest.genericFloat = src.genericFloat;
-            dest.genericUInt = src.genericUInt; dest.genericBool = src.genericBool; dest.color = src.color; dest.modelChildIndex = src.modelChildIndex;
-            dest.effectIndex = src.effectIndex; dest.rootId = src.rootId; dest.rootRef = src.rootRef;
-        }
-        public void Reset() => Copy(new EffectData(), this);
     }
 
     public partial class EffectComponent : MonoBehaviour
     {
         public EffectData effectData;
-        public EffectIndex effectIndex = EffectIndex.Invalid;
-        public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale, disregardZScale;
+        public bool positionAtReferencedTransform, parentToReferencedTransform, applyScale;
         public string soundName;
         [NonSerialized] bool started;
         // Places the effect on the referenced object when asked, and plays the effect's sound.
@@ -79,12 +64,6 @@ namespace RoR2
     public partial class EffectDef
     {
         public GameObject prefab;
-        public EffectIndex index = EffectIndex.Invalid;
-        public string prefabName => prefab ? prefab.name : "";
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
-        public VFXAttributes prefabVfxAttributes => prefab ? prefab.GetComponent<VFXAttributes>() : null;
-        public string spawnSoundEventName;
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
     }
 
@@ -98,18 +77,11 @@ namespace RoR2
 
     public partial class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
-        public bool DoNotPool, DoNotCullPool;
-        public VFXPriority vfxPriority = VFXPriority.Always;
-        public VFXIntensity vfxIntensity;
-        public Light[] optionalLights = new Light[0];
-        public ParticleSystem[] secondaryParticleSystem = new ParticleSystem[0];
+        public bool DoNotPool;
     }
 
     public static partial class EffectManager
     {
-        public static event Action<GameObject, EffectData, bool> onEffectSpawned;
         // Clones the prefab at data.origin with data.rotation (scaled by data.scale when the prefab's EffectComponent has applyScale)
         // with EffectComponent.effectData set to a copy of the data before the clone's Awake/OnEnable/Start run.
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
@@ -128,33 +100,21 @@ namespace RoR2
                 ec.effectData = data;
                 if (ec.applyScale) go.transform.localScale = Vector3.one * data.scale;
             }
-            onEffectSpawned?.Invoke(go, data, transmit);
-        }
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-            => SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
-        {
-            if (!obj) return;
-            var b = obj.GetComponent<CharacterBody>(); var model = b && b.modelLocator ? b.modelLocator.modelTransform : null;
-            var cl = model ? model.GetComponent<ChildLocator>() : null; var t = cl ? cl.FindChild(muzzleName) : null;
-            SpawnEffect(effectPrefab, new EffectData { origin = t ? t.position : obj.transform.position, rotation = t ? t.rotation : obj.transform.rotation }, transmit);
         }
     }
 
     [Serializable] public partial struct Wave
     {
         public float amplitude, frequency, cycleOffset;
-        public float Evaluate(float t) => Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset)) * amplitude;
     }
 
-    // Camera shake is not simulated; the emitter keeps its settings and its current amplitude.
+    // Camera shake is not simulated; the emitter keeps its settings and the time since it started shaking.
     public partial class ShakeEmitter : MonoBehaviour
     {
-        public bool shakeOnStart = true, shakeOnEnable, scaleShakeRadiusWithLocalScale, amplitudeTimeDecay = true;
+        public bool shakeOnStart = true, shakeOnEnable, amplitudeTimeDecay = true;
         public float duration = 1f, radius = 10f;
         public Wave wave;
         [NonSerialized] float stopwatch = float.PositiveInfinity;
-        public float CurrentAmplitude => stopwatch < duration ? wave.amplitude * (amplitudeTimeDecay ? 1f - stopwatch / duration : 1f) : 0f;
         void Start() { if (shakeOnStart) StartShake(); }
         void OnEnable() { if (shakeOnEnable) StartShake(); }
         public void StartShake() { stopwatch = 0f; }

@@ -10,15 +10,13 @@ namespace RoR2
     {
         public struct CommonComponentCache
         {
-            public Transform transform; public CharacterBody characterBody; public CharacterMotor characterMotor; public CharacterDirection characterDirection;
-            public Rigidbody rigidbody; public InputBankTest inputBank; public SkillLocator skillLocator; public HealthComponent healthComponent;
-            public ModelLocator modelLocator; public TeamComponent teamComponent; public SetStateOnHurt setStateOnHurt;
+            public CharacterBody characterBody; public CharacterMotor characterMotor; public CharacterDirection characterDirection;
+            public InputBankTest inputBank; public SkillLocator skillLocator;
             public CommonComponentCache(GameObject g)
             {
-                transform = g.transform; characterBody = g.GetComponent<CharacterBody>(); characterMotor = g.GetComponent<CharacterMotor>();
-                characterDirection = g.GetComponent<CharacterDirection>(); rigidbody = g.GetComponent<Rigidbody>(); inputBank = g.GetComponent<InputBankTest>();
-                skillLocator = g.GetComponent<SkillLocator>(); healthComponent = g.GetComponent<HealthComponent>(); modelLocator = g.GetComponent<ModelLocator>();
-                teamComponent = g.GetComponent<TeamComponent>(); setStateOnHurt = g.GetComponent<SetStateOnHurt>();
+                characterBody = g.GetComponent<CharacterBody>(); characterMotor = g.GetComponent<CharacterMotor>();
+                characterDirection = g.GetComponent<CharacterDirection>(); inputBank = g.GetComponent<InputBankTest>();
+                skillLocator = g.GetComponent<SkillLocator>();
             }
         }
 
@@ -27,7 +25,7 @@ namespace RoR2
         public SerializableEntityStateType mainStateType = new SerializableEntityStateType(typeof(Idle));
         [NonSerialized] public CommonComponentCache commonComponents;
         [NonSerialized] EntityState _state, _next;
-        [NonSerialized] bool started, destroying;
+        [NonSerialized] bool started;
         public EntityState state => _state;
         public EntityState nextState => _next;
 
@@ -62,16 +60,14 @@ namespace RoR2
             _state.age += Time.deltaTime;
             _state.Update();
         }
-        void OnDestroy() { destroying = true; if (_state != null) { var s = _state; _state = null; s.OnExit(); } }
+        void OnDestroy() { if (_state != null) { var s = _state; _state = null; s.OnExit(); } }
 
         public void SetNextState(EntityState newNextState) { if (newNextState == null) return; newNextState.outer = this; _next = newNextState; }
         public void SetNextStateToMain() => SetNextState(Instantiate(mainStateType) ?? new Idle());
         public void SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority) { if (CanInterruptState(interruptPriority)) SetNextState(newNextState); }
         public bool CanInterruptState(InterruptPriority interruptPriority) => ((_next ?? _state)?.GetMinimumInterruptPriority() ?? InterruptPriority.Any) <= interruptPriority;
         public bool IsInMainState() => _state != null && _state.GetType() == mainStateType.stateType;
-        public bool IsInInitialState() => _state != null && _state.GetType() == initialStateType.stateType;
         public bool HasPendingState() => _next != null;
-        public EntityState GetMainState() => Instantiate(mainStateType);
 
         // Enters the state at once. The entered state is then written with OnSerialize and read back with OnDeserialize into a fresh
         // instance, as a pure client would receive it; that copy is discarded.

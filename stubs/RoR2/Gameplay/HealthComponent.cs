@@ -1,6 +1,5 @@
 // Stand-in for RoR2 health, hurtboxes, teams and death: not the real RoR2; written for the TobiramaSenju plugin's host example.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -11,18 +10,11 @@ namespace RoR2
     {
         public CharacterBody body;
         public float health, shield, barrier;
-        public bool godMode, dontShowHealthbar;
+        public bool godMode;
         [NonSerialized] internal bool deathHandled;
         public bool alive => health > 0f;
         public float fullHealth => body ? body.maxHealth : health;
-        public float fullShield => body ? body.maxShield : shield;
-        public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
-        public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public bool isHealthLow => fullHealth > 0f && health / fullHealth <= 0.25f;
-        public float lastHitTime { get; private set; } = float.NegativeInfinity;
-        public GameObject lastHitAttacker { get; private set; }
-        public static event Action<HealthComponent, DamageReport> onCharacterHealServer;
 
         void Awake() { if (!body) body = GetComponent<CharacterBody>(); }
 
@@ -41,65 +33,41 @@ namespace RoR2
             if ((info.damageType.damageType & DamageType.BypassArmor) == 0 && armor != 0f)
                 amount *= armor > 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
             amount = Mathf.Max(0f, amount);
-            float before = combinedHealth, left = amount;
+            float left = amount;
             float fromBarrier = Mathf.Min(barrier, left); barrier -= fromBarrier; left -= fromBarrier;
             float fromShield = Mathf.Min(shield, left); shield -= fromShield; left -= fromShield;
             health -= left;
             if ((info.damageType.damageType & DamageType.NonLethal) != 0 && health < 1f) health = 1f;
-            lastHitTime = Time.time; lastHitAttacker = info.attacker;
             if (info.force != Vector3.zero && body)
             {
                 if (body.characterMotor) body.characterMotor.ApplyForce(info.force, false, false);
                 else if (body.rigidbody && !body.rigidbody.isKinematic) body.rigidbody.velocity += info.force / Mathf.Max(1f, body.rigidbody.mass);
             }
             if (health <= 0f) { health = 0f; }
-            var report = new DamageReport(info, this, before - combinedHealth, health <= 0f);
+            var report = new DamageReport(info, this);
             if (body) foreach (var s in body.GetComponents<SetStateOnHurt>()) s.OnTakeDamageServer(report);
-            GlobalEventManager.instance.OnHitAllReport(report);
-            if (health <= 0f) Die(report);
+            if (health <= 0f) Die();
         }
 
-        internal void Die(DamageReport report)
+        internal void Die()
         {
             if (deathHandled) return;
             deathHandled = true; health = 0f; shield = 0f; barrier = 0f;
             var death = GetComponent<CharacterDeathBehavior>();
             if (death) death.OnDeath();
-            GlobalEventManager.instance.OnCharacterDeath(report ?? new DamageReport(new DamageInfo(), this, 0f, true));
         }
 
         // A health set to zero from outside TakeDamage still kills.
         void FixedUpdate()
         {
-            if (!alive) { if (!deathHandled) Die(null); return; }
+            if (!alive) { if (!deathHandled) Die(); return; }
             if (body && body.regen > 0f && health < fullHealth) health = Mathf.Min(fullHealth, health + body.regen * Time.fixedDeltaTime);
-        }
-
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (!alive || amount <= 0f) return 0f;
-            float before = health; health = Mathf.Min(fullHealth, health + amount); return health - before;
-        }
-
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
-        {
-            if (!alive) return;
-            var info = new DamageInfo { attacker = killerOverride, inflictor = inflictorOverride, damage = combinedHealth, position = transform.position, procCoefficient = 0f,
-                damageType = damageType | (DamageType.BypassArmor | DamageType.BypassBlock | DamageType.BypassOneShotProtection) };
-            info.damageType = new DamageTypeCombo(info.damageType.damageType & ~DamageType.NonLethal, info.damageType.damageTypeExtended, info.damageType.damageSource);
-            TakeDamageCore(info);
-            if (alive) { health = 0f; Die(new DamageReport(info, this, 0f, true)); }
         }
     }
 
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
-        public short indexInGroup = -1;
-        public DamageModifier damageModifier;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         // Follows the owning body's TeamComponent when there is one.
         public TeamIndex teamIndex
@@ -108,14 +76,12 @@ namespace RoR2
             set => _teamIndex = value;
         }
         public Collider collider => GetComponent<Collider>();
-        public Vector3 center { get { var c = collider; return c ? c.bounds.center : transform.position; } }
     }
 
     public partial class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
         [NonSerialized] int deactivators;
         public int hurtBoxesDeactivatorCounter
         {
@@ -127,7 +93,6 @@ namespace RoR2
     public partial class TeamComponent : NetworkBehaviour
     {
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
-        public bool hideAllyCardDisplay;
         public TeamIndex teamIndex
         {
             get => _teamIndex;
@@ -139,29 +104,12 @@ namespace RoR2
                 var b = GetComponent<CharacterBody>(); if (b && b.healthComponent) b.RecalculateStats();
             }
         }
-        public CharacterBody body => GetComponent<CharacterBody>();
-        public static IEnumerable<TeamComponent> GetTeamMembers(TeamIndex t) { foreach (var c in StandIn.World.Live<TeamComponent>()) if (c.teamIndex == t) yield return c; }
     }
 
     public partial class TeamManager : MonoBehaviour
     {
         static readonly uint[] levels = { 1, 1, 1, 1, 1 };
-        static TeamManager _instance;
-        public static TeamManager instance
-        {
-            get { if (!_instance) { _instance = new GameObject("TeamManager").AddComponent<TeamManager>(); } return _instance; }
-        }
-        public static bool friendlyFire;
         internal static float LevelOf(TeamIndex t) => t >= 0 && (int)t < levels.Length ? levels[(int)t] : 1f;
-        internal static void ResetLevels() { for (int i = 0; i < levels.Length; i++) levels[i] = 1; }
-        public void SetTeamLevel(TeamIndex t, uint level)
-        {
-            if (t < 0 || (int)t >= levels.Length) return;
-            levels[(int)t] = Math.Max(1u, level);
-            foreach (var b in CharacterBody.readOnlyInstancesList) if (b && b.teamComponent && b.teamComponent.teamIndex == t) b.RecalculateStats();
-        }
-        public uint GetTeamLevel(TeamIndex t) => (uint)LevelOf(t);
-        public static bool IsTeamEnemy(TeamIndex a, TeamIndex b) => a != b || friendlyFire;
     }
 
     // Items' on-hit and on-kill effects are not simulated: the hooks exist so the plugin's calls run, and the events let a host watch.
@@ -172,13 +120,9 @@ namespace RoR2
         {
             get { if (!_instance) _instance = new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>(); return _instance; }
         }
-        public static event Action<DamageReport> onServerDamageDealt;
-        public static event Action<DamageReport> onCharacterDeathGlobal;
-        public static event Action<DamageInfo, GameObject> onHitEnemy, onHitAll;
+        public static event Action<DamageInfo, GameObject> onHitEnemy;
         public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) => onHitEnemy?.Invoke(damageInfo, victim);
-        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) => onHitAll?.Invoke(damageInfo, hitObject);
-        internal void OnHitAllReport(DamageReport r) => onServerDamageDealt?.Invoke(r);
-        public void OnCharacterDeath(DamageReport r) => onCharacterDeathGlobal?.Invoke(r);
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 
     public partial class CharacterDeathBehavior : MonoBehaviour
@@ -205,9 +149,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public SerializableEntityStateType hurtState;
-        public bool canBeHitStunned = true, canBeStunned = true, canBeFrozen = true;
-        public float hitThreshold = 0.1f;
+        public bool canBeStunned = true;
         public void OnTakeDamageServer(DamageReport report)
         {
             if (!report.victim || !report.victim.alive || report.damageInfo == null) return;

@@ -2,8 +2,5 @@
 // Each holds one internal marker (named for helper F, so another owner's marker cannot clash) so that `using` compiles.
 namespace RoR2.Orbs { internal static class GameplayNamespaceMarkerF { } }
 namespace RoR2.Navigation { internal static class GameplayNamespaceMarkerF { } }
-namespace RoR2.EntityLogic { internal static class GameplayNamespaceMarkerF { } }
 namespace RoR2.Audio { internal static class GameplayNamespaceMarkerF { } }
 namespace RoR2.Networking { internal static class GameplayNamespaceMarkerF { } }
-namespace RoR2.ExpansionManagement { internal static class GameplayNamespaceMarkerF { } }
-namespace EntityStates.Commando { internal static class GameplayNamespaceMarkerF { } }

@@ -6,15 +6,12 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
-
     // A skill slot: the family (private _skillFamily, set by reflection), the active SkillDef (a loadout's choice or the family's
     // default variant), stock and recharge.
     public partial class GenericSkill : MonoBehaviour
     {
         [SerializeField] SkillFamily _skillFamily;
         public string skillName;
-        public bool hideInCharacterSelect;
         [SerializeField] SkillDef _baseSkill;
         [NonSerialized] SkillDef _override, _assigned;
         [NonSerialized] int _stock;
@@ -30,19 +27,12 @@ namespace RoR2
         public SkillDef skillDef => _override ? _override : baseSkill;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public EntityStateMachine stateMachine { get { var d = skillDef; return d ? EntityStateMachine.FindByCustomName(gameObject, d.activationStateMachineName) : null; } }
-        public string skillNameToken => skillDef ? skillDef.skillNameToken : "";
-        public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : "";
-        public Sprite icon => skillDef ? skillDef.icon : null;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public bool beginSkillCooldownOnSkillEnd => skillDef && skillDef.beginSkillCooldownOnSkillEnd;
         public int maxStock => skillDef ? skillDef.baseMaxStock + bonusStockFromBody : 0;
         public int stock { get { Sync(); return _stock; } set { Sync(); _stock = value; } }
         public float rechargeStopwatch { get { Sync(); return _stopwatch; } set { Sync(); _stopwatch = value; } }
         public float baseRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
         public float finalRechargeInterval => Mathf.Max(0f, baseRechargeInterval * cooldownScale - flatCooldownReduction);
-        public float cooldownRemaining => stock < maxStock ? Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch) : 0f;
-        public int rechargeStock => skillDef ? skillDef.rechargeStock : 1;
 
         // When the active SkillDef changes, the slot is reassigned: full stock when the def asks for it.
         void Sync()
@@ -56,18 +46,11 @@ namespace RoR2
         void Awake() => Sync();
 
         public void SetBaseSkill(SkillDef newSkillDef) { _baseSkill = newSkillDef; Sync(); }
-        public void SetSkillOverride(object source, SkillDef skill, int priority = 0) { _override = skill; Sync(); }
-        public void UnsetSkillOverride(object source, SkillDef skill, int priority = 0) { if (_override == skill) _override = null; Sync(); }
 
-        public bool IsReady() => skillDef && stock >= skillDef.requiredStock;
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
         public bool ExecuteIfReady() { if (!CanExecute()) return false; OnExecute(); return true; }
         public void OnExecute() { if (skillDef) skillDef.OnExecute(this); }
-        public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
         public void AddOneStock() { stock = stock + 1; }
-        public void RemoveAllStocks() { stock = 0; rechargeStopwatch = 0f; }
-        public void Reset() { Sync(); _stock = maxStock; _stopwatch = 0f; }
-        public void RestockSteplike() { if (stock < maxStock) stock = Mathf.Min(maxStock, stock + rechargeStock); rechargeStopwatch = 0f; }
 
         // Recharge: with beginSkillCooldownOnSkillEnd the stopwatch is held while the skill's state runs (or is pending) on its machine.
         public void RunRecharge(float dt)
@@ -96,15 +79,6 @@ namespace RoR2
         [Serializable] public struct PassiveSkill { public bool enabled; public string skillNameToken, skillDescriptionToken, keywordToken; public Sprite icon; }
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
-        public GenericSkill GetSkill(SkillSlot slot) => slot == SkillSlot.Primary ? primary : slot == SkillSlot.Secondary ? secondary : slot == SkillSlot.Utility ? utility : slot == SkillSlot.Special ? special : null;
-        public GenericSkill GetSkill(int index) { var a = allSkills; return index >= 0 && index < a.Length ? a[index] : null; }
-        public SkillSlot FindSkillSlot(GenericSkill skill) => !skill ? SkillSlot.None : skill == primary ? SkillSlot.Primary : skill == secondary ? SkillSlot.Secondary : skill == utility ? SkillSlot.Utility : skill == special ? SkillSlot.Special : SkillSlot.None;
-        public GenericSkill FindSkill(string skillName) { foreach (var s in allSkills) if (s.skillName == skillName) return s; return null; }
-        public GenericSkill FindSkillByDef(SkillDef def) { foreach (var s in allSkills) if (s.skillDef == def) return s; return null; }
-        public int GetSkillSlotIndex(GenericSkill skill) => Array.IndexOf(allSkills, skill);
-        public void ResetSkills() { foreach (var s in allSkills) s.Reset(); }
     }
 }
 
@@ -113,17 +87,14 @@ namespace RoR2.Skills
     public partial class SkillDef : ScriptableObject
     {
         public string skillName, skillNameToken, skillDescriptionToken;
-        public string[] keywordTokens = new string[0];
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Skill;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool fullRestockOnAssign = true, resetCooldownTimerOnUse, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd,
-            cancelSprintingOnActivation = true, canceledFromSprinting, forceSprintDuringState, isCombatSkill = true, mustKeyPress,
-            attackSpeedBuffsRestockSpeed;
-        public int skillIndex { get; internal set; } = -1;
+        public bool fullRestockOnAssign = true, resetCooldownTimerOnUse, beginSkillCooldownOnSkillEnd,
+            cancelSprintingOnActivation = true, canceledFromSprinting, isCombatSkill = true, mustKeyPress;
 
         // Ready when the slot has the required stock and its machine has no pending state and can be interrupted at this priority.
         public virtual bool CanExecute(GenericSkill skillSlot)
@@ -132,7 +103,6 @@ namespace RoR2.Skills
             var m = skillSlot.stateMachine;
             return m && !m.HasPendingState() && m.CanInterruptState(interruptPriority);
         }
-        public virtual bool IsReady(GenericSkill skillSlot) => skillSlot && skillSlot.stock >= requiredStock;
 
         // Puts the activation state on the machine (interrupt at this priority), deducts stockToConsume, cancels sprinting if asked.
         public virtual void OnExecute(GenericSkill skillSlot)
@@ -148,21 +118,15 @@ namespace RoR2.Skills
         {
             var t = activationState.stateType;
             if (t == null || t.IsAbstract) return null;
-            var s = (EntityState)Activator.CreateInstance(t);
-            if (s is BaseSkillState b) b.activatorSkillSlot = skillSlot;
-            return s;
+            return (EntityState)Activator.CreateInstance(t);
         }
-        public virtual void OnAssigned(GenericSkill skillSlot) { }
-        public virtual void OnUnassigned(GenericSkill skillSlot) { }
     }
 
     public partial class SkillFamily : ScriptableObject
     {
-        [Serializable] public struct Variant { public SkillDef skillDef; public UnlockableDef unlockableDef; public string unlockableName; public ViewablesCatalog.Node viewableNode; }
+        [Serializable] public struct Variant { public SkillDef skillDef; public ViewablesCatalog.Node viewableNode; }
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public int catalogIndex { get; internal set; } = -1;
         public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[defaultVariantIndex < variants.Length ? defaultVariantIndex : 0].skillDef : null;
-        public int GetVariantIndex(string skillName) { for (int i = 0; i < variants.Length; i++) if (variants[i].skillDef && variants[i].skillDef.skillName == skillName) return i; return -1; }
     }
 }

@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using RoR2.Skills;
 
 namespace RoR2
 {
@@ -37,7 +36,6 @@ namespace RoR2
         }
 
         public void Copy(Loadout dest) => bodyLoadoutManager.Copy(dest.bodyLoadoutManager);
-        public Loadout Clone() { var l = new Loadout(); Copy(l); return l; }
         public bool ValueEquals(Loadout o) => o != null && bodyLoadoutManager.ValueEquals(o.bodyLoadoutManager);
 
         // <Loadout><BodyLoadouts><BodyLoadout bodyName="X"><Skin>n</Skin><SkillPreference skillFamily="F" variantName="V"/>...</BodyLoadout></BodyLoadouts></Loadout>

@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -15,20 +13,16 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instances.AsReadOnly();
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Player;
-        public bool destroyOnBodyDeath = true;
         [NonSerialized] GameObject bodyInstanceObject;
         [NonSerialized] readonly Loadout _loadout = new Loadout();
         public Loadout loadout => _loadout;
         public Inventory inventory => GetComponent<Inventory>();
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => bodyInstanceObject;
-        public event Action<CharacterBody> onBodyStart;
 
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
-        public GameObject GetBodyObject() => bodyInstanceObject;
         public void SetLoadoutServer(Loadout l) { l.Copy(_loadout); }
 
         // Instantiates the body at the spot, links it to this master, applies the loadout (skill variants, skin) and spawns it.
@@ -49,7 +43,6 @@ namespace RoR2
             if (id && playerCharacterMasterController) id.SetLocalPlayer(true);
             if (id) NetworkServer.Spawn(go);
             body.RecalculateStats();
-            onBodyStart?.Invoke(body);
             return body;
         }
 
@@ -69,28 +62,17 @@ namespace RoR2
             var msc = model ? model.GetComponent<ModelSkinController>() : null;
             if (msc) msc.ApplySkin((int)skin);
         }
-
-        public CharacterBody Respawn(Vector3 footPosition, Quaternion rotation, bool wasRevivedMidStage = false)
-        {
-            if (bodyInstanceObject) Destroy(bodyInstanceObject);
-            return SpawnBody(footPosition, rotation);
-        }
-
     }
 
-    // The local player's master: copies the host's move, aim and held buttons into its body each frame (through the On.* hooks).
+    // The local player's master: copies the host's move, aim and held buttons into its body each frame.
     public partial class PlayerCharacterMasterController : NetworkBehaviour
     {
-        static readonly List<PlayerCharacterMasterController> instances = new List<PlayerCharacterMasterController>();
-        public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instancesList = instances.AsReadOnly();
         [NonSerialized] public NetworkUser networkUser;
         public CharacterMaster master => GetComponent<CharacterMaster>();
         public CharacterBody body => master ? master.GetBody() : null;
 
-        void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
-        void OnDisable() { instances.Remove(this); }
-        void Update() => On.RoR2.PlayerCharacterMasterController.CallUpdate(this, s => s.SetBodyInputs(false));
-        void FixedUpdate() => On.RoR2.PlayerCharacterMasterController.CallFixedUpdate(this, s => s.SetBodyInputs(true));
+        void Update() => SetBodyInputs(false);
+        void FixedUpdate() => SetBodyInputs(true);
 
         void SetBodyInputs(bool buttons)
         {
@@ -121,9 +103,8 @@ namespace RoR2
     public partial class NetworkLoadout : NetworkBehaviour
     {
         [NonSerialized] readonly Loadout loadout = new Loadout();
-        public event Action onLoadoutUpdated;
         public void CopyLoadout(Loadout dest) => loadout.Copy(dest);
-        public void SetLoadout(Loadout src) { src.Copy(loadout); onLoadoutUpdated?.Invoke(); }
+        public void SetLoadout(Loadout src) => src.Copy(loadout);
     }
 
     // A player in the session: the local user's profile choices (body, loadout) and its master once the run starts.
@@ -131,29 +112,19 @@ namespace RoR2
     {
         static readonly List<NetworkUser> instances = new List<NetworkUser>();
         public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = instances.AsReadOnly();
         public NetworkLoadout networkLoadout;
         [NonSerialized] public LocalUser localUser;
         [NonSerialized] CharacterMaster _master;
         [NonSerialized] BodyIndex _body = BodyIndex.None;
-        public BodyIndex bodyIndexPreference { get => _body; set => SetBodyPreference(value); }
+        public BodyIndex bodyIndexPreference => _body;
         public CharacterMaster master { get => _master; internal set => _master = value; }
         public string userName => localUser?.userProfile?.name ?? name;
-        public event Action<NetworkUser> onBodyPreferenceChanged;
-        public static event Action<NetworkUser> onNetworkUserBodyPreferenceChanged;
 
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
         void OnDestroy() { if (localUser?.userProfile != null) localUser.userProfile.onLoadoutChanged -= PullLoadout; }
 
-        public void SetBodyPreference(BodyIndex i)
-        {
-            if (_body == i) return;
-            _body = i;
-            onBodyPreferenceChanged?.Invoke(this); onNetworkUserBodyPreferenceChanged?.Invoke(this);
-        }
-        public void CopyLoadoutFromMaster() { if (_master) { var l = new Loadout(); _master.loadout.Copy(l); networkLoadout.SetLoadout(l); } }
-        public CharacterBody GetCurrentBody() => _master ? _master.GetBody() : null;
+        public void SetBodyPreference(BodyIndex i) { _body = i; }
         void PullLoadout() => networkLoadout.SetLoadout(localUser.userProfile.loadout);
 
         internal static NetworkUser CreateFor(LocalUser user)

@@ -17,8 +17,8 @@ namespace RoR2
     {
         public static partial class Action
         {
-            public const int MoveHorizontal = 0, MoveVertical = 1, AimHorizontalMouse = 2, AimVerticalMouse = 3, Jump = 4, Interact = 5, Equipment = 6,
-                PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10, Info = 11, Ping = 12, Sprint = 18;
+            public const int MoveHorizontal = 0, MoveVertical = 1, Jump = 4, Interact = 5, Equipment = 6,
+                PrimarySkill = 7, SecondarySkill = 8, UtilitySkill = 9, SpecialSkill = 10, Sprint = 18;
         }
     }
 
@@ -26,12 +26,9 @@ namespace RoR2
     {
         public string name = "Player";
         public string fileName;
-        public bool canSave = true;
         public readonly Loadout loadout = new Loadout();
         public KeyboardMap keyboardMap = DefaultKeyboardMap();
-        public static UserProfile defaultProfile;
         public event Action onLoadoutChanged;
-        public int saveCount { get; private set; }
 
         internal static KeyboardMap DefaultKeyboardMap()
         {
@@ -49,15 +46,12 @@ namespace RoR2
             return m;
         }
 
-        public static UserProfile LoadDefaultProfile() { defaultProfile = new UserProfile { name = "Default", fileName = "Default", canSave = false }; return defaultProfile; }
-
         public void CopyLoadout(Loadout dest) => loadout.Copy(dest);
         public void SetLoadout(Loadout src) { if (loadout.ValueEquals(src)) return; src.Copy(loadout); onLoadoutChanged?.Invoke(); RequestEventualSave(); }
         // Saved on the next fixed step (as the game saves "eventually", never inside the call).
         static readonly HashSet<UserProfile> pendingSaves = new HashSet<UserProfile>();
         static UserProfile() { StandIn.World.FixedTick += FlushSaves; }
-        public void RequestEventualSave() { if (canSave) pendingSaves.Add(this); }
-        public bool saveRequestPending => pendingSaves.Contains(this);
+        public void RequestEventualSave() => pendingSaves.Add(this);
         internal static void FlushSaves() { foreach (var p in pendingSaves.ToArray()) { pendingSaves.Remove(p); p.Save(); } }
 
         internal static UPath PathOf(string fileName) => new UPath("/UserProfiles/" + fileName + ".xml");
@@ -73,7 +67,6 @@ namespace RoR2
             var doc = new XDocument(new XElement("UserProfile", new XElement("name", name), loadout.ToXml(), map));
             using (var s = fs.OpenFile(PathOf(fileName), FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
             using (var w = System.Xml.XmlWriter.Create(s, new System.Xml.XmlWriterSettings { Indent = true, Encoding = new System.Text.UTF8Encoding(false) })) doc.Save(w);
-            saveCount++;
         }
 
         // Reads a saved profile, or makes a new one (saved at once). Needs the body catalog for the loadout.
@@ -104,14 +97,11 @@ namespace RoR2
 
     public partial class LocalUser
     {
-        public int id { get; internal set; }
         public UserProfile userProfile { get; set; }
         public Player inputPlayer { get; internal set; }
         public NetworkUser currentNetworkUser { get; internal set; }
-        public CameraRigController cameraRigController { get; internal set; }
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public bool isUIFocused => false;
 
         // Through the On.RoR2.LocalUser hook chain; the game's own part puts a copy of the profile's keyboard map into the Rewired player.
         public void ApplyUserProfileBindingsToRewiredPlayer() => On.RoR2.LocalUser.CallApplyUserProfileBindingsToRewiredPlayer(this, self =>
@@ -127,23 +117,18 @@ namespace RoR2
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
         public static bool isAnyUserSignedIn => users.Count > 0;
-        public static event Action<LocalUser> onUserSignIn, onUserSignOut;
-        public static event Action onLocalUsersUpdated;
+        public static event Action<LocalUser> onUserSignIn;
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
-        public static LocalUser FindLocalUser(int id) => users.FirstOrDefault(u => u.id == id);
-        public static bool IsUserChangeSafe() => true;
-        public static void AddMainUser(UserProfile userProfile) => SignIn(userProfile);
 
         // Signs a profile in: a local user with its Rewired player, its bindings applied (hooks run), its network user, then onUserSignIn.
         internal static LocalUser SignIn(UserProfile profile)
         {
             var existing = users.FirstOrDefault(u => u.userProfile == profile);
             if (existing != null) return existing;
-            var user = new LocalUser { id = users.Count, userProfile = profile, inputPlayer = ReInput.GetPlayer(users.Count + 1) };
+            var user = new LocalUser { userProfile = profile, inputPlayer = ReInput.GetPlayer(users.Count + 1) };
             users.Add(user);
             user.ApplyUserProfileBindingsToRewiredPlayer();
             NetworkUser.CreateFor(user);
-            onLocalUsersUpdated?.Invoke();
             onUserSignIn?.Invoke(user);
             return user;
         }
@@ -152,16 +137,12 @@ namespace RoR2
         {
             if (!users.Remove(user)) return;
             if (user.currentNetworkUser) UnityEngine.Object.Destroy(user.currentNetworkUser.gameObject);
-            onLocalUsersUpdated?.Invoke();
-            onUserSignOut?.Invoke(user);
         }
     }
 
     public partial class RoR2Application : MonoBehaviour
     {
         public static RoR2Application instance { get; private set; }
-        public static event Action onLoad;
-        public static bool isInSinglePlayer => true;
         static IFileSystem storage; static string storageRoot;
         // The game's cloud storage: the game folder (StandIn.Loader.GameRoot) as a Zio file system; in memory when there is no game folder.
         public static IFileSystem cloudStorage
@@ -177,10 +158,8 @@ namespace RoR2
                 }
                 return storage;
             }
-            set { storage = value; storageRoot = StandIn.Loader.GameRoot; }
         }
         void Awake() { instance = this; }
-        internal static void RaiseOnLoad() => onLoad?.Invoke();
     }
 
     public partial class Language
@@ -192,14 +171,8 @@ namespace RoR2
             ["DEFAULT_SKIN"] = "Default", ["COMMANDO_BODY_SUBTITLE"] = "Soldier", ["COMMANDO_PRIMARY_NAME"] = "Pistol Shots", ["COMMANDO_SECONDARY_NAME"] = "Piercing Shot",
             ["COMMANDO_UTILITY_NAME"] = "Tactical Slide", ["COMMANDO_SPECIAL_NAME"] = "Suppressive Fire",
         };
-        public string name = "en";
-        public static Language currentLanguage { get; } = new Language();
-        public static string currentLanguageName => currentLanguage.name;
         // What R2API's LanguageAPI sets: tokens over the language's own strings.
         public static void SetOverlay(string token, string text) { if (token != null) overlay[token] = text; }
-        public static bool IsTokenInvalid(string token) => token == null || !(overlay.ContainsKey(token) || english.ContainsKey(token));
         public static string GetString(string token) => token == null ? "" : overlay.TryGetValue(token, out var s) ? s : english.TryGetValue(token, out s) ? s : token;
-        public static string GetString(string token, string language) => GetString(token);
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's session side (Run, FixedTimeStamp, SceneDef/SceneInfo, PreGameController, lobby mannequins, camera rig, UI bits): not the real RoR2; written for the TobiramaSenju plugin's host example.
+// Stand-in for RoR2's session side (Run, FixedTimeStamp, PreGameController, lobby mannequins, camera rig, UI bits): not the real RoR2; written for the TobiramaSenju plugin's host example.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -8,66 +8,23 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum DifficultyIndex { Invalid = -1, Easy = 0, Normal = 1, Hard = 2 }
-
     public partial class Run : NetworkBehaviour
     {
         public static Run instance { get; private set; }
-        public int stageClearCount;
-        public SceneDef nextStageScene;
-        public DifficultyIndex selectedDifficulty { get; set; } = DifficultyIndex.Normal;
-        [NonSerialized] float startTime, startFixedTime, stopwatchOffset;
-        public float time => Time.time - startTime;
+        [NonSerialized] float startFixedTime;
         public float fixedTime => Time.fixedTime - startFixedTime;
-        public float GetRunStopwatch() => fixedTime + stopwatchOffset;
-        public void SetRunStopwatch(float t) { stopwatchOffset = t - fixedTime; }
-        public static event Action<Run> onRunStartGlobal, onRunDestroyGlobal;
 
-        void Awake() { instance = this; startTime = Time.time; startFixedTime = Time.fixedTime; }
-        void Start() { onRunStartGlobal?.Invoke(this); }
-        void OnDestroy() { if (instance == this) instance = null; onRunDestroyGlobal?.Invoke(this); }
-        public void AdvanceStage(SceneDef nextScene) { stageClearCount++; if (SceneInfo.instance) SceneInfo.instance.sceneDef = nextScene; }
-        public void PickNextStageSceneFromCurrentSceneDestinations() { nextStageScene = SceneInfo.instance ? SceneInfo.instance.sceneDef : null; }
+        void Awake() { instance = this; startFixedTime = Time.fixedTime; }
+        void OnDestroy() { if (instance == this) instance = null; }
 
         // A moment on the run's fixed clock (seconds since the run began, advancing in fixed steps).
-        public partial struct FixedTimeStamp : IEquatable<FixedTimeStamp>, IComparable<FixedTimeStamp>
+        public partial struct FixedTimeStamp
         {
             public readonly float t;
             public FixedTimeStamp(float t) { this.t = t; }
             static float tNow => instance ? instance.fixedTime : Time.fixedTime;
             public static FixedTimeStamp now => new FixedTimeStamp(tNow);
-            public static readonly FixedTimeStamp zero = new FixedTimeStamp(0), positiveInfinity = new FixedTimeStamp(float.PositiveInfinity), negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
-            public float timeUntil => t - tNow;
-            public float timeSince => tNow - t;
-            public float timeUntilClamped => Mathf.Max(timeUntil, 0);
-            public float timeSinceClamped => Mathf.Max(timeSince, 0);
-            public bool hasPassed => t <= tNow;
-            public bool isInfinity => float.IsInfinity(t);
-            public bool isPositiveInfinity => float.IsPositiveInfinity(t);
-            public bool isNegativeInfinity => float.IsNegativeInfinity(t);
-            public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
-            public static FixedTimeStamp operator -(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t - b);
-            public static float operator -(FixedTimeStamp a, FixedTimeStamp b) => a.t - b.t;
-            public static bool operator <(FixedTimeStamp a, FixedTimeStamp b) => a.t < b.t;
-            public static bool operator >(FixedTimeStamp a, FixedTimeStamp b) => a.t > b.t;
-            public static bool operator <=(FixedTimeStamp a, FixedTimeStamp b) => a.t <= b.t;
-            public static bool operator >=(FixedTimeStamp a, FixedTimeStamp b) => a.t >= b.t;
-            public static bool operator ==(FixedTimeStamp a, FixedTimeStamp b) => a.t == b.t;
-            public static bool operator !=(FixedTimeStamp a, FixedTimeStamp b) => a.t != b.t;
-            public bool Equals(FixedTimeStamp o) => t == o.t;
-            public override bool Equals(object o) => o is FixedTimeStamp f && Equals(f);
-            public override int GetHashCode() => t.GetHashCode();
-            public int CompareTo(FixedTimeStamp o) => t.CompareTo(o.t);
-            public override string ToString() => "FixedTimeStamp{ t=" + t + " }";
         }
-    }
-
-    public partial class SceneInfo : MonoBehaviour
-    {
-        public static SceneInfo instance { get; private set; }
-        public SceneDef sceneDef { get; set; }
-        void Awake() { instance = this; }
-        void OnDestroy() { if (instance == this) instance = null; }
     }
 
     // The lobby: exists until the run starts; holds the mannequin slots.
@@ -76,7 +33,6 @@ namespace RoR2
         public static PreGameController instance { get; private set; }
         void Awake() { instance = this; }
         void OnDestroy() { if (instance == this) instance = null; }
-        public void StartRun() => StandIn.Game.StartRun();
     }
 
     public partial class CameraRigController : MonoBehaviour
@@ -106,20 +62,13 @@ namespace RoR2
     public partial class InputBindingDisplayController : MonoBehaviour
     {
         public static Action onBindingsChanged;
-        public int actionId;
-        public string currentBindingText { get; private set; }
     }
 }
 
 namespace RoR2.UI
 {
-    public partial class TooltipProvider : MonoBehaviour
-    {
-        public string titleToken, bodyToken, overrideTitleText, overrideBodyText;
-        public Color titleColor = Color.white, bodyColor = Color.white;
-        public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
-        public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
-    }
+    // Kept (empty) so the namespace exists: the plugin has `using RoR2.UI;`.
+    public partial class TooltipProvider : MonoBehaviour { }
 }
 
 namespace RoR2.SurvivorMannequins
@@ -132,7 +81,6 @@ namespace RoR2.SurvivorMannequins
         [NonSerialized] SurvivorDef currentSurvivorDef;
         [NonSerialized] GameObject mannequinInstance;
         [NonSerialized] bool loadoutDirty = true;
-        public SurvivorDef survivorDef => currentSurvivorDef;
         public Transform mannequinInstanceTransform => mannequinInstance ? mannequinInstance.transform : null;
 
         void Update()
@@ -160,8 +108,7 @@ namespace RoR2.SurvivorMannequins
             var preview = mannequinInstance.GetComponentInChildren<CharacterSelectSurvivorPreviewDisplayController>(true);
             if (preview)
             {
-                preview.networkUser = networkUser;
-                if (msc && skin >= 0 && skin < msc.skins.Length) preview.OnSkinChanged(msc.skins[skin]);
+                    if (msc && skin >= 0 && skin < msc.skins.Length) preview.OnSkinChanged(msc.skins[skin]);
                 var slots = BodyCatalog.GetBodyPrefabSkillSlots(index);
                 for (int i = 0; i < slots.Length; i++)
                 {

@@ -40,7 +40,7 @@ namespace UnityEngine
             var tree = new List<GameObject>();
             GameObject Build(GameObject s)
             {
-                var d = new GameObject(s._name, true) { layer = s.layer, tag = s.tag, hideFlags = s.hideFlags };
+                var d = new GameObject(s._name, true) { layer = s.layer, tag = s.tag };
                 d.SetActiveRaw(s.activeSelf);
                 tree.Add(d);
                 map[s] = d; map[s.tr] = d.tr;

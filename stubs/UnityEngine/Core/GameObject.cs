@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false) { foreach (var t in components) AddComponent(t); }
         internal GameObject(string name, bool suspend)
         {
             _name = name ?? ""; suspended = suspend;
@@ -28,17 +27,14 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !destroyed && (tr.parent is null || tr.parent.go.activeInHierarchy);
 
         // Prefabs (R2API InstantiateClone with registerNetwork, vanilla prefabs built by the stand-in) are not live:
         // no lifecycle messages, not in World.Live; everything below a prefab root is likewise not live.
         internal bool isPrefab { get => m_Prefab; set { if (m_Prefab == value) return; m_Prefab = value; Lifecycle.RefreshTree(this); } }
-        internal bool IsPrefabContext => m_Prefab || (tr.parent is object && tr.parent.go.IsPrefabContext);
 
         internal bool ComputeLive() => m_Active && !m_Prefab && !destroyed && !dying && !suspended && (tr.parent is null || tr.parent.go.live);
 
@@ -76,10 +72,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         IEnumerable<GameObject> Down(bool includeInactive)
         {
@@ -91,33 +84,10 @@ namespace UnityEngine
         {
             for (var t = tr; t is object; t = t.parent) if (includeInactive || t.go.activeInHierarchy) yield return t.go;
         }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Down(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Down(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c is object);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Down(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Down(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) { foreach (var g in Up(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Up(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c is object);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Up(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-
-        // ---- finding ------------------------------------------------------------------------------
-        public static GameObject Find(string name)
-        {
-            if (name == null) return null;
-            if (name.Contains("/"))
-            {
-                string p = name.TrimStart('/'); int i = p.IndexOf('/');
-                string head = i < 0 ? p : p.Substring(0, i);
-                foreach (var g in all) if (g.live && g.tr.parent is null && g._name == head) { var t = i < 0 ? g.tr : g.tr.Find(p.Substring(i + 1)); if (t is object && t.go.live) return t.go; }
-                return null;
-            }
-            return all.FirstOrDefault(g => g.live && g._name == name);
-        }
-        public static GameObject FindWithTag(string tag) => all.FirstOrDefault(g => g.live && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => all.Where(g => g.live && g.tag == tag).ToArray();
 
         // ---- primitives ---------------------------------------------------------------------------
         public static GameObject CreatePrimitive(PrimitiveType type)

@@ -23,19 +23,6 @@ namespace UnityEngine
             if (!(tree is Dictionary<string, object> d)) throw new ArgumentException("JSON must represent an object type.");
             return Bind(d, type, null, 0);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            var tree = new Parser(json).Document() as Dictionary<string, object> ?? throw new ArgumentException("JSON must represent an object type.");
-            Fill(tree, objectToOverwrite, 0);
-        }
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            var sb = new StringBuilder();
-            Write(sb, obj, prettyPrint, 0);
-            return sb.ToString();
-        }
 
         static IEnumerable<FieldInfo> Fields(Type t)
         {
@@ -154,51 +141,6 @@ namespace UnityEngine
                 i++;
                 return sb.ToString();
             }
-        }
-
-        // ---- writing ------------------------------------------------------------------------------
-        static void Write(StringBuilder sb, object v, bool pretty, int depth)
-        {
-            void Nl(int d) { if (pretty) { sb.Append('\n'); sb.Append(' ', 4 * d); } }
-            switch (v)
-            {
-                case null: sb.Append("{}"); return;
-                case string s:
-                    sb.Append('"');
-                    foreach (char c in s)
-                        switch (c)
-                        {
-                            case '"': sb.Append("\\\""); break; case '\\': sb.Append("\\\\"); break; case '\n': sb.Append("\\n"); break;
-                            case '\r': sb.Append("\\r"); break; case '\t': sb.Append("\\t"); break;
-                            default: if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4")); else sb.Append(c); break;
-                        }
-                    sb.Append('"'); return;
-                case bool b: sb.Append(b ? "true" : "false"); return;
-                case char ch: Write(sb, ch.ToString(), pretty, depth); return;
-                case float f: sb.Append(f.ToString("R", Inv)); return;
-                case double d: sb.Append(d.ToString("R", Inv)); return;
-                case Enum e: sb.Append(Convert.ToInt64(e).ToString(Inv)); return;
-                case IList list:
-                    sb.Append('[');
-                    for (int k = 0; k < list.Count; k++) { if (k > 0) sb.Append(','); Nl(depth + 1); Write(sb, list[k], pretty, depth + 1); }
-                    if (list.Count > 0) Nl(depth);
-                    sb.Append(']'); return;
-            }
-            if (v.GetType().IsPrimitive) { sb.Append(Convert.ToString(v, Inv)); return; }
-            sb.Append('{');
-            bool first = true;
-            foreach (var fi in Fields(v.GetType()))
-            {
-                if (!first) sb.Append(','); first = false;
-                Nl(depth + 1);
-                sb.Append('"').Append(fi.Name).Append(pretty ? "\": " : "\":");
-                var x = fi.GetValue(v);
-                if (x == null && (fi.FieldType.IsArray || IsList(fi.FieldType))) sb.Append("[]");
-                else if (x == null && fi.FieldType == typeof(string)) sb.Append("\"\"");
-                else Write(sb, x, pretty, depth + 1);
-            }
-            if (!first) Nl(depth);
-            sb.Append('}');
         }
     }
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
             if (!cache.TryGetValue(t, out var ms)) cache[t] = ms = names.Select(n => Find(t, n)).ToArray();
             return ms;
         }
-        internal static bool Has(Object o, Msg m) => Of(o.GetType())[(int)m] != null;
 
         internal static object Call(Object target, MethodInfo m)
         {
@@ -142,7 +141,7 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner, root = routine };
+            var co = new Coroutine { owner = owner };
             co.stack.Push(routine);
             Advance(co);
             if (!co.done) running.Add(co);
@@ -161,7 +160,6 @@ namespace UnityEngine
                 var cur = top.Current;
                 if (cur is IEnumerator nested) { co.stack.Push(nested); continue; }
                 co.wait = cur; co.frame = Time.frameCount;
-                if (cur is WaitForSeconds w) co.until = Time.time + w.seconds;
                 return;
             }
             co.done = true;
@@ -172,7 +170,6 @@ namespace UnityEngine
             {
                 case WaitForFixedUpdate _: return p == CoPhase.Fixed;
                 case WaitForEndOfFrame _: return p == CoPhase.EndOfFrame;
-                case WaitForSeconds _: return p == CoPhase.Update && Time.frameCount > co.frame && Time.time >= co.until;
                 case Coroutine other: return p == CoPhase.Update && other.done;
                 default: return p == CoPhase.Update && Time.frameCount > co.frame;
             }
@@ -189,7 +186,5 @@ namespace UnityEngine
             running.RemoveAll(c => c.done);
         }
         internal static void StopAll(MonoBehaviour owner) { foreach (var co in running) if (co.owner == (object)owner) co.done = true; }
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine) { foreach (var co in running) if (co.owner == (object)owner && co.root == routine) co.done = true; }
-        internal static void Clear() { foreach (var co in running) co.done = true; running.Clear(); }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application, Debug, Screen, KeyCode: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
+// Stand-in for UnityEngine.Application, Debug, KeyCode: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
 using System;
 using System.IO;
 
@@ -9,30 +9,14 @@ namespace UnityEngine
         // The game folder's data folder: <game root>/Risk of Rain 2_Data (the current directory stands in for the game root when unset).
         public static string dataPath => Path.Combine(StandIn.Loader.GameRoot ?? Directory.GetCurrentDirectory(), "Risk of Rain 2_Data");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static bool isPlaying => true;
     }
 
     public static partial class Debug
     {
-        public static void Log(object message) => StandIn.Log.Write(message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => StandIn.Log.Write("[Warning] " + (message?.ToString() ?? "Null"));
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => StandIn.Log.Write("[Error] " + (message?.ToString() ?? "Null"));
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Lifecycle.Report(exception, null, "LogException");
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-    }
-
-    public static partial class Screen
-    {
-        public static int width => 1920;
-        public static int height => 1080;
     }
 
     // Unity's key codes (keyboard and mouse), with Unity's numbers.

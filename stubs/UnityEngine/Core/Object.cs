@@ -5,16 +5,12 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
 
     public partial class TrackedReference
@@ -29,7 +25,6 @@ namespace UnityEngine
         readonly int id = System.Threading.Interlocked.Increment(ref nextId);
         internal string _name = "";
         internal bool destroyed;
-        public HideFlags hideFlags { get; set; }
 
         public string name
         {
@@ -53,7 +48,6 @@ namespace UnityEngine
             pending.Add((obj, t > 0 ? Time.time + t : float.NegativeInfinity));
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var g = target as GameObject ?? (target as Component)?.go;
@@ -83,9 +77,7 @@ namespace UnityEngine
         }
 
         // ---- finding ------------------------------------------------------------------------------
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
         public static Object[] FindObjectsOfType(Type type)
         {
             if (type == typeof(GameObject)) return GameObject.all.Where(g => g.live).ToArray();
@@ -93,14 +85,7 @@ namespace UnityEngine
         }
 
         // ---- instantiation ------------------------------------------------------------------------
-        public static Object Instantiate(Object original) => Place(original, null, null, null, true);
-        public static Object Instantiate(Object original, Transform parent) => Place(original, parent, null, null, false);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Place(original, parent, null, null, instantiateInWorldSpace);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Place(original, null, position, rotation, true);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Place(original, parent, position, rotation, true);
         public static T Instantiate<T>(T original) where T : Object => (T)Place(original, null, null, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Place(original, parent, null, null, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Place(original, parent, null, null, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Place(original, null, position, rotation, true);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Place(original, parent, position, rotation, true);
 

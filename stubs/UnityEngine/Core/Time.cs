@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Time, Coroutine and the yield instructions: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -8,46 +7,31 @@ namespace UnityEngine
     public static partial class Time
     {
         static double t, ut;
-        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time => (float)t;
         public static float fixedTime => (float)t;
         public static float unscaledTime => (float)ut;
-        public static float fixedUnscaledTime => (float)ut;
-        public static float timeSinceLevelLoad => (float)t;
         public static float deltaTime { get; private set; } = 1f / 60f;
-        public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
         // One frame of the stand-in's loop: the frame is one fixed step long.
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt; ut += dt;
+            ut += dt;
             deltaTime = dt * timeScale; t += deltaTime;
         }
     }
 
     public partial class YieldInstruction { }
-    public sealed partial class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public sealed partial class WaitForFixedUpdate : YieldInstruction { }
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
     public sealed partial class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
-        internal float until;
         internal int frame;
         internal bool done;
         internal Coroutine() { }

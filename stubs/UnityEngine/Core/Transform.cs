@@ -5,8 +5,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
-
     // A real hierarchy of local translation, rotation and scale; world values compose exactly as the TRS matrices do.
     public partial class Transform : Component, IEnumerable
     {
@@ -20,13 +18,11 @@ namespace UnityEngine
 
         public Transform parent { get => parentRaw; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentRaw is object) t = t.parentRaw; return t; } }
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
 
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -38,7 +34,6 @@ namespace UnityEngine
             get => parentRaw is null ? lr : parentRaw.rotation * lr;
             set => lr = parentRaw is null ? value : Quaternion.Inverse(parentRaw.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         // Scale along the object's own (world-rotated) axes, read back from the composed matrix.
         public Vector3 lossyScale
         {
@@ -57,45 +52,10 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) { var q = lp + lr * Vector3.Scale(ls, p); return parentRaw is null ? q : parentRaw.TransformPoint(q); }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) { var q = parentRaw is null ? p : parentRaw.InverseTransformPoint(p); return Div(Quaternion.Inverse(lr) * (q - lp), ls); }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v) { var q = lr * Vector3.Scale(ls, v); return parentRaw is null ? q : parentRaw.TransformVector(q); }
-        public Vector3 InverseTransformVector(Vector3 v) { var q = parentRaw is null ? v : parentRaw.InverseTransformVector(v); return Div(Quaternion.Inverse(lr) * q, ls); }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { lp = localPosition; lr = localRotation; }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) lr = lr * q; else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) lr = lr * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) { if (target) LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target) LookAt(target.position, worldUp); }
 
         // ---- hierarchy ----------------------------------------------------------------------------
         public void SetParent(Transform p) => SetParent(p, true);
@@ -116,7 +76,6 @@ namespace UnityEngine
             }
             Lifecycle.RefreshTree(go);
         }
-        public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform p) { for (var t = this; t is object; t = t.parentRaw) if (t == (object)p) return true; return false; }
         public Transform Find(string path)
         {
@@ -129,16 +88,7 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string path) => Find(path);
-        List<Transform> Siblings => parentRaw?.children;
         public int GetSiblingIndex() => parentRaw is null ? GameObject.all.Where(g => !g.destroyed && g.tr.parentRaw is null).ToList().IndexOf(go) : parentRaw.children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            var s = Siblings; if (s is null) return;
-            s.Remove(this); s.Insert(System.Math.Max(0, System.Math.Min(index, s.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }

@@ -1,27 +1,22 @@
 // Stand-in for UnityEngine (Keyframe, AnimationCurve, WrapMode, Gradient, GradientColorKey, GradientAlphaKey, GradientMode): not the real UnityEngine; written for the TobiramaSenju plugin's host example.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Default = 0, Once = 1, Clamp = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum WeightedMode { None = 0, In = 1, Out = 2, Both = 3 }
+    public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
     public enum GradientMode { Blend = 0, Fixed = 1 }
 
     [Serializable]
     public partial struct Keyframe
     {
-        float m_Time, m_Value, m_InTangent, m_OutTangent, m_InWeight, m_OutWeight; WeightedMode m_WeightedMode;
+        float m_Time, m_Value, m_InTangent, m_OutTangent;
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
         public Keyframe(float time, float value, float inTangent, float outTangent)
-        { m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent; m_InWeight = m_OutWeight = 1f / 3f; m_WeightedMode = WeightedMode.None; }
+        { m_Time = time; m_Value = value; m_InTangent = inTangent; m_OutTangent = outTangent; }
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
         public float inTangent { get => m_InTangent; set => m_InTangent = value; }
         public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-        public WeightedMode weightedMode { get => m_WeightedMode; set => m_WeightedMode = value; } // stored only: evaluation is unweighted Hermite
     }
 
     [Serializable]
@@ -40,17 +35,6 @@ namespace UnityEngine
         }
         public int length => m_Keys.Length;
         public Keyframe this[int i] => m_Keys[i];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            var l = new List<Keyframe>(m_Keys) { key }; l.Sort((p, q) => p.time.CompareTo(q.time));
-            m_Keys = l.ToArray(); return Array.IndexOf(m_Keys, key);
-        }
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
-        public void RemoveKey(int index) { var l = new List<Keyframe>(m_Keys); l.RemoveAt(index); m_Keys = l.ToArray(); }
-        public void ClearKeys() => m_Keys = new Keyframe[0];
 
         public float Evaluate(float time)
         {
@@ -90,7 +74,6 @@ namespace UnityEngine
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
 
         public bool Equals(AnimationCurve o)
         {

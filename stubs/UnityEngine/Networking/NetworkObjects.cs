@@ -11,15 +11,8 @@ namespace UnityEngine.Networking
     {
         [NonSerialized] internal uint m_NetId;
         [NonSerialized] internal bool m_IsLocalPlayer;
-        [SerializeField] private bool m_LocalPlayerAuthority;
-        [SerializeField] private bool m_ServerOnly;
         public NetworkInstanceId netId => new NetworkInstanceId(m_NetId);
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
         public bool isLocalPlayer => m_IsLocalPlayer;
-        public bool localPlayerAuthority { get => m_LocalPlayerAuthority; set => m_LocalPlayerAuthority = value; }
-        public bool serverOnly { get => m_ServerOnly; set => m_ServerOnly = value; }
         // Host side: marks this object as the local client's player object (G's NetworkUser/master setup calls it).
         internal void SetLocalPlayer(bool value) { m_IsLocalPlayer = value; }
         // An object destroyed by any path leaves the server's table (UNET does the same in NetworkIdentity.OnDestroy).
@@ -31,10 +24,6 @@ namespace UnityEngine.Networking
         [NonSerialized] private uint m_SyncVarDirtyBits;
         [NonSerialized] private NetworkIdentity m_MyView;
         public NetworkIdentity netIdentity => m_MyView ? m_MyView : (m_MyView = GetComponent<NetworkIdentity>());
-        public bool isServer => netIdentity ? netIdentity.isServer : NetworkServer.active;
-        public bool isClient => netIdentity ? netIdentity.isClient : NetworkClient.active;
-        public bool hasAuthority => netIdentity ? netIdentity.hasAuthority : true;
-        public bool localPlayerAuthority => netIdentity && netIdentity.localPlayerAuthority;
         public bool isLocalPlayer => netIdentity && netIdentity.isLocalPlayer;
         public NetworkInstanceId netId => netIdentity ? netIdentity.netId : NetworkInstanceId.Zero;
         public uint syncVarDirtyBits => m_SyncVarDirtyBits;
@@ -42,22 +31,13 @@ namespace UnityEngine.Networking
         public void ClearAllDirtyBits() { m_SyncVarDirtyBits = 0; }
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) { if (!initialState) writer.WritePackedUInt32(0); return false; }
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { if (!initialState) reader.ReadPackedUInt32(); }
-        public virtual void OnStartServer() { }
-        public virtual void OnStartClient() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void OnNetworkDestroy() { }
-        public virtual float GetNetworkSendInterval() => 0.1f;
     }
 
     public static partial class NetworkServer
     {
         public static bool active { get; internal set; } = true;
-        public static bool localClientActive => active && NetworkClient.active;
         public static readonly Dictionary<NetworkInstanceId, NetworkIdentity> objects = new Dictionary<NetworkInstanceId, NetworkIdentity>();
         private static uint lastNetId;
-        // Last spawn payload per object (what the host would have sent to a remote client); read by nothing in the plugin.
-        internal static readonly Dictionary<NetworkInstanceId, byte[]> spawnPayloads = new Dictionary<NetworkInstanceId, byte[]>();
-        internal static int updatesSerialized;
 
         static NetworkServer() { StandIn.World.FixedTick += SerializeDirty; }
 
@@ -69,14 +49,9 @@ namespace UnityEngine.Networking
             if (!id) { Debug.LogError("SpawnObject " + obj + " has no NetworkIdentity. Please add a NetworkIdentity to " + obj); return; }
             if (id.m_NetId == 0) id.m_NetId = ++lastNetId;
             objects[id.netId] = id;
-            var behaviours = obj.GetComponents<NetworkBehaviour>();
-            foreach (var b in behaviours) Guard(b, b.OnStartServer);
-            // The host's local client sees the same object: it starts as a client too (no deserialisation).
-            foreach (var b in behaviours) Guard(b, b.OnStartClient);
-            foreach (var b in behaviours) Guard(b, b.OnStartAuthority);
+            // The spawn payload is written as the host would send it to a remote client; nothing reads it.
             var w = new NetworkWriter();
-            foreach (var b in behaviours) Guard(b, () => b.OnSerialize(w, true));
-            spawnPayloads[id.netId] = w.ToArray();
+            foreach (var b in obj.GetComponents<NetworkBehaviour>()) Guard(b, () => b.OnSerialize(w, true));
         }
 
         public static void Destroy(GameObject obj)
@@ -85,18 +60,15 @@ namespace UnityEngine.Networking
             var id = obj.GetComponent<NetworkIdentity>();
             if (!id) { Debug.LogError("UNET failure. GameObject doesn't have NetworkIdentity."); return; }
             Unregister(id);
-            foreach (var b in obj.GetComponents<NetworkBehaviour>()) Guard(b, b.OnNetworkDestroy);
             Object.Destroy(obj);
         }
-
-        public static void UnSpawn(GameObject obj) { var id = obj ? obj.GetComponent<NetworkIdentity>() : null; if (id) Unregister(id); }
 
         public static GameObject FindLocalObject(NetworkInstanceId netId)
             => objects.TryGetValue(netId, out var id) && id ? id.gameObject : null;
 
         internal static void Unregister(NetworkIdentity id)
         {
-            if (objects.TryGetValue(id.netId, out var cur) && ReferenceEquals(cur, id)) { objects.Remove(id.netId); spawnPayloads.Remove(id.netId); }
+            if (objects.TryGetValue(id.netId, out var cur) && ReferenceEquals(cur, id)) objects.Remove(id.netId);
         }
 
         // Once per fixed step: every spawned behaviour with dirty bits is serialised as the server would send it, then its bits are cleared.
@@ -113,7 +85,6 @@ namespace UnityEngine.Networking
                     var w = new NetworkWriter();
                     Guard(b, () => b.OnSerialize(w, false));
                     b.ClearAllDirtyBits();
-                    updatesSerialized++;
                 }
             }
         }
@@ -131,9 +102,7 @@ namespace UnityEngine.Networking
 
     public static partial class ClientScene
     {
-        public static bool ready => NetworkClient.active;
         // The host's local client shares the server's objects.
-        public static Dictionary<NetworkInstanceId, NetworkIdentity> objects => NetworkServer.objects;
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkServer.FindLocalObject(netId);
     }
 }

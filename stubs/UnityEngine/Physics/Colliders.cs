@@ -9,15 +9,9 @@ namespace UnityEngine
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         internal override bool EnabledSelf => m_Enabled;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         // World-space axis-aligned box around the shape (transform position, rotation and lossyScale applied).
         public Bounds bounds => GetShape(out var s) ? s.Bounds() : new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => GetShape(out var s) ? s.Closest(position) : position;
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return GetShape(out var s) && Physics.RayOne(this, s, ray.origin, ray.direction, maxDistance, out hitInfo);
-        }
         internal virtual bool GetShape(out Physics.Shape s) { s = default; return false; }
         internal static float Abs(float v) => Math.Abs(v);
         internal static Vector3 AbsScale(Transform t) { var s = t.lossyScale; return new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z)); }
@@ -71,7 +65,6 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override bool GetShape(out Physics.Shape s)
         {
             s = default;

@@ -9,9 +9,7 @@ namespace UnityEngine
     public static partial class Physics
     {
         public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = ~IgnoreRaycastLayer, AllLayers = ~0;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static void SyncTransforms() { }
 
         sealed class PairEq : IEqualityComparer<(Collider, Collider)>
         {
@@ -27,7 +25,6 @@ namespace UnityEngine
             else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
             if (ignored.Count > prune) { ignored.RemoveWhere(p => p.Item1 == null || p.Item2 == null); prune = Math.Max(4096, ignored.Count * 2); }
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
 
         static IEnumerable<(Collider c, Shape s)> Candidates(int mask, QueryTriggerInteraction q)
         {
@@ -61,8 +58,6 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true), out hitInfo);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true).Count > 0;
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         // Sorted nearest first.
@@ -101,8 +96,6 @@ namespace UnityEngine
         }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         // Sorted nearest first.
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
@@ -128,7 +121,5 @@ namespace UnityEngine
             => Overlaps(point0, point1, radius, layerMask, queryTriggerInteraction, false).ToArray();
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Overlaps(point0, point1, radius, layerMask, queryTriggerInteraction, false), results);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlaps(position, position, radius, layerMask, queryTriggerInteraction, false), results);
     }
 }

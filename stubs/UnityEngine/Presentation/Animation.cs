@@ -5,16 +5,13 @@ using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
 {
-    public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
+    public enum AnimationCullingType { AlwaysAnimate = 0 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
 
-    public partial class Motion : Object { }
     public partial class RuntimeAnimatorController : Object { }
 
     // Records curves; Transform curves (localPosition/localRotation/localScale .x/.y/.z/.w) are played by Animation.
-    public sealed partial class AnimationClip : Motion
+    public sealed partial class AnimationClip : Object
     {
         internal sealed class Track { public string path; public AnimationCurve[] c = new AnimationCurve[10]; } // px py pz rx ry rz rw sx sy sz
         internal readonly List<Track> tracks = new List<Track>();
@@ -24,9 +21,7 @@ namespace UnityEngine
         public bool legacy { get; set; }
         public float frameRate { get; set; } = 60f;
         public WrapMode wrapMode { get; set; }
-        public Bounds localBounds { get; set; }
         public float length => m_length;
-        public bool empty => curves.Count == 0;
         static int Slot(string p)
         {
             if (p.StartsWith("m_")) p = char.ToLowerInvariant(p[2]) + p.Substring(3);
@@ -49,7 +44,6 @@ namespace UnityEngine
             }
             m_length = 0; foreach (var c in curves.Values) if (c.length > 0) m_length = Math.Max(m_length, c[c.length - 1].time);
         }
-        public void ClearCurves() { curves.Clear(); tracks.Clear(); m_length = 0; }
         // Flips rotation keys into the hemisphere of the key before, so the rotation takes the short way.
         public void EnsureQuaternionContinuity()
         {
@@ -81,13 +75,7 @@ namespace UnityEngine
         [field: NonSerialized] public float time { get; set; }
         [field: NonSerialized] public float speed { get; set; } = 1f;
         [field: NonSerialized] public int layer { get; set; }
-        [field: NonSerialized] public AnimationBlendMode blendMode { get; set; }
         public float length => clip != null ? clip.length : 0f;
-        public float normalizedTime { get => length > 0 ? time / length : 0f; set => time = value * length; }
-        public float normalizedSpeed { get => length > 0 ? speed / length : 0f; set => speed = value * length; }
-        public void AddMixingTransform(Transform mix) { }
-        public void AddMixingTransform(Transform mix, bool recursive) { }
-        public void RemoveMixingTransform(Transform mix) { }
     }
 
     // Legacy animation: states by name; Play/CrossFade/Blend/Stop set their enabled/weight/time, Update
@@ -96,17 +84,10 @@ namespace UnityEngine
     {
         readonly List<AnimationState> states = new List<AnimationState>();
         [NonSerialized] Dictionary<string, Transform> bound;
-        public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
         public AnimationCullingType cullingType { get; set; }
-        public Bounds localBounds { get; set; }
-        public bool isPlaying => states.Any(s => s.enabled);
         public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
-        public int GetClipCount() => states.Count;
         public IEnumerator GetEnumerator() => states.ToList().GetEnumerator();
-        public AnimationClip GetClip(string name) => this[name]?.clip;
         public void AddClip(AnimationClip clip, string newName)
         {
             if (clip == null) return;
@@ -114,13 +95,7 @@ namespace UnityEngine
             if (s == null) states.Add(s = new AnimationState { name = newName });
             s.clip = clip; s.wrapMode = clip.wrapMode; s.time = 0; s.speed = 1;
         }
-        public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame) => AddClip(clip, newName);
-        public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame, bool addLoopFrame) => AddClip(clip, newName);
-        public void RemoveClip(string name) => states.RemoveAll(s => s.name == name);
-        public void RemoveClip(AnimationClip clip) => states.RemoveAll(s => s.clip == clip);
         public bool IsPlaying(string name) { var s = this[name]; return s != null && s.enabled; }
-        public bool Play() => clip != null && Play(clip.name);
-        public bool Play(PlayMode mode) => Play();
         public bool Play(string name) => Play(name, PlayMode.StopSameLayer);
         public bool Play(string name, PlayMode mode)
         {
@@ -128,7 +103,6 @@ namespace UnityEngine
             foreach (var o in states) if (o != s && (mode == PlayMode.StopAll || o.layer == s.layer)) StopState(o);
             s.enabled = true; s.weight = 1; s.fadeTarget = -1; return true;
         }
-        public void CrossFade(string name) => CrossFade(name, .3f, PlayMode.StopSameLayer);
         public void CrossFade(string name, float fadeLength) => CrossFade(name, fadeLength, PlayMode.StopSameLayer);
         public void CrossFade(string name, float fadeLength, PlayMode mode)
         {
@@ -138,20 +112,9 @@ namespace UnityEngine
             if (!s.enabled) { s.enabled = true; s.weight = 0; }
             Fade(s, 1, fadeLength);
         }
-        public void Blend(string name) => Blend(name, 1f, .3f);
-        public void Blend(string name, float targetWeight) => Blend(name, targetWeight, .3f);
-        public void Blend(string name, float targetWeight, float fadeLength)
-        {
-            var s = this[name]; if (s == null) return;
-            if (!s.enabled) { s.enabled = true; s.weight = 0; }
-            if (fadeLength <= 0) { s.weight = targetWeight; s.fadeTarget = -1; } else Fade(s, targetWeight, fadeLength);
-        }
         static void Fade(AnimationState s, float target, float length) { s.fadeTarget = target; s.fadeRate = Math.Abs(target - s.weight) / length; if (s.fadeRate == 0) s.fadeRate = 1f / length; }
         static void StopState(AnimationState s) { s.enabled = false; s.weight = 0; s.time = 0; s.fadeTarget = -1; }
         public void Stop() { foreach (var s in states) StopState(s); }
-        public void Stop(string name) { var s = this[name]; if (s != null) StopState(s); }
-        public void Rewind() { foreach (var s in states) s.time = 0; }
-        public void Rewind(string name) { var s = this[name]; if (s != null) s.time = 0; }
 
         private void Update()
         {
@@ -233,8 +196,5 @@ namespace UnityEngine
     public partial class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public bool applyRootMotion { get; set; }
-        public float speed { get; set; } = 1f;
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine.Rendering;
 namespace UnityEngine
 {
-    public partial struct BoneWeight : IEquatable<BoneWeight>
+    public partial struct BoneWeight
     {
         public int boneIndex0 { get; set; }
         public int boneIndex1 { get; set; }
@@ -15,11 +15,6 @@ namespace UnityEngine
         public float weight1 { get; set; }
         public float weight2 { get; set; }
         public float weight3 { get; set; }
-        public bool Equals(BoneWeight o) => boneIndex0 == o.boneIndex0 && boneIndex1 == o.boneIndex1 && boneIndex2 == o.boneIndex2 && boneIndex3 == o.boneIndex3 && weight0 == o.weight0 && weight1 == o.weight1 && weight2 == o.weight2 && weight3 == o.weight3;
-        public override bool Equals(object o) => o is BoneWeight b && Equals(b);
-        public override int GetHashCode() => (boneIndex0, boneIndex1, weight0, weight1).GetHashCode();
-        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
-        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
     }
 
     // Arrays are never changed in place: every setter stores a fresh copy and every getter hands one out
@@ -27,7 +22,6 @@ namespace UnityEngine
     public sealed partial class Mesh : Object
     {
         Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
-        Vector4[] m_tangents = new Vector4[0];
         Vector2[][] m_uvs = new Vector2[8][];
         Color[] m_colors = new Color[0];
         BoneWeight[] m_boneWeights = new BoneWeight[0];
@@ -37,15 +31,10 @@ namespace UnityEngine
         public Mesh() { name = ""; }
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => Copy(m_vertices); set => m_vertices = Copy(value); }
         public Vector3[] normals { get => Copy(m_normals); set => m_normals = Copy(value); }
-        public Vector4[] tangents { get => Copy(m_tangents); set => m_tangents = Copy(value); }
         public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
-        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
-        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
-        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
         Vector2[] GetUV(int ch) => Copy(m_uvs[ch]);
         void SetUV(int ch, Vector2[] v) { var u = (Vector2[][])m_uvs.Clone(); u[ch] = Copy(v); m_uvs = u; }
         public Color[] colors { get => Copy(m_colors); set => m_colors = Copy(value); }
@@ -64,8 +53,6 @@ namespace UnityEngine
             set { m_submeshes = new[] { Copy(value) }; RecalculateBounds(); }
         }
         public int[] GetTriangles(int submesh) => Copy(m_submeshes[submesh]);
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public void SetTriangles(int[] t, int submesh) => SetTriangles(t, submesh, true);
         public void SetTriangles(int[] t, int submesh, bool calculateBounds)
         {
             if (submesh >= m_submeshes.Length) subMeshCount = submesh + 1;
@@ -73,25 +60,14 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
         public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh, true);
-        public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetTriangles(t.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh, true);
         public void SetVertices(List<Vector3> v) => m_vertices = v.ToArray();
-        public void SetNormals(List<Vector3> n) => m_normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.ToArray());
-        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
-        public void SetColors(List<Color> c) => m_colors = c.ToArray();
         public void SetColors(List<Color32> c) => m_colors = c.Select(Texture2D.From32).ToArray();
-        public void SetColors(Color[] c) => colors = c;
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_vertices); }
-        public void GetNormals(List<Vector3> into) { into.Clear(); into.AddRange(m_normals); }
-        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); if (m_uvs[channel] != null) into.AddRange(m_uvs[channel]); }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
-            m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_tangents = new Vector4[0]; m_uvs = new Vector2[8][];
+            m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_uvs = new Vector2[8][];
             m_colors = new Color[0]; m_boneWeights = new BoneWeight[0]; m_submeshes = new[] { new int[0] }; m_bounds = default;
         }
         public void RecalculateBounds()
@@ -115,18 +91,6 @@ namespace UnityEngine
                 }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_normals = n;
-        }
-    }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-}
-namespace UnityEngine
-{
-    public sealed partial class Mesh
-    {
-        internal void CopyFrom(Mesh o)
-        {
-            m_vertices = o.m_vertices; m_normals = o.m_normals; m_tangents = o.m_tangents; m_uvs = (Vector2[][])o.m_uvs.Clone(); m_colors = o.m_colors;
-            m_boneWeights = o.m_boneWeights; m_bindposes = o.m_bindposes; m_submeshes = (int[][])o.m_submeshes.Clone(); m_bounds = o.m_bounds; indexFormat = o.indexFormat;
         }
     }
 }

@@ -1,3 +1,3 @@
 // Stand-in for UnityEngine.Playables: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
 // The plugin only imports this namespace; one type keeps the `using` valid.
-namespace UnityEngine.Playables { public enum PlayState { Paused = 0, Playing = 1 } }
+namespace UnityEngine.Playables { public enum PlayState { } }

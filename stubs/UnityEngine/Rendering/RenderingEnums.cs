@@ -1,9 +1,9 @@
 // Stand-in for UnityEngine.Rendering enums: not the real UnityEngine; written for the TobiramaSenju plugin's host example.
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { LessEqual = 4, Always = 8 }
+    public enum CullMode { Off = 0 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
