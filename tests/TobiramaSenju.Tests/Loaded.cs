@@ -40,6 +40,8 @@ namespace TobiramaSenju.Tests
             Game.StartRun();
             World.Step(0.5f);
             lock (Lines) Lines.Clear();
+            // No critical strikes, so damage checks are exact.
+            Game.Player.baseCrit = 0f; Game.Player.RecalculateStats();
             return Game.Player;
         }
 

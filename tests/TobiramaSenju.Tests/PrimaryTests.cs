@@ -29,7 +29,6 @@ namespace TobiramaSenju.Tests
         public void HoldingPrimaryStrikesMonstersInFrontThreeTimesAndTheFinisherPushes()
         {
             var player = Loaded.Run();
-            player.baseCrit = 0f; player.RecalculateStats();
             var golem = Game.SpawnMonster("large", new Vector3(0.5f, 0, 2.2f));
             var lemurian = Game.SpawnMonster("small", new Vector3(0, 0, 2));
             var behind = Game.SpawnMonster("small", new Vector3(0, 0, -2));

@@ -16,7 +16,7 @@ namespace TobiramaSenju.Tests
             var saved = new[] { KitTuning.TagDamage.Value, KitTuning.TagBonusDamage.Value, KitTuning.TagFinalDamage.Value, KitTuning.TagRange.Value };
             bool verbose = KitTuning.Verbose.Value;
             KitTuning.TagDamage.Value = 0.5f; KitTuning.TagBonusDamage.Value = 0.25f; KitTuning.TagFinalDamage.Value = 2f; KitTuning.TagRange.Value = range; KitTuning.Verbose.Value = true;
-            try { var p = Loaded.Run(); p.baseCrit = 0f; p.RecalculateStats(); play(p); }
+            try { play(Loaded.Run()); }
             finally { KitTuning.TagDamage.Value = saved[0]; KitTuning.TagBonusDamage.Value = saved[1]; KitTuning.TagFinalDamage.Value = saved[2]; KitTuning.TagRange.Value = saved[3]; KitTuning.Verbose.Value = verbose; }
         }
 
