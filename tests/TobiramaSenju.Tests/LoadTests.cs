@@ -41,5 +41,23 @@ namespace TobiramaSenju.Tests
             Assert.Contains("for 500% damage each", Language.GetString("GARVEDEX_TOBIRAMA_SKILL_1_DESC"));
             Assert.Equal(5f, KitTuning.WaterPathDamage.Value);
         }
+
+        [Fact]
+        public void AnOldConfigIsMigratedStepByStepOnceAndCustomValuesStay()
+        {
+            Loaded.Boot();
+            string path = Path.Combine(Loaded.Root, "old.cfg");
+            File.WriteAllText(path, "[Flying Raijin]\nKunaiDamage = 4\n[Water Dragon]\nDamage = 20\nSpeed = 38\nLifetime = 4\n");
+            try
+            {
+                var old = new BepInEx.Configuration.ConfigFile(path, false, null);
+                KitTuning.Init(old);
+                Assert.Equal(new[] { 8f, 20f, 52f, 3f }, new[] { KitTuning.KunaiDamage.Value, KitTuning.WaterDamage.Value, KitTuning.WaterSpeed.Value, KitTuning.WaterLife.Value });
+                KitTuning.KunaiDamage.Value = 4f;
+                KitTuning.Init(new BepInEx.Configuration.ConfigFile(path, false, null));
+                Assert.Equal(4f, KitTuning.KunaiDamage.Value);
+            }
+            finally { KitTuning.Init(Plugin.instance.Config); }
+        }
     }
 }
