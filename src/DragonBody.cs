@@ -170,6 +170,9 @@ namespace TobiramaSenju {
     public void Crash(Vector3 at) {
       // Only the first call counts. Later impacts are ignored.
       if (crashed || done) return;
+      // A crash before the first LateUpdate begins the dash here, so the dive starts from the
+      // rise rather than the world origin; without any Feed there is nothing to draw.
+      if (!begun) { if (!fed) { Destroy(gameObject); return; } Begin(); }
       crashed = true; crashAt = Time.time; crashFrom = lastHead; advance = 0f;
       var heading = headDir.sqrMagnitude > 0.01f ? headDir : forward;
       // Default target: 1.2 m past the impact along the heading.

@@ -131,9 +131,8 @@ namespace TobiramaSenju
                 meshes[m] = mesh;
                 if (md.name == "body01" || md.name == "beard")
                 {
-                    // SmoothNormals reads the vertex array as consecutive triangles and ignores
-                    // md.tri.
-                    Vector3[] smooth = SmoothNormals(vertices);
+                    // SmoothNormals walks the triangles of md.tri.
+                    Vector3[] smooth = SmoothNormals(vertices, md.tri);
                     float[] tips = new float[count];
                     if (md.name == "body01")
                     {
@@ -205,20 +204,21 @@ namespace TobiramaSenju
         }
 
         // Averages normals for vertices sharing a coincident position.
-        static Vector3[] SmoothNormals(Vector3[] v)
+        static Vector3[] SmoothNormals(Vector3[] v, int[] tri)
         {
             // Positions are snapped to a 1/500 grid to count as coincident. Cross products are
             // left unnormalized, so larger triangles weigh more.
             Dictionary<Vector3Int, Vector3> sum = new Dictionary<Vector3Int, Vector3>();
             Vector3Int[] key = new Vector3Int[v.Length];
-            for (int i = 0; i + 2 < v.Length; i += 3)
+            for (int i = 0; i < v.Length; i++)
+                key[i] = new Vector3Int(Mathf.RoundToInt(v[i].x * 500f), Mathf.RoundToInt(v[i].y * 500f), Mathf.RoundToInt(v[i].z * 500f));
+            for (int i = 0; i + 2 < tri.Length; i += 3)
             {
-                Vector3 normal = Vector3.Cross(v[i + 1] - v[i], v[i + 2] - v[i]);
+                Vector3 normal = Vector3.Cross(v[tri[i + 1]] - v[tri[i]], v[tri[i + 2]] - v[tri[i]]);
                 for (int k = 0; k < 3; k++)
                 {
-                    Vector3Int q = new Vector3Int(Mathf.RoundToInt(v[i + k].x * 500f),
-                        Mathf.RoundToInt(v[i + k].y * 500f), Mathf.RoundToInt(v[i + k].z * 500f));
-                    key[i + k] = q; sum.TryGetValue(q, out Vector3 prior); sum[q] = prior + normal;
+                    Vector3Int q = key[tri[i + k]];
+                    sum.TryGetValue(q, out Vector3 prior); sum[q] = prior + normal;
                 }
             }
             Vector3[] result = new Vector3[v.Length];

@@ -247,8 +247,9 @@ namespace TobiramaSenju
                 if (world || Kit.AttackTarget(owner, hb))
                 {
                     // The point is nudged 0.06 off the surface so a teleport does not start inside
-                    // it.
-                    var point = h.point + h.normal * .06f;
+                    // it. A sweep that starts inside a collider reports no point (distance 0), so
+                    // the flight's own position stands in.
+                    var point = h.distance > 0f ? h.point + h.normal * .06f : transform.position;
                     Kit.Log("IMPACT kind=" + kind + " world=" + world);
                     if (kind == 1)
                     {

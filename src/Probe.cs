@@ -113,6 +113,9 @@ namespace TobiramaSenju
                 body.inputBank.moveVector = Vector3.zero;
                 body.inputBank.jump.PushState(false);
                 body.inputBank.skill1.PushState(false);
+                body.inputBank.skill2.PushState(false);
+                body.inputBank.skill3.PushState(false);
+                body.inputBank.skill4.PushState(false);
             }
         }
     }

@@ -8,6 +8,6 @@ namespace TobiramaSenju {
     public class StormAirTarget:MonoBehaviour {
         public CharacterBody owner;CharacterBody body;
         void Awake(){body=GetComponent<CharacterBody>();}
-        void FixedUpdate(){if(owner&&body){PreviewTest.SetFoot(body,owner.footPosition+Vector3.forward*.9f);body.characterMotor.velocity=owner.characterMotor.velocity;}}
+        void FixedUpdate(){if(owner&&body){PreviewTest.SetFoot(body,owner.footPosition+owner.characterDirection.forward*.9f);body.characterMotor.velocity=owner.characterMotor.velocity;}}
     }
 }

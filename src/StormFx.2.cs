@@ -113,9 +113,10 @@ namespace TobiramaSenju {
         // Grows the pool to n balls up front and parks them inactive.
         public static void Prewarm(int n) {
             var claimed = new List<Ball>();
-            // Each rented ball is marked active so the next Rent cannot return it again. The loop
-            // runs n minus the current count times, and n at or below the count does nothing.
-            for (int i = all.Count; i < n; i++) { var b = Rent(); b.active = true; claimed.Add(b); }
+            // Each rented ball is marked active so the next Rent cannot return it again. Idle balls
+            // are rented first, so the loop runs until the pool holds n; n at or below the count
+            // does nothing.
+            while (all.Count < n) { var b = Rent(); b.active = true; claimed.Add(b); }
             foreach (var b in claimed) {
                 b.active = false;
                 if (b.root) b.root.SetActive(false);

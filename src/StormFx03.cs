@@ -199,9 +199,9 @@ namespace TobiramaSenju
                 float rim = 0.62f + 0.30f * n;
                 // The rim sits between 0.62 and 0.92 of the height. Alpha is full below rim - 0.22
                 // and zero above rim + 0.06.
-                float crown = 1f - Mathf.SmoothStep(rim - 0.22f, rim + 0.06f, fy);
+                float crown = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(rim - 0.22f, rim + 0.06f, fy));
                 // Peaks just under the rim, adding up to 0.2 brightness there.
-                float bottom = Mathf.SmoothStep(rim - .25f, rim, fy) * crown;
+                float bottom = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(rim - .25f, rim, fy)) * crown;
                 float nn = Mathf.PerlinNoise(x * .3f, y * .04f);
                 float v = .7f + .3f * nn + .2f * bottom;
                 t.SetPixel(x, y, new Color(Mathf.Clamp01(.55f * v + .20f), Mathf.Clamp01(.82f * v + .10f), 1f, crown * (.55f + .45f * nn)));

@@ -713,7 +713,7 @@ namespace TobiramaSenju
             // recursing again.
             if (tg.landed) { Fly(tg, age); return; }
 
-            if (tr) tr.emitting = false;
+            if (tr) tr.emitting = true;
             Vector3 side = Vector3.Cross(tg.vel.sqrMagnitude > 0.01f ? tg.vel.normalized : Vector3.forward, Vector3.up);
             if (side.sqrMagnitude < 0.01f) side = Vector3.right;
             // The wobble of up to 0.22 m is only drawn, never integrated.

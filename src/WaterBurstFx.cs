@@ -118,7 +118,7 @@ namespace TobiramaSenju {
 			}
 			float t = Time.time - born;
 			Animate(t);
-			if (!crownDone && t > 0.12f) { crownDone = true; }
+			if (!crownDone && t > 0.12f) { crownDone = true; Crown(); }
 			if (t < 0.75f) Lip(t);
 			// This window is only 0.04 s wide, so the number of mist puffs depends on the frame
 			// rate, at 7 per frame.

@@ -69,12 +69,11 @@ public static class WaterRelay
 }
 public class RelaySkillDef:SkillDef
 {
- float nextFeedback;
  public override bool CanExecute(GenericSkill s){return base.CanExecute(s);}
  public override void OnExecute(GenericSkill s){
-  // The error sound plays at most once per 0.7 s of unscaled time. Returning before base.OnExecute
-  // leaves state and stock untouched.
-  if(!WaterRelay.Placement(s.characterBody,out _,out string reason)){if(Time.unscaledTime>nextFeedback){nextFeedback=Time.unscaledTime+.7f;Util.PlaySound("Play_UI_error",s.gameObject);}Kit.Log("RELAY_REJECT "+reason);return;}
+  // The error sound plays at most once per 0.7 s of unscaled time for each body, since this def is
+  // shared. Returning before base.OnExecute leaves state and stock untouched.
+  if(!WaterRelay.Placement(s.characterBody,out _,out string reason)){var o=s.characterBody.GetComponent<RelayOwner>();if(Time.unscaledTime>o.nextFeedback){o.nextFeedback=Time.unscaledTime+.7f;Util.PlaySound("Play_UI_error",s.gameObject);}Kit.Log("RELAY_REJECT "+reason);return;}
   base.OnExecute(s);
  }
 }
@@ -86,7 +85,7 @@ public class RelayDeploy:TobiCast
 }
 public class RelayOwner:MonoBehaviour
 {
- public RelayClone clone;public uint generation,castId,paidGeneration;CharacterBody body;
+ public RelayClone clone;public uint generation,castId,paidGeneration;public float nextFeedback;CharacterBody body;
  void Awake(){body=GetComponent<CharacterBody>();}
  public GenericSkill Slot=>GetComponent<ExtraSkillLocator>().extraFirst;
  /// <summary>

@@ -281,7 +281,8 @@ namespace TobiramaSenju
             {
                 if (!Valid(hit.collider)) continue;
                 // The centre stops 0.025 short of the hit distance, never behind the start point.
-                Vector3 center = from + direction * Mathf.Max(0f, hit.distance - .025f), point = hit.point;
+                // A sweep that starts in contact reports no point, so the start stands in.
+                Vector3 center = from + direction * Mathf.Max(0f, hit.distance - .025f), point = hit.distance > 0f ? hit.point : from;
                 // Near-zero normals, as from sweeps that start in contact, fall back to the
                 // reverse flight direction.
                 Vector3 normal = hit.normal.sqrMagnitude > .01f ? hit.normal : -direction;

@@ -33,6 +33,19 @@ namespace TobiramaSenju.Tests
             Assert.Equal(1, p.skillLocator.utility.stock);
         }
 
+        // Thrown at point blank, the kunai start inside the monster, where the sweep reports no hit point: the survivor still arrives beside it.
+        [Fact]
+        public void AnAnchorThrownAtPointBlankLandsTheSurvivorBesideTheMonster()
+        {
+            var p = Loaded.Run();
+            Game.Place(p, new Vector3(20, 0, -20));
+            var golem = Golem(new Vector3(21.2f, 0, -20));
+            Game.Aim(Vector3.right);
+            Press("utility", 0.6f);
+            Assert.True(p.GetComponent<TobiBody>().arrival);
+            Assert.InRange(Vector3.Distance(p.footPosition, golem.footPosition), 0f, 4f);
+        }
+
         // 0.1 s: the press is buffered inside the burst and resolved after the third throw (RaijinBurst);
         // 0.5 s: the burst is over and the body's own recast check sends it (TobiBody). Both start on a wall run.
         [Theory]

@@ -68,6 +68,34 @@ namespace TobiramaSenju.Tests
             if (large) Assert.Equal(player.damage * (KitTuning.WaterPathDamage.Value + KitTuning.WaterDamage.Value) * 100f / 120f, Loss(golem), .5f); // path + burst through 20 armour
         }
 
+        // The burst's crown splash rises after 0.12 s; the splash texture is opaque at its foot and clear above its rim;
+        // the dragon's indexed whisker mesh is smoothed over its own triangles (all one face).
+        [Fact]
+        public void TheBurstRaisesItsCrownSplashAndTheWaterLookIsBuiltFromItsOwnShapes()
+        {
+            Loaded.Run();
+            CastUntilBurst(Vector3.forward);
+            World.Step(0.2f);
+            Assert.Contains(World.Live<WaterBurstFx>(), fx => fx.splashB.particleCount > 0);
+            var crown = (Texture2D)Water03.splash.mainTexture;
+            for (int x = 0; x < crown.width; x++) { Assert.Equal(0f, crown.GetPixel(x, crown.height - 1).a); Assert.True(crown.GetPixel(x, 0).a >= .55f); }
+            Assert.All(DragonRig.beardSmooth, n => Assert.Equal(1f, n.z, 3));
+        }
+
+        // A shot that hits before the water body's first frame (the ghost is disabled at once): the dive starts from the rise, not the world origin.
+        [Fact]
+        public void ADragonStoppedBeforeItsFirstFrameDivesFromWhereItRose()
+        {
+            Loaded.Run();
+            var before = World.Live<DragonBody>().ToList();
+            var at = new Vector3(30f, 1f, -30f);
+            var ghost = Object.Instantiate(Kit.water.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab, at, Quaternion.identity);
+            ghost.SetActive(false);
+            World.Step(Frame);
+            var rig = World.Live<DragonBody>().Except(before).Single().transform.Find("StormWaterDragonRig");
+            Assert.InRange(Vector3.Distance(rig.position, at), 0f, 8f);
+        }
+
         [Fact]
         public void ABrandedMonsterInTheBurstTakesTheBrandBonusOnceAndLosesTheBrand()
         {
