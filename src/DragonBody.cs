@@ -63,7 +63,7 @@ namespace TobiramaSenju {
         DragonRig.headTip, 0.85f, DragonRig.headManeW, DragonRig.headManeBase, DragonRig.headManeTip);
       beardSkin = new WaterSkin(water.transform, "WaterWhiskers", rig.beardR, DragonRig.beardMesh, DragonRig.beardSmooth,
         DragonRig.beardTip, 0.7f, null, null, null);
-      spray = StormFx.System(gameObject, "Spray", Water03.droplet, 220, 1.4f, true);
+      spray = StormFx.System(gameObject, "Spray", SplashLook.droplet, 220, 1.4f, true);
       StormFx.Fade(spray, new Color(0.8f, 0.92f, 1f), new Color(0.65f, 0.88f, 1f), 0.6f, 0.45f, 0.5f);
       var sr = spray.GetComponent<ParticleSystemRenderer>();
       sr.renderMode = ParticleSystemRenderMode.Stretch; sr.velocityScale = 0.05f; sr.lengthScale = 1.3f; sr.maxParticleSize = 0.018f;

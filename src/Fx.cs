@@ -20,7 +20,7 @@ namespace TobiramaSenju
 
         public static void Prepare()
         {
-            sealMat = StormFx.Mat(Tex03.sealRing, true, new Color(1f, .82f, .35f, 1f), 2.2f, 3006);
+            sealMat = StormFx.Mat(FxArt.sealRing, true, new Color(1f, .82f, .35f, 1f), 2.2f, 3006);
             flashMat = StormFx.Mat(StormFx.soft, true, new Color(1f, .95f, .7f, 1f), 3f, 3006);
             ghostMat = StormFx.Mat(Texture2D.whiteTexture, true, new Color(1f, .9f, .45f, .5f), 1.5f, 3005);
             lineMat = StormFx.Mat(StormFx.Tex("Raijin/line.png", TextureWrapMode.Clamp), true, new Color(1f, .95f, .7f, 1f), 3f, 3006);
@@ -190,7 +190,7 @@ namespace TobiramaSenju
             // it is full until 4.4 s and gone at 5 s. After a consume it fades over .25 s instead.
             float visible = ending >= 0 ? 1f - Mathf.Clamp01((Time.time - ending) / .25f) : 1f - Mathf.Clamp01((t - (life - .6f)) / .6f);
             if (visible <= 0) { End(); return; }
-            Camera cam = Water03.Cam();
+            Camera cam = SplashLook.Cam();
             Vector3 center = body.corePosition + Vector3.up * body.radius * .2f;
             transform.position = center;
             if (cam)
@@ -238,7 +238,7 @@ namespace TobiramaSenju
             // Scale has a floor of .3. Without EffectData it falls back to 1.
             if (!init) { init = true; born = Time.time; var ec = GetComponent<EffectComponent>(); scale = ec && ec.effectData != null ? Mathf.Max(.3f, ec.effectData.scale) : 1f; }
             float t = Time.time - born;
-            float vis = Water03.CameraFade(transform.position, 8f, .1f);
+            float vis = SplashLook.CameraFade(transform.position, 8f, .1f);
             core.transform.localScale = Vector3.one * (.25f + .75f * StormFx.Ease(t / .06f)) * scale;
             StormFx.Tint(core, new Color(1, .9f, .55f, .45f * (1 - Mathf.Clamp01(t / .14f)) * vis));
             seal.transform.localPosition = Vector3.down * .95f * scale;

@@ -18,8 +18,8 @@ namespace TobiramaSenju
         public static void Prepare()
         {
             flash = StormFx.Mat(StormFx.soft, true, new Color(1, .95f, .85f, 1), 1.4f, 3006);
-            dust = StormFx.Mat(Tex03.Masked(StormFx.Tex("Raijin/puff.png", TextureWrapMode.Clamp)), false, new Color(.62f, .56f, .48f, .55f), 1, 3004);
-            arc = StormFx.Mat(Tex03.column, false, new Color(.62f, .88f, 1, .85f), 1.3f, 3004);
+            dust = StormFx.Mat(FxArt.Masked(StormFx.Tex("Raijin/puff.png", TextureWrapMode.Clamp)), false, new Color(.62f, .56f, .48f, .55f), 1, 3004);
+            arc = StormFx.Mat(FxArt.column, false, new Color(.62f, .88f, 1, .85f), 1.3f, 3004);
             crescent = Crescent();
             impact = Effect("TobiramaStrikeImpact", g => ImpactFx.Build(g, flash, dust));
             waterArc = Effect("TobiramaWaterEdge", g => WaterEdgeFx.Build(g, crescent, arc));
@@ -76,10 +76,10 @@ namespace TobiramaSenju
             fx.core = StormFx.Part(g, "Flash", StormFx.sphere, flash);
             fx.dustPs = StormFx.System(g, "Dust", dust, 30, -.05f, false, 1.2f);
             StormFx.Fade(fx.dustPs, Color.white, Color.white, .6f, .4f, 2);
-            Water03.Cap(fx.dustPs, .12f);
-            fx.drops = StormFx.System(g, "Drops", Water03.droplet, 40, 1.4f, false, 0);
+            SplashLook.Cap(fx.dustPs, .12f);
+            fx.drops = StormFx.System(g, "Drops", SplashLook.droplet, 40, 1.4f, false, 0);
             StormFx.Fade(fx.drops, Color.white, Color.white, .9f, .7f, .6f);
-            Water03.Cap(fx.drops, .03f);
+            SplashLook.Cap(fx.drops, .03f);
         }
 
         void Update()
@@ -109,7 +109,7 @@ namespace TobiramaSenju
                 }
             }
             float age = Time.time - born;
-            float fs = Water03.CameraFade(transform.position, 4f, 0.3f);
+            float fs = SplashLook.CameraFade(transform.position, 4f, 0.3f);
             // Flash grows from 0.12 to 0.42 over 0.05 s, times 0.8 + 0.25 × power (1.05 at power
             // 1).
             core.transform.localScale = Vector3.one * (0.12f + 0.30f * StormFx.Ease(age / 0.05f)) * (0.8f + 0.25f * power);
@@ -130,9 +130,9 @@ namespace TobiramaSenju
         {
             var fx = g.AddComponent<WaterEdgeFx>();
             fx.body = StormFx.Part(g, "Edge", m, mat);
-            fx.drops = StormFx.System(g, "Drops", Water03.droplet, 60, 1.2f, false, 0);
+            fx.drops = StormFx.System(g, "Drops", SplashLook.droplet, 60, 1.2f, false, 0);
             StormFx.Fade(fx.drops, Color.white, Color.white, .9f, .7f, .6f);
-            Water03.Cap(fx.drops, .03f);
+            SplashLook.Cap(fx.drops, .03f);
         }
 
         void Update()

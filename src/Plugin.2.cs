@@ -138,7 +138,7 @@ namespace TobiramaSenju
                 def.skillName = def.name;
                 def.skillNameToken = "HENRY_TOBIRAMA_SKILL_" + i;
                 def.skillDescriptionToken = def.skillNameToken + "_DESC";
-                def.icon = FinalIcons.Load(i);
+                def.icon = TobiIcons.Load(i);
                 // Defaults shared by every slot; the i == 0 and i > 0 blocks below override them,
                 // so each slot ends up with its real state and stock.
                 def.activationState = new SerializableEntityStateType(typeof(PreviewNoSkill));

@@ -43,7 +43,7 @@ namespace TobiramaSenju
         /// FastFallExit sits above FastFallEnter, giving a 3 m/s gap so fast fall does not flicker
         /// near one threshold.
         /// </summary>
-        void Awake() { instance = this; FallEnter = Config.Bind("Animation","FastFallEnter",-8f,"Vertical m/s threshold entering fast fall."); FallExit = Config.Bind("Animation","FastFallExit",-5f,"Vertical m/s exit threshold; hysteresis."); float scale = Config.Bind("Presentation","ModelScale",0.72f,"Character model scale.").Value; MeleeTuning.Init(Config); KitTuning.Init(Config); OwnerMove10.Init(); Kit.Prepare(); WaterRelay.Init(Config, scale); TobiAudio.Init(Config); WallRun.Install(); Build(scale); SkinVoiceMigration13.Install(); gameObject.AddComponent<SelectionVoice>(); ShinobiLanding.Init();
+        void Awake() { instance = this; FallEnter = Config.Bind("Animation","FastFallEnter",-8f,"Vertical m/s threshold entering fast fall."); FallExit = Config.Bind("Animation","FastFallExit",-5f,"Vertical m/s exit threshold; hysteresis."); float scale = Config.Bind("Presentation","ModelScale",0.72f,"Character model scale.").Value; MeleeTuning.Init(Config); KitTuning.Init(Config); OwnerMove10.Init(); Kit.Prepare(); WaterRelay.Init(Config, scale); TobiAudio.Init(Config); WallRun.Install(); Build(scale); SkinVoiceMigration.Install(); gameObject.AddComponent<SelectionVoice>(); ShinobiLanding.Init();
             ContentManager.collectContentPackProviders += add => add(new Provider());
         }
         class Provider : IContentPackProvider
@@ -70,7 +70,7 @@ namespace TobiramaSenju
             foreach (var m in body.GetComponents<EntityStateMachine>()) if (m.customName == "Body") m.mainStateType = new SerializableEntityStateType(typeof(TobiramaMain));
             var death = body.GetComponent<CharacterDeathBehavior>(); if (death) death.deathState = new SerializableEntityStateType(typeof(TobiramaDeath));
             var model = body.GetComponent<ModelLocator>().modelTransform.gameObject; Visual.Build(model, scale); DefaultAppearance.Build(model); TobiItemDisplays.Install(model);
-            var skills = body.GetComponent<SkillLocator>(); skills.passiveSkill.enabled=true; skills.passiveSkill.icon=FinalIcons.LoadNamed("Passive"); skills.passiveSkill.skillNameToken="GARVEDEX_TOBIRAMA_PASSIVE_NAME"; skills.passiveSkill.skillDescriptionToken="GARVEDEX_TOBIRAMA_PASSIVE_DESC"; skills.passiveSkill.keywordToken="";
+            var skills = body.GetComponent<SkillLocator>(); skills.passiveSkill.enabled=true; skills.passiveSkill.icon=TobiIcons.LoadNamed("Passive"); skills.passiveSkill.skillNameToken="GARVEDEX_TOBIRAMA_PASSIVE_NAME"; skills.passiveSkill.skillDescriptionToken="GARVEDEX_TOBIRAMA_PASSIVE_DESC"; skills.passiveSkill.keywordToken="";
             LanguageAPI.Add("GARVEDEX_TOBIRAMA_PASSIVE_NAME","Flying Thunder God Formula");
             // The text is formatted once at startup, so a later config change does not alter it
             // until restart. For example, a MarkBonus of 0.25 shows as "+25%".
@@ -81,7 +81,7 @@ namespace TobiramaSenju
                 // These are the shared defaults. Both branches below replace the activation state,
                 // so PreviewNoSkill is never the final state. The utility slot uses RaijinSkillDef
                 // instead of SkillDef.
-                SkillDef d = i == 2 ? ScriptableObject.CreateInstance<RaijinSkillDef>() : ScriptableObject.CreateInstance<SkillDef>(); d.name = "GarvedexTobiramaPreviewSkill" + i; d.skillName = d.name; d.skillNameToken = "GARVEDEX_TOBIRAMA_SKILL_" + i; d.skillDescriptionToken = d.skillNameToken + "_DESC"; d.icon = FinalIcons.Load(i); d.activationState = new SerializableEntityStateType(typeof(PreviewNoSkill)); d.activationStateMachineName = "Weapon"; d.baseMaxStock=0; d.requiredStock=1; d.stockToConsume=1; d.baseRechargeInterval=0f; d.isCombatSkill=false; d.mustKeyPress=true; LanguageAPI.Add(d.skillNameToken,naming[i]);
+                SkillDef d = i == 2 ? ScriptableObject.CreateInstance<RaijinSkillDef>() : ScriptableObject.CreateInstance<SkillDef>(); d.name = "GarvedexTobiramaPreviewSkill" + i; d.skillName = d.name; d.skillNameToken = "GARVEDEX_TOBIRAMA_SKILL_" + i; d.skillDescriptionToken = d.skillNameToken + "_DESC"; d.icon = TobiIcons.Load(i); d.activationState = new SerializableEntityStateType(typeof(PreviewNoSkill)); d.activationStateMachineName = "Weapon"; d.baseMaxStock=0; d.requiredStock=1; d.stockToConsume=1; d.baseRechargeInterval=0f; d.isCombatSkill=false; d.mustKeyPress=true; LanguageAPI.Add(d.skillNameToken,naming[i]);
                 // With stockToConsume at 0, the combo never spends its single stock. With
                 // mustKeyPress off, holding the button keeps chaining hits.
                 if(i==0){d.activationState=new SerializableEntityStateType(typeof(Taijutsu));d.baseMaxStock=1;d.rechargeStock=1;d.stockToConsume=0;d.isCombatSkill=true;d.mustKeyPress=false;d.interruptPriority=InterruptPriority.Any;d.cancelSprintingOnActivation=true;d.canceledFromSprinting=false;LanguageAPI.Add(d.skillDescriptionToken,string.Format("Chain a blade-hand slash ({0:0.#}%), a sweeping kick ({1:0.#}%) and a lunging finishing strike ({2:0.#}%) that knocks enemies back.",MeleeTuning.Damage[0].Value*100f,MeleeTuning.Damage[1].Value*100f,MeleeTuning.Damage[2].Value*100f));}
@@ -97,7 +97,7 @@ namespace TobiramaSenju
             }
             WaterRelay.AddSkill(body, defs, families);
             // Sets the second voice variant as the default.
-            VoiceLoadout.Register(body,"GARVEDEX_TOBIRAMA",FinalIcons.LoadNamed("Voice-JP"),FinalIcons.LoadNamed("Voice-EN"),f=>families.Add(f),d=>defs.Add(d)).skillFamily.defaultVariantIndex=1u;
+            VoiceLoadout.Register(body,"GARVEDEX_TOBIRAMA",TobiIcons.LoadNamed("Voice-JP"),TobiIcons.LoadNamed("Voice-EN"),f=>families.Add(f),d=>defs.Add(d)).skillFamily.defaultVariantIndex=1u;
 
             // The false argument keeps this selection-screen display out of network registration.
             display = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterDisplays/CommandoDisplay"), "GarvedexTobiramaDisplay", false); Visual.Build(display, scale); SilenceSelection(display); DefaultAppearance.BuildDisplay(display, body);

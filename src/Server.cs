@@ -116,7 +116,7 @@ public class TobiVoice:MonoBehaviour {
  void Update(){if(!body||!body.healthComponent||!body.healthComponent.alive){speechAt=-1;Stop(ref voice);Stop(ref prep);return;}if(speechAt>=0&&Time.time>=speechAt){speechAt=-1;voice=Play(pending,voiceEmitter,TobiAudio.VoiceLevel.Value);voiceUntil=Time.time+(pending.EndsWith("water")?(pendingJapanese?3.96f:3.2f):(pendingJapanese?2.76f:2.43f));}}
  void OnDisable(){speechAt=-1;Stop(ref voice);Stop(ref prep);}
 }
-public static class FinalIcons {
+public static class TobiIcons {
  public static Sprite LoadNamed(string name){var t=new Texture2D(2,2,TextureFormat.RGBA32,false);ImageConversion.LoadImage(t,File.ReadAllBytes(Path.Combine(Visual.Assets,"Icons",name+".png")));t.wrapMode=TextureWrapMode.Clamp;t.filterMode=FilterMode.Bilinear;return Sprite.Create(t,new Rect(0,0,t.width,t.height),new Vector2(.5f,.5f),100);}
  /// <summary>
  /// The index must be 0..3.

@@ -91,10 +91,10 @@ namespace TobiramaSenju
 
             f.glowPs = StormFx.System(g, "Glow", TandemLook.glow, 180, -0.05f, false);
             StormFx.Fade(f.glowPs, new Color(1f, 0.95f, 0.75f), new Color(1f, 0.35f, 0.08f), 1f, 0.8f, 1.25f);
-            Water03.Cap(f.glowPs, 0.2f);
+            SplashLook.Cap(f.glowPs, 0.2f);
             f.flamePs = StormFx.System(g, "Flame", TandemLook.flame, 760, -0.35f, false, 0.6f);
             StormFx.Fade(f.flamePs, new Color(1f, 0.88f, 0.5f), new Color(0.5f, 0.13f, 0.03f), 1f, 0.9f, 1.5f);
-            Water03.Cap(f.flamePs, 0.16f);
+            SplashLook.Cap(f.flamePs, 0.16f);
             ParticleSystem.TextureSheetAnimationModule tsaF = f.flamePs.textureSheetAnimation;
             tsaF.enabled = true;
             tsaF.numTilesX = 4;
@@ -104,17 +104,17 @@ namespace TobiramaSenju
             tsaF.frameOverTime = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 0, 1, 0.999f));
             f.emberPs = StormFx.System(g, "Embers", TandemLook.ember, 820, 0.55f, true);
             StormFx.Fade(f.emberPs, new Color(1f, 0.7f, 0.35f), new Color(0.9f, 0.25f, 0.05f), 1f, 1f, 0.4f);
-            Water03.Cap(f.emberPs, 0.03f);
+            SplashLook.Cap(f.emberPs, 0.03f);
             f.emberPs.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.Billboard;
             f.smokePs = StormFx.System(g, "Smoke", TandemLook.smoke, 380, -0.12f, false, 0.35f);
             StormFx.Fade(f.smokePs, new Color(0.2f, 0.17f, 0.15f), new Color(0.08f, 0.08f, 0.09f), 0.3f, 0.88f, 3f);
-            Water03.Cap(f.smokePs, 0.35f);
+            SplashLook.Cap(f.smokePs, 0.35f);
             f.debrisPs = StormFx.System(g, "Debris", TandemLook.debris, 200, 2.2f, false);
             StormFx.Fade(f.debrisPs, Color.white, Color.white, 1f, 1f, 0.8f);
-            Water03.Cap(f.debrisPs, 0.05f);
+            SplashLook.Cap(f.debrisPs, 0.05f);
             f.fusePs = StormFx.System(g, "Fuse", TandemLook.fuse, 460, -0.2f, false);
             StormFx.Fade(f.fusePs, new Color(1f, 0.95f, 0.7f), new Color(1f, 0.4f, 0.1f), 1f, 0.7f, 0.3f);
-            Water03.Cap(f.fusePs, 0.025f);
+            SplashLook.Cap(f.fusePs, 0.025f);
             FireballPool.Prewarm(60);
 
             f.shockR = StormFx.Part(g, "FinalShock", TandemLook.thinRing, TandemLook.shockThin);
@@ -586,7 +586,7 @@ namespace TobiramaSenju
         // Effects close to the line from the camera to the owner fade out so they do not block the view.
         private float SightFade(Vector3 p)
         {
-            Camera cam = Water03.Cam();
+            Camera cam = SplashLook.Cam();
             if (!cam || !owner) return 1f;
             Vector3 o = cam.transform.position;
             Vector3 toT = owner.corePosition - o;
@@ -725,7 +725,7 @@ namespace TobiramaSenju
         // Fades in with distance from the camera.
         private static float CamTrailFade(Vector3 p)
         {
-            Camera cam = Water03.Cam();
+            Camera cam = SplashLook.Cam();
             if (!cam) return 1f;
             return Mathf.SmoothStep(0f, 1f, (Vector3.Distance(cam.transform.position, p) - 3f) / 5f);
         }
@@ -797,7 +797,7 @@ namespace TobiramaSenju
 
         private void Pop(Vector3 c, float size)
         {
-            float vis = Water03.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
+            float vis = SplashLook.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
             Vector3 updraft = Vector3.up;
             // A small burst: a rising spray of flame, some smoke, embers and a flash.
             const int n = 6;
@@ -838,7 +838,7 @@ namespace TobiramaSenju
             // Replaces the fixed size 13 that Spawn gave the big scorch.
             f.scorchT.localScale = Vector3.one * f.scorchSize;
             Vector3 updraft = Vector3.up;
-            float vis = Water03.CameraFade(c + updraft * 5f, 16f, 0.12f) * SightFade(c + updraft * 5f);
+            float vis = SplashLook.CameraFade(c + updraft * 5f, 16f, 0.12f) * SightFade(c + updraft * 5f);
             for (int i = 0; i < 3; i++) StormFx.Emit(glowPs, c + updraft * (2.5f + 2.5f * i) * up, Vector3.up * 4f, (8f + 3f * i) * s, 0.32f, new Color(1f, 1f, 0.82f, 0.95f * vis));
             for (int i = 0; i < 16; i++)
             {
@@ -926,7 +926,7 @@ namespace TobiramaSenju
                 // radius above the centre.
                 float tierR = radius * (0.35f + 0.2f * i);
                 float up2 = Mathf.Sqrt(Mathf.Max(0.5f, radius / 20f));
-                float v = Water03.CameraFade(finalGround + Vector3.up * tierR, 16f, 0.12f);
+                float v = SplashLook.CameraFade(finalGround + Vector3.up * tierR, 16f, 0.12f);
                 for (int k = 0; k < 7; k++)
                 {
                     Vector2 o = UnityEngine.Random.insideUnitCircle * 2.6f * up2 * (1.3f - 0.25f * i);
@@ -1010,7 +1010,7 @@ namespace TobiramaSenju
 
             // A bright core first, then flame, smoke, embers and debris.
             Vector3 c = ground + updraft * size * 0.45f;
-            float vis = Water03.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
+            float vis = SplashLook.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
             if (vis > 0.9f) StormFx.Emit(glowPs, c, Vector3.zero, size, 0.28f, new Color(1f, 1f, 1f, 0.55f * vis));
             // The final gets no core flame or smoke puffs of its own.
             int core = big ? 0 : 10;
@@ -1062,7 +1062,7 @@ namespace TobiramaSenju
         {
             outward.y = 0f;
             outward.Normalize();
-            float vis = Water03.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
+            float vis = SplashLook.CameraFade(c, size * 3.2f, 0.12f) * SightFade(c);
             for (int i = 0; i < 4; i++)
             {
                 Vector3 d = (outward + UnityEngine.Random.insideUnitSphere * 0.5f + Vector3.up * 0.5f).normalized;
@@ -1092,7 +1092,7 @@ namespace TobiramaSenju
                     float grow = StormFx.Ease(age / 0.22f);
                     float climb = age * b.size * 0.18f;
                     // A fireball near the camera or in its line of sight fades so it does not block the view.
-                    float vis = Water03.CameraFade(b.ground + Vector3.up * b.size * 0.4f, b.size * 3.2f, 0.1f) * SightFade(b.ground + Vector3.up * b.size * 0.4f);
+                    float vis = SplashLook.CameraFade(b.ground + Vector3.up * b.size * 0.4f, b.size * 3.2f, 0.1f) * SightFade(b.ground + Vector3.up * b.size * 0.4f);
                     Transform d = b.dome.transform;
                     d.localPosition = Vector3.up * (b.size * 0.38f + climb);
                     d.localScale = new Vector3(1f + 0.12f * Mathf.Sin(age * 9f), 1.12f, 1f - 0.1f * Mathf.Sin(age * 7f)) * b.size * 0.56f * (0.35f + 0.65f * grow);

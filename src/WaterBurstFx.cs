@@ -37,36 +37,36 @@ namespace TobiramaSenju {
 
 		public static void Build(GameObject g) {
 			var fx = g.AddComponent<WaterBurstFx>();
-			fx.waveR = StormFx.Part(g, "Wave", null, Water03.wave);
-			fx.ringA = StormFx.Part(g, "Shock", StormFx.ring, Water03.ring);
-			fx.ringB = StormFx.Part(g, "Foam", StormFx.ring, Water03.ring);
-			fx.decal = StormFx.Part(g, "Wet", StormFx.quad, Water03.decal);
-			fx.rip1 = StormFx.Part(g, "Ripple1", Water03.ringThin, Water03.ring);
-			fx.rip2 = StormFx.Part(g, "Ripple2", Water03.ringThin, Water03.ring);
-			fx.rip3 = StormFx.Part(g, "Ripple3", Water03.ringThin, Water03.ring);
+			fx.waveR = StormFx.Part(g, "Wave", null, SplashLook.wave);
+			fx.ringA = StormFx.Part(g, "Shock", StormFx.ring, SplashLook.ring);
+			fx.ringB = StormFx.Part(g, "Foam", StormFx.ring, SplashLook.ring);
+			fx.decal = StormFx.Part(g, "Wet", StormFx.quad, SplashLook.decal);
+			fx.rip1 = StormFx.Part(g, "Ripple1", SplashLook.ringThin, SplashLook.ring);
+			fx.rip2 = StormFx.Part(g, "Ripple2", SplashLook.ringThin, SplashLook.ring);
+			fx.rip3 = StormFx.Part(g, "Ripple3", SplashLook.ringThin, SplashLook.ring);
 			fx.waveR.gameObject.SetActive(false); fx.ringA.gameObject.SetActive(false);
 			fx.ringB.gameObject.SetActive(false); fx.rip1.gameObject.SetActive(false);
 			fx.rip2.gameObject.SetActive(false); fx.rip3.gameObject.SetActive(false);
 			fx.decal.enabled = false;
 
-			fx.drops = StormFx.System(g, "Drops", Water03.droplet, 460, 1.8f, true, 0f);
+			fx.drops = StormFx.System(g, "Drops", SplashLook.droplet, 460, 1.8f, true, 0f);
 			StormFx.Fade(fx.drops, new Color(0.93f, 0.98f, 1f), new Color(0.70f, 0.90f, 1f), 0.85f, 0.55f, WaveDir);
-			Water03.Cap(fx.drops, 0.016f); Streak(fx.drops, 1.1f, 0.04f); Streak(fx.drops, 1.1f, 0.03f);
-			fx.lipSpray = StormFx.System(g, "LipSpray", Water03.droplet, 260, 1.2f, true, 0f);
+			SplashLook.Cap(fx.drops, 0.016f); Streak(fx.drops, 1.1f, 0.04f); Streak(fx.drops, 1.1f, 0.03f);
+			fx.lipSpray = StormFx.System(g, "LipSpray", SplashLook.droplet, 260, 1.2f, true, 0f);
 			StormFx.Fade(fx.lipSpray, Color.white, new Color(0.85f, 0.95f, 1f), 0.95f, WaveDir, 0.8f);
-			Water03.Cap(fx.lipSpray, 0.040f); Streak(fx.lipSpray, 1.0f, 0.025f);
-			fx.splashA = StormFx.System(g, "SplashUp", Water03.splashUp, 40, 0.8f, false, 0f);
+			SplashLook.Cap(fx.lipSpray, 0.040f); Streak(fx.lipSpray, 1.0f, 0.025f);
+			fx.splashA = StormFx.System(g, "SplashUp", SplashLook.splashUp, 40, 0.8f, false, 0f);
 			StormFx.Fade(fx.splashA, Color.white, new Color(0.85f, 0.95f, 1f), 1f, 0.9f, 1.25f);
-			Water03.Strip(fx.splashA, 8); Water03.Cap(fx.splashA, MoundT);
-			fx.splashB = StormFx.System(g, "SplashCrown", Water03.splashCrownSprite, 30, 0.5f, false, 0f);
+			SplashLook.Strip(fx.splashA, 8); SplashLook.Cap(fx.splashA, MoundT);
+			fx.splashB = StormFx.System(g, "SplashCrown", SplashLook.splashCrownSprite, 30, 0.5f, false, 0f);
 			StormFx.Fade(fx.splashB, Color.white, new Color(0.85f, 0.95f, 1f), 1f, 0.9f, 1.2f);
-			Water03.Strip(fx.splashB, 8); Water03.Cap(fx.splashB, 0.25f);
-			fx.foamPs = StormFx.System(g, "FoamSkim", Water03.foam, 90, MoundT, false, 1.2f);
+			SplashLook.Strip(fx.splashB, 8); SplashLook.Cap(fx.splashB, 0.25f);
+			fx.foamPs = StormFx.System(g, "FoamSkim", SplashLook.foam, 90, MoundT, false, 1.2f);
 			StormFx.Fade(fx.foamPs, Color.white, Color.white, 0.32f, 0.22f, 2.2f);
-			Water03.Cap(fx.foamPs, 0.12f);
-			fx.mist = StormFx.System(g, "Mist", Water03.mist, 40, -0.05f, false, 0.9f);
+			SplashLook.Cap(fx.foamPs, 0.12f);
+			fx.mist = StormFx.System(g, "Mist", SplashLook.mist, 40, -0.05f, false, 0.9f);
 			StormFx.Fade(fx.mist, Color.white, Color.white, MoundT, 0.20f, 2.4f);
-			Water03.Cap(fx.mist, 0.18f);
+			SplashLook.Cap(fx.mist, 0.18f);
 		}
 		public static void Streak(ParticleSystem ps, float len, float vel) {
 			var r = ps.GetComponent<ParticleSystemRenderer>(); r.lengthScale = len; r.velocityScale = vel;
@@ -86,7 +86,7 @@ namespace TobiramaSenju {
 				// forward stands in.
 				if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
 				fwd.Normalize(); rightV = Vector3.Cross(Vector3.up, fwd);
-				var cam = Water03.Cam();
+				var cam = SplashLook.Cam();
 				// Distance to the camera boosts particle and wave size. At 36 m this gives min(2,
 				// 1.6) + 1.4·(7/90) ≈ 1.71. From 119 m on it gives 1.6 + 1.4 = 3.0. With no camera
 				// it is 1.
@@ -170,7 +170,7 @@ namespace TobiramaSenju {
 			bool on = t < 1.15f;
 			waveR.enabled = on; if (!on) return;
 			var anchor = Vector3.up * 0.05f;
-			var camera = Water03.Cam();
+			var camera = SplashLook.Cam();
 			// Vertices are in local space, so the eye point must be as well.
 			Vector3 eye = camera ? transform.InverseTransformPoint(camera.transform.position) : Vector3.up * 10f;
 			// Radius takes only 40% of the distance boost, while height takes all of it.
@@ -271,7 +271,7 @@ namespace TobiramaSenju {
 				// cosine of the angle.
 				float rr = (1f + WaveRMax * (1f + WaveDir * a) * (1f - Mathf.Exp(-0.12f / WaveTau))) * CrestU * s;
 				float hh = Random.Range(1.8f, 2.8f) * (1f + 0.25f * a) * s;
-				Water03.EmitUpright(splashB, transform.position + dir * rr + up * (0.2f + hh * MoundT),
+				SplashLook.EmitUpright(splashB, transform.position + dir * rr + up * (0.2f + hh * MoundT),
 					dir * (9f * (1f + 0.45f * a)) * Mathf.Sqrt(s) + up * 2.5f, hh, Random.Range(0.4f, 0.5f),
 					new Color(0.72f, 0.88f, 1f, 0.45f));
 			}
@@ -289,7 +289,7 @@ namespace TobiramaSenju {
 		}
 		void Animate(float t) {
 			float s = scale / 9f;
-			float cam = Water03.CameraFade(transform.position + Vector3.up * 2f, 12f, MoundT);
+			float cam = SplashLook.CameraFade(transform.position + Vector3.up * 2f, 12f, MoundT);
 			Wave(t, cam);
 			// Rings leave out the forward bias so they stay circular.
 			float r = (1f + WaveRMax * (1f - Mathf.Exp(-t / WaveTau))) * s;

@@ -15,26 +15,26 @@ namespace TobiramaSenju
         public static void Build(GameObject g)
         {
             WaterLaunchFx f = g.AddComponent<WaterLaunchFx>();
-            f.mass = StormFx.Part(g, "Mass", StormFx.sphere, Water03.mass);
-            f.massRim = StormFx.Part(g, "MassRim", StormFx.sphere, Water03.massRim);
-            f.ringIn = StormFx.Part(g, "Gather", StormFx.ring, Water03.ring);
-            f.ringOut = StormFx.Part(g, "Splash", StormFx.ring, Water03.ring);
-            f.column = StormFx.Part(g, "Surge", Water03.geyser, Water03.column);
-            f.decal = StormFx.Part(g, "Wet", StormFx.quad, Water03.decal);
-            f.streams = StormFx.System(g, "Streams", Water03.droplet, 200, -0.1f, true, 0f);
+            f.mass = StormFx.Part(g, "Mass", StormFx.sphere, SplashLook.mass);
+            f.massRim = StormFx.Part(g, "MassRim", StormFx.sphere, SplashLook.massRim);
+            f.ringIn = StormFx.Part(g, "Gather", StormFx.ring, SplashLook.ring);
+            f.ringOut = StormFx.Part(g, "Splash", StormFx.ring, SplashLook.ring);
+            f.column = StormFx.Part(g, "Surge", SplashLook.geyser, SplashLook.column);
+            f.decal = StormFx.Part(g, "Wet", StormFx.quad, SplashLook.decal);
+            f.streams = StormFx.System(g, "Streams", SplashLook.droplet, 200, -0.1f, true, 0f);
             StormFx.Fade(f.streams, new Color(0.8f, 0.92f, 1f), new Color(0.7f, 0.9f, 1f), 0.6f, 0.5f, 0.55f);
-            Water03.Cap(f.streams, 0.016f);
+            SplashLook.Cap(f.streams, 0.016f);
             WaterBurstFx.Streak(f.streams, 1.1f, 0.04f);
-            f.drops = StormFx.System(g, "Drops", Water03.droplet, 120, 1.6f, true, 0f);
+            f.drops = StormFx.System(g, "Drops", SplashLook.droplet, 120, 1.6f, true, 0f);
             StormFx.Fade(f.drops, new Color(0.8f, 0.92f, 1f), new Color(0.7f, 0.9f, 1f), 0.6f, 0.45f, 0.7f);
-            Water03.Cap(f.drops, 0.016f);
+            SplashLook.Cap(f.drops, 0.016f);
             WaterBurstFx.Streak(f.drops, 1.1f, 0.04f);
-            f.mist = StormFx.System(g, "Mist", Water03.mist, 30, -0.04f, false, 0.8f);
+            f.mist = StormFx.System(g, "Mist", SplashLook.mist, 30, -0.04f, false, 0.8f);
             StormFx.Fade(f.mist, Color.white, Color.white, 0.45f, 0.3f, 2f);
-            Water03.Cap(f.mist, 0.16f);
-            f.foam = StormFx.System(g, "Foam", Water03.foam, 40, 0.4f, false, 0.6f);
+            SplashLook.Cap(f.mist, 0.16f);
+            f.foam = StormFx.System(g, "Foam", SplashLook.foam, 40, 0.4f, false, 0.6f);
             StormFx.Fade(f.foam, Color.white, Color.white, 0.85f, 0.6f, 1.5f);
-            Water03.Cap(f.foam, 0.12f);
+            SplashLook.Cap(f.foam, 0.12f);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace TobiramaSenju
         private void Animate(float t)
         {
             float k = scale * 0.72f;
-            float fog = Water03.CameraFade(transform.position + Vector3.up * 1.5f, 10f, 0.05f);
+            float fog = SplashLook.CameraFade(transform.position + Vector3.up * 1.5f, 10f, 0.05f);
             // The divisor has a floor of 0.15 so a release of 0 cannot divide by zero. In that
             // case the swell runs over the first 0.15 s.
             float swell = StormFx.Ease(t / Mathf.Max(0.15f, release));

@@ -77,7 +77,7 @@ namespace TobiramaSenju.Tests
             CastUntilBurst(Vector3.forward);
             World.Step(0.2f);
             Assert.Contains(World.Live<WaterBurstFx>(), fx => fx.splashB.particleCount > 0);
-            var crown = (Texture2D)Water03.splash.mainTexture;
+            var crown = (Texture2D)SplashLook.splash.mainTexture;
             for (int x = 0; x < crown.width; x++) { Assert.Equal(0f, crown.GetPixel(x, crown.height - 1).a); Assert.True(crown.GetPixel(x, 0).a >= .55f); }
             Assert.All(DragonRig.beardSmooth, n => Assert.Equal(1f, n.z, 3));
         }

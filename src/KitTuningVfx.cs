@@ -232,7 +232,7 @@ namespace TobiramaSenju
             paper.mainTexture = ofuda;
             StormFx.Prepare();
             WaterLook.Prepare();
-            Water03.Prepare();
+            SplashLook.Prepare();
             DragonRig.Prepare();
             Marks.Prepare();
             MangaFx.Prepare();

@@ -10,7 +10,7 @@ namespace TobiramaSenju
     // Migration of pre-0.25.0 saves: the "Japanese" choice used to be a skin,
     // so those players stored it in the skin index. Move it onto the Voices
     // loadout slot and keep the matching base skin.
-    public static class SkinVoiceMigration13
+    public static class SkinVoiceMigration
     {
         const string BodyName = "GarvedexTobiramaBody";
 

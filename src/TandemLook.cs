@@ -54,7 +54,7 @@ namespace TobiramaSenju {
             flame = StormFx.Mat(StormFx.Tex("Tandem/fire03.png", TextureWrapMode.Clamp), true, new Color(1f, 0.58f, 0.2f, 0.9f), 1.05f, 3004);
             ember = StormFx.Mat(StormFx.soft, true, new Color(1f, 0.7f, 0.3f, 1f), 3f, 3006);
             fuse = StormFx.Mat(StormFx.soft, true, new Color(1f, 0.75f, 0.35f, 1f), 4f, 3006);
-            smoke = StormFx.Mat(Tex03.Masked(StormFx.Tex("Tandem/smoke.png", TextureWrapMode.Clamp)), false,
+            smoke = StormFx.Mat(FxArt.Masked(StormFx.Tex("Tandem/smoke.png", TextureWrapMode.Clamp)), false,
                 new Color(0.12f, 0.11f, 0.1f, 0.9f), 1f, 3006);
             debris = StormFx.Mat(StormFx.Tex("Tandem/debris.png", TextureWrapMode.Clamp), false, new Color(0.25f, 0.18f, 0.12f, 1f), 1f, 3002);
             shock = StormFx.Mat(StormFx.Tex("Tandem/shock.png", TextureWrapMode.Repeat), true, new Color(1f, 0.75f, 0.45f, 1f), 1.6f, 3005);

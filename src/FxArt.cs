@@ -11,7 +11,7 @@ using R2API.Networking; using RoR2.Skills;
 
 namespace TobiramaSenju
 {
-    public static class Tex03 {
+    public static class FxArt {
         public static Texture2D ring, column, droplet, foam, sealRing, decal;
         /// <summary>
         /// The region must lie inside src, and src must be readable; nothing here checks either.
@@ -238,38 +238,38 @@ namespace TobiramaSenju
 
     // Water look: shared materials and meshes for the pillar, crown, skirt,
     // splashes and ground ring, plus particle and camera helpers.
-    public static class Water03 {
+    public static class SplashLook {
         public static Material column, columnRim, ring, droplet, foam, mist, decal, mass, massRim, sheet, crownMat, splash;
         public static Mesh cyl, geyser, crown, skirt, splashCrown, splashSpout;
         public static Material wave, splashUp, splashCrownSprite;
         public static Mesh ringThin;
 
         public static void Prepare() {
-            // Must run first, because the materials below read Tex03 fields that stay null until
+            // Must run first, because the materials below read FxArt fields that stay null until
             // it has.
-            Tex03.Prepare();
-            cyl = Tex03.Cylinder(22, 10, 0f);
+            FxArt.Prepare();
+            cyl = FxArt.Cylinder(22, 10, 0f);
             // Revolution profiles: the geyser narrows and flares again at the top,
             // the crown widens upward, the skirt narrows from a wide base.
-            geyser = Tex03.Profile(24, 12, h => Mathf.Lerp(1f, 0.72f, h) + 0.3f * Mathf.Pow(h, 5f), 0.35f, 0.02f);
-            crown = Tex03.Profile(24, 6, h => Mathf.Lerp(0.75f, 2.3f, Mathf.Pow(h, 0.7f)), 0.55f, 0.15f);
-            skirt = Tex03.Profile(28, 6, h => Mathf.Lerp(2.4f, 0.9f, Mathf.Pow(h, 0.6f)), 0.6f, 0.02f);
+            geyser = FxArt.Profile(24, 12, h => Mathf.Lerp(1f, 0.72f, h) + 0.3f * Mathf.Pow(h, 5f), 0.35f, 0.02f);
+            crown = FxArt.Profile(24, 6, h => Mathf.Lerp(0.75f, 2.3f, Mathf.Pow(h, 0.7f)), 0.55f, 0.15f);
+            skirt = FxArt.Profile(28, 6, h => Mathf.Lerp(2.4f, 0.9f, Mathf.Pow(h, 0.6f)), 0.6f, 0.02f);
             column = StormFx.Mat(StormFx.Tex("Water/eff04.png", TextureWrapMode.Repeat), false, new Color(0.85f, 0.96f, 1f, 0.82f), 1.15f, 3002);
             crownMat = StormFx.Mat(StormFx.Tex("Water/srd00.png", TextureWrapMode.Repeat), false, new Color(0.9f, 0.98f, 1, 0.85f), 1.2f, 3003);
             columnRim = StormFx.Mat(DragonWaterLook.FoamTex(StormFx.Tex("Water/sjh_wtr02.png", TextureWrapMode.Repeat)), true, new Color(0.9f, 0.97f, 1f, 0.45f), 1.3f, 3003);
-            ring = StormFx.Mat(Tex03.ring, false, new Color(0.7f, 0.9f, 1f, 0.5f), 1.1f, 3003);
+            ring = StormFx.Mat(FxArt.ring, false, new Color(0.7f, 0.9f, 1f, 0.5f), 1.1f, 3003);
             droplet = StormFx.Mat(StormFx.soft, false, new Color(0.58f, 0.84f, 1f, 0.7f), 1.2f, 3004);
-            foam = StormFx.Mat(Tex03.foam, false, new Color(0.9f, 0.97f, 1f, 0.8f), 1.15f, 3004);
-            mist = StormFx.Mat(Tex03.Masked(StormFx.Tex("Tandem/smoke.png", TextureWrapMode.Clamp)), false, new Color(0.85f, 0.94f, 1f, 0.32f), 1f, 3005);
-            decal = StormFx.Mat(Tex03.decal, false, new Color(0.05f, 0.15f, 0.22f, 0.5f), 1f, 2999);
+            foam = StormFx.Mat(FxArt.foam, false, new Color(0.9f, 0.97f, 1f, 0.8f), 1.15f, 3004);
+            mist = StormFx.Mat(FxArt.Masked(StormFx.Tex("Tandem/smoke.png", TextureWrapMode.Clamp)), false, new Color(0.85f, 0.94f, 1f, 0.32f), 1f, 3005);
+            decal = StormFx.Mat(FxArt.decal, false, new Color(0.05f, 0.15f, 0.22f, 0.5f), 1f, 2999);
             mass = StormFx.Mat(StormFx.Tex("Water/srd07.png", TextureWrapMode.Repeat), false, new Color(0.5f, 0.8f, 1f, 0.7f), 1.15f, 3002);
             massRim = StormFx.Mat(DragonWaterLook.FoamTex(StormFx.Tex("Water/sjh_wtr02.png", TextureWrapMode.Repeat)), true, new Color(0.95f, 0.99f, 1f, 0.6f), 1.3f, 3003);
-            sheet = StormFx.Mat(Tex03.Masked(StormFx.Tex("Water/eff12.png", TextureWrapMode.Clamp)), false, new Color(0.82f, 0.95f, 1, 0.85f), 1.2f, 3004);
-            splash = StormFx.Mat(Tex03.SoftCrown(), false, new Color(0.72f, 0.9f, 1f, 0.85f), 1.1f, 3003);
+            sheet = StormFx.Mat(FxArt.Masked(StormFx.Tex("Water/eff12.png", TextureWrapMode.Clamp)), false, new Color(0.82f, 0.95f, 1, 0.85f), 1.2f, 3004);
+            splash = StormFx.Mat(FxArt.SoftCrown(), false, new Color(0.72f, 0.9f, 1f, 0.85f), 1.1f, 3003);
             // Ring main splash shapes (heights normalized 0..1): a widening crown
             // and a narrowing spout.
-            splashCrown = Tex03.Splash(30, 6, h => Mathf.Lerp(0.45f, 2.7f, Mathf.Pow(h, 1.2f)), 5);
-            splashSpout = Tex03.Splash(20, 8, h => Mathf.Lerp(1f, 0.35f, h), 2);
+            splashCrown = FxArt.Splash(30, 6, h => Mathf.Lerp(0.45f, 2.7f, Mathf.Pow(h, 1.2f)), 5);
+            splashSpout = FxArt.Splash(20, 8, h => Mathf.Lerp(1f, 0.35f, h), 2);
             wave = StormFx.Mat(StormFx.Tex("Water/srd07.png", TextureWrapMode.Repeat), false, new Color(0.62f, 0.86f, 1f, 0.9f), 1.15f, 3003);
             splashUp = StormFx.Mat(StormFx.Tex("Water/srd02.png", TextureWrapMode.Clamp), false, new Color(0.86f, 0.95f, 1, 0.92f), 1.1f, 3004);
             splashCrownSprite = StormFx.Mat(StormFx.Tex("Water/srd06.png", TextureWrapMode.Clamp), false, new Color(0.86f, 0.95f, 1, 0.9f), 1.1f, 3004);
