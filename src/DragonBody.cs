@@ -260,7 +260,7 @@ namespace TobiramaSenju {
       if (crashed) return;                        // Crash() has taken over the motion
       if (t < Rise) return;                       // emerge upward for the first beat
       float fwdSpeed = ProjSpeed();
-      float egg = Mathf.SmoothStep(0f, 1f, (t - Rise) / 0.3f);   // ease the sway in after the rise
+      float ease = Mathf.SmoothStep(0f, 1f, (t - Rise) / 0.3f);   // ease the sway in after the rise
       if (nextLunge < 0f) { nextLunge = t + UnityEngine.Random.Range(LungeDur, 0.3f); nextBite = t + UnityEngine.Random.Range(Rise, 0.6f); swayPh = UnityEngine.Random.Range(0f, 6.28f); }
       swayPh += swayW * dt;
       // The period is only re-picked when the phase wraps, so the sine stays continuous. The
@@ -269,7 +269,7 @@ namespace TobiramaSenju {
       // The amplitude wanders between 0.45 and 0.6 m.
       float swayAmp = SwayAmp * (0.75f + 0.25f * Mathf.Sin(t * 1.3f + seed));
       prevOffL = offL;
-      offL = swayAmp * Mathf.Sin(swayPh) * egg;   // sine = zero-velocity pass at each end of the run
+      offL = swayAmp * Mathf.Sin(swayPh) * ease;   // sine = zero-velocity pass at each end of the run
       offV = 0f;
       // A lunge also restarts the bite timer. When both are due in the same frame, the lunge wins.
       if (t >= nextLunge) {
@@ -828,11 +828,11 @@ namespace TobiramaSenju {
           float vd = view.magnitude;
           view /= Mathf.Max(0.001f, vd);
           float rim = 1f - Mathf.Abs(Vector3.Dot(nrm, view));
-          float near = Mathf.SmoothStep(0f, 1f, (vd - 4f) / 5f);
+          float camFade = Mathf.SmoothStep(0f, 1f, (vd - 4f) / 5f);
           // The last 20% fades to clear, and the part right at the head is drawn at 75%.
           float alpha = (1f - Mathf.SmoothStep(0f, 1f, (u - 0.8f) / 0.2f)) * (0.75f + 0.25f * Mathf.SmoothStep(0f, 1f, u / 0.05f)) * keep;
           float top = Mathf.Clamp01(Vector3.Dot(nrm, Vector3.up)) * 0.25f;
-          DragonWaterLook.Shade(nrm, view, rim, 0.42f, near * alpha, top * 1.6f, j * 0.55f + s * 0.05f, s * 0.45f, t, out bc[k], out rc[k]);
+          DragonWaterLook.Shade(nrm, view, rim, 0.42f, camFade * alpha, top * 1.6f, j * 0.55f + s * 0.05f, s * 0.45f, t, out bc[k], out rc[k]);
         }
       }
       bodyMesh.vertices = bv; bodyMesh.normals = bn; bodyMesh.colors = bc;

@@ -13,8 +13,8 @@ namespace TobiramaSenju
             // Built once and cached, so the streaks passed on later calls are ignored and the
             // first texture is returned.
             if (foamTex) return foamTex;
-            int res = 128, min = (int)TextureFormat.RGBA32;
-            var t = new Texture2D(res, res, (TextureFormat)min, true);
+            int res = 128;
+            var t = new Texture2D(res, res, TextureFormat.RGBA32, true);
             t.wrapMode = TextureWrapMode.Repeat;
             var px = new Color[res * res];
             for (int y = 0; y < res; y++)
@@ -39,14 +39,14 @@ namespace TobiramaSenju
                     float holes = Mathf.SmoothStep(0f, 1f, (TileNoise(u, v, 16f, 91f) - 0.62f) / 0.08f);
                     // A hole at full strength removes 85% of the foam, not all of it.
                     cells *= 1f - 0.85f * holes;
-                    float hue = 0f;
+                    float luma = 0f;
                     if (streaks)
                     {
                         Color sc = streaks.GetPixelBilinear(x / (float)res, y / (float)res);
-                        hue = sc.a * (sc.r + sc.g + sc.b) / 3f;
+                        luma = sc.a * (sc.r + sc.g + sc.b) / 3f;
                     }
                     // Colour stays white, and only alpha carries the mask.
-                    px[y * res + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(cells + 0.28f * hue));
+                    px[y * res + x] = new Color(1f, 1f, 1f, Mathf.Clamp01(cells + 0.28f * luma));
                 }
             t.SetPixels(px);
             t.Apply(true);
@@ -68,7 +68,7 @@ namespace TobiramaSenju
             // k = 1 keeps the source, and k = 0 gives a flat average. For example, k = 0.5 halves
             // every pixel's distance from the average.
             for (int i = 0; i < px.Length; i++) px[i] = Color.Lerp(avg, px[i], k);
-            var o = new Texture2D(src.width, src.height, (TextureFormat)((int)TextureFormat.RGBA32), true);
+            var o = new Texture2D(src.width, src.height, TextureFormat.RGBA32, true);
             o.wrapMode = src.wrapMode;
             o.SetPixels(px);
             o.Apply(true);

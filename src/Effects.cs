@@ -83,10 +83,10 @@ namespace TobiramaSenju
             // Burst and Particle pick every setting by this name, so the strings must match
             // exactly.
             particles.name = name;
-            var burst = particles.main;
-            burst.maxParticles = max;
-            burst.gravityModifier = name == "Droplets" ? 0.7f : name == "Debris" ? 1.5f : 0f;
-            burst.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.28f);
+            var main = particles.main;
+            main.maxParticles = max;
+            main.gravityModifier = name == "Droplets" ? 0.7f : name == "Debris" ? 1.5f : 0f;
+            main.startRotation = new ParticleSystem.MinMaxCurve(0f, 6.28f);
             var size = particles.sizeOverLifetime; size.enabled = true;
             size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0, 0.6f, 1, name == "Smoke" ? 2f : 1.25f));
             bool fire = name == "Fire" || name == "HotCore" || name == "Sparks";
@@ -94,7 +94,7 @@ namespace TobiramaSenju
             if (fire || smoke)
             {
                 // The colour passed in is discarded for fire and smoke, and white is used instead.
-                burst.startColor = Color.white;
+                main.startColor = Color.white;
                 var r = particles.GetComponent<ParticleSystemRenderer>();
                 r.sharedMaterial = Cloud(fire);
                 if (name == "Sparks") { r.renderMode = ParticleSystemRenderMode.Stretch; r.lengthScale = 2.5f; r.velocityScale = 0.06f; }
@@ -157,25 +157,25 @@ namespace TobiramaSenju
                 var uvs = new List<Vector2>();
                 var triangles = new List<int>();
                 const int radialCount = 9;
-                const int heightCount = 7;
-                // 9 × 7 = 63 vertices and 8 × 6 quads. The inner loop runs over height, so index =
-                // radial * heightCount + height.
-                for (int radial = 0; radial < radialCount; radial++) for (int height = 0; height < heightCount; height++)
+                const int angularCount = 7;
+                // 9 × 7 = 63 vertices and 8 × 6 quads. The inner loop runs over the angle, so index =
+                // radial * angularCount + angular.
+                for (int radial = 0; radial < radialCount; radial++) for (int angular = 0; angular < angularCount; angular++)
                 {
                     float ny = radial / (float)(radialCount - 1);
                     // The angular width is ±0.3 rad around the sheet's axis.
-                    float nx = (height / (float)(heightCount - 1) - 0.5f) * 0.6f;
+                    float nx = (angular / (float)(angularCount - 1) - 0.5f) * 0.6f;
                     float baseRadius = 0.13f + ny * 0.87f;
-                    float widening = 1f + 0.07f * Mathf.Sin(height * 2.4f);
+                    float widening = 1f + 0.07f * Mathf.Sin(angular * 2.4f);
                     // The height follows an arch that is zero at both the inner and outer rim.
                     vertices.Add(new Vector3(Mathf.Cos(nx) * baseRadius * widening,
                         Mathf.Sin(ny * Mathf.PI) * (0.44f + 0.09f * Mathf.Cos(nx * 7f)),
                         Mathf.Sin(nx) * baseRadius * widening));
-                    uvs.Add(new Vector2(height / (float)(heightCount - 1), ny));
-                    if (radial < radialCount - 1 && height < heightCount - 1)
+                    uvs.Add(new Vector2(angular / (float)(angularCount - 1), ny));
+                    if (radial < radialCount - 1 && angular < angularCount - 1)
                     {
-                        int i = radial * heightCount + height;
-                        triangles.AddRange(new[] { i, i + heightCount, i + 1, i + 1, i + heightCount, i + heightCount + 1 });
+                        int i = radial * angularCount + angular;
+                        triangles.AddRange(new[] { i, i + angularCount, i + 1, i + 1, i + angularCount, i + angularCount + 1 });
                     }
                 }
                 splashSheet = new Mesh { name = "Curved water mass sheets" };

@@ -85,7 +85,7 @@ namespace TobiramaSenju
         {
             Kit.Log("SLASH_AIM marks=" + until.Count + " origin=" + aim.origin + " dir=" + aim.direction);
             CharacterBody best = null;
-            float shortest = float.MaxValue, range = KitTuning.SlashRange.Value, cosCone = Mathf.Cos(KitTuning.SlashCone.Value * Mathf.Deg2Rad);
+            float bestScore = float.MaxValue, range = KitTuning.SlashRange.Value, cosCone = Mathf.Cos(KitTuning.SlashCone.Value * Mathf.Deg2Rad);
             // The loop iterates a copy because expired entries are removed from the dictionary
             // during it.
             foreach (var pair in until.ToArray())
@@ -101,12 +101,12 @@ namespace TobiramaSenju
                 float alignment = Vector3.Dot(distV / Mathf.Max(.01f, dist), aim.direction);
                 Kit.Log("SLASH_AIM candidate " + tb.name + " dist=" + dist.ToString("0.0") + " angle=" + (Mathf.Acos(Mathf.Clamp(alignment, -1f, 1f)) * Mathf.Rad2Deg).ToString("0.0"));
                 if (dist > range) continue;
-                var fromMark = Vector3.ProjectOnPlane(tb.corePosition - owner.corePosition, Vector3.up);
+                var toMark = Vector3.ProjectOnPlane(tb.corePosition - owner.corePosition, Vector3.up);
                 // A target within 5 m plus its radius of the owner, measured horizontally, is
                 // accepted even outside the cone, as long as it is not more than slightly behind
                 // the flat aim direction (dot above -.1).
-                bool nearIgnoringAim = fromMark.magnitude < 5f + tb.radius &&
-                    Vector3.Dot(fromMark.normalized, Vector3.ProjectOnPlane(aim.direction, Vector3.up).normalized) > -.1f;
+                bool nearIgnoringAim = toMark.magnitude < 5f + tb.radius &&
+                    Vector3.Dot(toMark.normalized, Vector3.ProjectOnPlane(aim.direction, Vector3.up).normalized) > -.1f;
                 // Unity keeps Ray.direction normalized, so this is the target's distance from the
                 // aim line.
                 float perp = Vector3.Cross(aim.direction, distV).magnitude;
@@ -123,9 +123,9 @@ namespace TobiramaSenju
                 // Angle dominates the score. Alignment .98 at 20 m scores .8 + 2 = 2.8, which
                 // beats a dead-centre target at 30 m (3.0).
                 float score = (1f - alignment) * 40f + dist * .1f;
-                if (score < shortest)
+                if (score < bestScore)
                 {
-                    shortest = score;
+                    bestScore = score;
                     best = tb;
                 }
             }

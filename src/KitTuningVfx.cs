@@ -466,10 +466,10 @@ namespace TobiramaSenju
                         // 0.5. The base alpha is read from the shared material every frame, so the
                         // fade never compounds. The property block leaves the shared material
                         // untouched.
-                        float close = Mathf.Clamp01((Vector3.Distance(eye.transform.position, renderer.bounds.ClosestPoint(eye.transform.position)) - 1.5f) / 5);
+                        float fade = Mathf.Clamp01((Vector3.Distance(eye.transform.position, renderer.bounds.ClosestPoint(eye.transform.position)) - 1.5f) / 5);
                         renderer.GetPropertyBlock(fadeBlock);
                         Color color = renderer.sharedMaterial.GetColor("_TintColor");
-                        color.a *= close;
+                        color.a *= fade;
                         fadeBlock.SetColor("_TintColor", color);
                         renderer.SetPropertyBlock(fadeBlock);
                     }

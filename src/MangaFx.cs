@@ -64,16 +64,16 @@ namespace TobiramaSenju
         // One network message per struck target.
         public static void Spawn(CharacterBody attacker, GameObject source, HealthComponent victim, Vector3 point, Vector3 forward, int hit, int index, bool sound = false)
         {
-            if (!NetworkServer.active || !(bool)prefab) return;
+            if (!NetworkServer.active || !prefab) return;
             if (victim && victim.body && attacker)
             {
-                var core = victim.body.corePosition;
+                var corePos = victim.body.corePosition;
                 // Pulls the burst 35% of the way toward the victim's core. The height is then
                 // raised to at least core + half the radius, capped at 1.3 above the attacker's
                 // feet so bursts on tall bodies stay near swing height.
-                point = Vector3.Lerp(point, core, 0.35f);
-                var cap = attacker.footPosition.y + 1.3f * 1f;
-                point.y = Mathf.Max(point.y, Mathf.Min(cap, core.y + 0.5f * victim.body.radius));
+                point = Vector3.Lerp(point, corePos, 0.35f);
+                var cap = attacker.footPosition.y + 1.3f;
+                point.y = Mathf.Max(point.y, Mathf.Min(cap, corePos.y + 0.5f * victim.body.radius));
             }
             // index counts the targets struck in one swing. Only the first four get a burst.
             if (index >= 4)
@@ -133,15 +133,15 @@ namespace TobiramaSenju
                     var striker = d.ResolveNetworkedObjectReference();
                     if ((g & 4) != 0) MangaSound.Play(d.origin, (g & 16) != 0, striker);
                     var cb = striker ? striker.GetComponent<CharacterBody>() : null;
-                    var v2 = cb && cb.modelLocator && cb.modelLocator.modelTransform
+                    var visual = cb && cb.modelLocator && cb.modelLocator.modelTransform
                         ? cb.modelLocator.modelTransform.GetComponentInChildren<Visual>() : null;
                     // genericFloat carries the victim index, so only index 0 freezes the striker's
                     // model.
-                    if (v2 && d.genericFloat < 0.5f) // primary victim only
+                    if (visual && d.genericFloat < 0.5f) // primary victim only
                     {
                         float stop = MangaFx.HitStop(hit, aspd);
                         // Max keeps the longer freeze when hits overlap.
-                        v2.hitStopUntil = Mathf.Max(v2.hitStopUntil, Time.time + stop);
+                        visual.hitStopUntil = Mathf.Max(visual.hitStopUntil, Time.time + stop);
                         Kit.Log("MANGA_SHOW hit=" + (hit + 1) + " hitstop=" + stop.ToString("0.000") + " t=" + Time.time.ToString("0.000"));
                     }
                 }
@@ -322,7 +322,7 @@ namespace TobiramaSenju
                     if (!lines[i].enabled) continue;
                     var t = lines[i].transform;
                     float cr = Mathf.Lerp(-0.25f, 0.12f, Ease(l));
-                    t.localPosition = q * new Vector3(-(lineOff[i] - cr) * R, linePerp[i] * R, 0f) * 1f;
+                    t.localPosition = q * new Vector3(-(lineOff[i] - cr) * R, linePerp[i] * R, 0f);
                     t.localRotation = q;
                     t.localScale = new Vector3(lineLen[i] * R, lineLen[i] * R * 0.15f, 1f);
                     Tint(lines[i], la);
@@ -395,11 +395,11 @@ namespace TobiramaSenju
             var obj = go.AddComponent<AkGameObj>();
             // Uses the effect level clamped to 0-2, or 0.8 when the config entry is absent.
             AkSoundEngine.SetGameObjectOutputBusVolume(go, null, Mathf.Clamp(TobiAudio.EffectLevel != null ? TobiAudio.EffectLevel.Value : 0.8f, 0f, 2f));
-            uint id2 = AkSoundEngine.PostEvent(evt, go);
+            uint playingId = AkSoundEngine.PostEvent(evt, go);
             // The emitter lives for 2 s after the event is posted.
             Object.Destroy(go, 2f);
             Played++;
-            Kit.Log("HITSFX " + evt + " id=" + id2 + " fin=" + finisher + " played=" + Played + " t=" + now.ToString("0.000"));
+            Kit.Log("HITSFX " + evt + " id=" + playingId + " fin=" + finisher + " played=" + Played + " t=" + now.ToString("0.000"));
         }
     }
 }

@@ -90,9 +90,9 @@ namespace TobiramaSenju
             {
                 init = true; born = Time.time;
                 // Scales below 1 count as 1.
-                var ec = GetComponent<EffectComponent>().effectData; power = Mathf.Max(1, ec.scale);
+                var data = GetComponent<EffectComponent>().effectData; power = Mathf.Max(1, data.scale);
                 foreach (var p in GetComponentsInChildren<ParticleSystem>()) p.Play();
-                var fwd = ec.rotation * Vector3.forward;
+                var fwd = data.rotation * Vector3.forward;
                 // Dust count is 3 + 2 × power, truncated: power 1 gives 5, power 2.7 gives 7.
                 for (int i = 0; i < 3 + (int)power * 2; i++)
                 {

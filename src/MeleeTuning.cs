@@ -81,17 +81,17 @@ namespace TobiramaSenju
             // For example, 90° gives cos 45° ≈ 0.707.
             float cos = Mathf.Cos(Mathf.Clamp(MeleeTuning.Angle[hit].Value * 0.5f, 1f, 89f) * Mathf.Deg2Rad);
             int manga = 0;
-            foreach (var hc in Physics.OverlapSphere(pos, reach, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
+            foreach (var col in Physics.OverlapSphere(pos, reach, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
-                var hurt = hc.GetComponent<HurtBox>();
+                var hurt = col.GetComponent<HurtBox>();
                 // victims persists across calls for one swing, so each enemy is hit at most once
                 // per contact window.
                 if (!Kit.AttackTarget(b, hurt) || victims.Contains(hurt.healthComponent)) continue;
-                Vector3 victimPoint = hc.ClosestPoint(pos);
+                Vector3 victimPoint = col.ClosestPoint(pos);
                 Vector3 delta = victimPoint - pos;
                 // ClosestPoint returns the origin itself when the origin is inside the collider.
                 // The bounds centre then gives a usable direction.
-                if (delta.sqrMagnitude < 0.0001f) { victimPoint = hc.bounds.center; delta = victimPoint - pos; }
+                if (delta.sqrMagnitude < 0.0001f) { victimPoint = col.bounds.center; delta = victimPoint - pos; }
                 Vector3 flatDelta = Vector3.ProjectOnPlane(delta, Vector3.up);
                 // Inside the vertical reach and the forward cone; targets behind are excluded.
                 if (Mathf.Abs(delta.y) <= MeleeTuning.Height.Value && Vector3.Dot(flatDelta, forward) > 0f

@@ -55,10 +55,10 @@ namespace TobiramaSenju
             b.GetComponent<WallRun>()?.DetachForTeleport();
             TeleportHelper.TeleportBody(b, position);
             if (b.characterMotor) b.characterMotor.velocity = Vector3.zero;
-            var off = position - (b.transform.position - b.footPosition);
+            var landing = position - (b.transform.position - b.footPosition);
             var t = Kit.Runtime(b);
             t.arrival = true;
-            t.arrivalPoint = off;
+            t.arrivalPoint = landing;
             if (pose)
             {
                 var v = b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform.GetComponentInChildren<Visual>() : null;

@@ -34,19 +34,19 @@ namespace TobiramaSenju
         private HurtBox Nearby(int step)
         {
             Vector3 From = transform.position + Vector3.up * MeleeTuning.OriginHeight[step].Value;
-            HurtBox Best = null; float Distance = float.PositiveInfinity;
+            HurtBox Best = null; float SqrDistance = float.PositiveInfinity;
             bool Hostile = false;
             foreach (Collider Hit in Physics.OverlapSphere(From, MeleeTuning.Reach[step].Value, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
                 HurtBox Box = Hit.GetComponent<HurtBox>();
                 if (!Kit.AttackTarget(owner, Box)) continue; bool IsHostile = Kit.Combatant(owner, Box);
                 if (Hostile && !IsHostile) continue;
-                Vector3 Surface = Hit.ClosestPoint(From); Vector3 Offset = Surface - From; Vector3 Far = Box.healthComponent.body ? Box.healthComponent.body.corePosition : Box.transform.position;
+                Vector3 Surface = Hit.ClosestPoint(From); Vector3 Offset = Surface - From; Vector3 Core = Box.healthComponent.body ? Box.healthComponent.body.corePosition : Box.transform.position;
                 if (Mathf.Abs(Offset.y) > MeleeTuning.Height.Value) continue;
                 if (Physics.CheckSphere(From, 0.035f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     || Physics.Linecast(From, Surface, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
-                    || Physics.Linecast(From, Far, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
-                if ((IsHostile && !Hostile) || Offset.sqrMagnitude < Distance) { Distance = Offset.sqrMagnitude; Best = Box; Hostile = IsHostile; }
+                    || Physics.Linecast(From, Core, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
+                if ((IsHostile && !Hostile) || Offset.sqrMagnitude < SqrDistance) { SqrDistance = Offset.sqrMagnitude; Best = Box; Hostile = IsHostile; }
             }
             return Best;
         }
@@ -121,7 +121,7 @@ namespace TobiramaSenju
             if (owner) return; GameObject found = NetworkServer.active ? NetworkServer.FindLocalObject(ownerId) : ClientScene.FindLocalObject(ownerId);
             if (found) { owner = found.GetComponent<CharacterBody>(); if (!NetworkServer.active && Util.HasEffectiveAuthority(found)) owner.GetComponent<RelayOwner>()?.Pay(generation);
                 // A client keeps only the newest generation as its owner's clone.
-                if (!NetworkServer.active) { RelayOwner back = owner.GetComponent<RelayOwner>(); if (back && (!back.clone || back.clone.generation < generation)) back.clone = this; } }
+                if (!NetworkServer.active) { RelayOwner relay = owner.GetComponent<RelayOwner>(); if (relay && (!relay.clone || relay.clone.generation < generation)) relay.clone = this; } }
         }
         public void Begin(uint id, float rate, Vector3 aim) { if (ending) return; StopMelee(); cast = id; speed = rate; started = Run.FixedTimeStamp.now.t; target = aim; phase = 1; SetDirtyBit(1u); }
         public void CancelCast() { phase = 0; SetDirtyBit(1u); }

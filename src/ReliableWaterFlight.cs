@@ -113,10 +113,10 @@ public class ReliableWaterFlight : MonoBehaviour {
         // Stops 0.05 short of the wall so the next cast does not start inside it.
         float travel=blocked?Mathf.Max(0f,wall.distance-.05f):distance; Vector3 to=from+direction*travel;
         if(follow && !blocked) {
-            float under=Follow(ref to,dt);
+            float height=Follow(ref to,dt);
             if(KitTuning.Verbose!=null && KitTuning.Verbose.Value && age>=nextFlightLog) {
                 nextFlightLog=age+.10f;
-                Kit.Log("WATER_FLIGHT age="+age.ToString("0.00")+" follow=1 height="+under.ToString("0.00")+" y="+to.y.ToString("0.0")+" slides="+slides);
+                Kit.Log("WATER_FLIGHT age="+age.ToString("0.00")+" follow=1 height="+height.ToString("0.00")+" y="+to.y.ToString("0.0")+" slides="+slides);
             }
         }
         int n=Physics.OverlapCapsuleNonAlloc(from-Vector3.up*.7f,to-Vector3.up*.7f,PathRadius,buffer,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide);
@@ -145,16 +145,16 @@ public class ReliableWaterFlight : MonoBehaviour {
                 // from 1.5 above the lifted aim point.
                 if(!Physics.Linecast(from,aim,LayerIndex.world.mask,QueryTriggerInteraction.Ignore) || !Physics.Linecast(to,aim,LayerIndex.world.mask,QueryTriggerInteraction.Ignore) || !Physics.Linecast(aim+Vector3.up*1.5f,aim,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)) {
                     hit.Add(hb.healthComponent);
-                // Bodies flagged light, meaning large or at least CarryMass, get the harder
+                // Bodies flagged heavy, meaning large or at least CarryMass, get the harder
                 // forward launch and are never carried.
-                string why; bool large=IsLarge(body,out why); float mass=Mass(body); bool light=body&&(large||mass>=CarryMass);
-                Vector3 launch=direction*(light?2600:1600)+Vector3.up*(light?300:500);
+                string why; bool large=IsLarge(body,out why); float mass=Mass(body); bool heavy=body&&(large||mass>=CarryMass);
+                Vector3 launch=direction*(heavy?2600:1600)+Vector3.up*(heavy?300:500);
                 float before=hb.healthComponent.combinedHealth;
                 Kit.Damage(owner,hb.healthComponent,payload.damage*PathCoefficient,controller.procCoefficient,buffer[i].ClosestPoint(from),payload.crit,"WATER_PATH",launch,DamageType.Stun1s,name.StartsWith("TobiramaRelayDragon") ? DamageSource.Special : DamageSource.Secondary);
                 Kit.Log("DRAGON_TOUCH body="+(body?body.name.Replace("(Clone)",""):hb.healthComponent.name)+" class="+(large?"large":"small")+" why="+why+" hull="+(body?body.hullClassification.ToString():"?")+" mass="+mass.ToString("0")+" champion="+(body&&body.isChampion)+" team="+hb.teamIndex+" damage="+(payload.damage*PathCoefficient).ToString("0.#")+" loss="+(before-(hb.healthComponent?hb.healthComponent.combinedHealth:0f)).ToString("0.#")+" dist="+Vector3.Distance(start,to).ToString("0.0"));
                 // Only the first large body hit this tick is kept, and it triggers the burst.
                 if(large){if(!impactedLarge){impactedLarge=body;impactedWhy=why;}}
-                else if(body&&!light&&Util.HasEffectiveAuthority(body.gameObject)){
+                else if(body&&!heavy&&Util.HasEffectiveAuthority(body.gameObject)){
                     if(body.characterMotor||body.rigidbody){
                         // The carry offset is perpendicular to travel and clamped to SkimHeight.
                         Vector3 off=body.transform.position-to; off=Vector3.ProjectOnPlane(off,direction); off=Vector3.ClampMagnitude(off,SkimHeight);
@@ -220,7 +220,7 @@ public class ReliableWaterFlight : MonoBehaviour {
             }
         }
         Vector3 slamPoint=visualPoint;
-        {RaycastHit floor;float offset=reason.StartsWith("large")?16f:4f;if(Physics.Raycast(center+Vector3.up*.5f,Vector3.down,out floor,offset,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))slamPoint=floor.point;
+        {RaycastHit floor;float drop=reason.StartsWith("large")?16f:4f;if(Physics.Raycast(center+Vector3.up*.5f,Vector3.down,out floor,drop,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))slamPoint=floor.point;
          if(slamTarget){Vector3 q=slamTarget.footPosition;RaycastHit g;slamPoint=Physics.Raycast(q+Vector3.up*1.5f,Vector3.down,out g,4f,LayerIndex.world.mask,QueryTriggerInteraction.Ignore)?g.point:q;}
          Vector3 flat=Vector3.ProjectOnPlane(direction,Vector3.up);
          KitVfx.Emit(KitVfx.splash,slamPoint,r,null,null,Util.QuaternionSafeLookRotation(flat.sqrMagnitude>.01f?flat:Vector3.forward),0f);

@@ -43,11 +43,11 @@ namespace TobiramaSenju
                 if (b.anchor) b.anchor.Consume(false);
                 if (tb)
                 {
-                    var delta = Behind(tb, departure, out var back);
+                    var behind = Behind(tb, departure, out var back);
                     // The arrival point is radius + .6 beyond the target's feet, facing back
                     // toward it. If that fails, the teleport is retried farther out, at radius +
                     // 2.4.
-                    moved = b.Teleport(delta - back * 1.2f, -back, tb.healthComponent);
+                    moved = b.Teleport(behind - back * 1.2f, -back, tb.healthComponent);
                     if (!moved)
                     {
                         var fromMain = Vector3.ProjectOnPlane(tb.corePosition - departure, Vector3.up).normalized;
@@ -95,9 +95,9 @@ namespace TobiramaSenju
                     float bonus = Marks.Consume(tb.healthComponent, "slash");
                     // Knockback pushes 1200 away from the departure point horizontally, plus 600
                     // upward.
-                    var dir = Vector3.ProjectOnPlane(tb.corePosition - departure, Vector3.up).normalized * 1200f + Vector3.up * 600f;
+                    var force = Vector3.ProjectOnPlane(tb.corePosition - departure, Vector3.up).normalized * 1200f + Vector3.up * 600f;
                     Kit.Damage(characterBody, tb.healthComponent, characterBody.damage * KitTuning.SlashDamage.Value * bonus, 1f, tb.corePosition,
-                        characterBody.RollCrit(), "RAIJIN_SLASH bonus=" + bonus.ToString("0.00"), dir, DamageType.Generic, DamageSource.Utility);
+                        characterBody.RollCrit(), "RAIJIN_SLASH bonus=" + bonus.ToString("0.00"), force, DamageType.Generic, DamageSource.Utility);
                     Marks.Apply(tb.healthComponent);
                     // Two trails are drawn: departure to target, and target to just beyond the
                     // attacker.
@@ -129,21 +129,21 @@ namespace TobiramaSenju
                 var clone = owner ? owner.clone : null;
                 if (clone)
                 {
-                    var bodyA = characterBody.footPosition;
-                    var bodyB = clone.transform.position;
+                    var ownerFoot = characterBody.footPosition;
+                    var cloneFoot = clone.transform.position;
                     Marks.Flash(characterBody.corePosition, 1f);
                     if (v) Afterimage.Spawn(v);
                     characterBody.GetComponent<WallRun>()?.DetachForTeleport();
                     // Adding the transform-to-foot offset puts the character's feet where the
                     // clone stood.
-                    OwnerMove10.Move(characterBody, bodyB + (characterBody.transform.position - characterBody.footPosition), false);
+                    OwnerMove10.Move(characterBody, cloneFoot + (characterBody.transform.position - characterBody.footPosition), false);
                     // The clone takes the position where the character's feet were before the
                     // move.
-                    clone.MoveTo(bodyA);
-                    Marks.Flash(bodyB + Vector3.up, 1f);
-                    Marks.Flash(bodyA + Vector3.up, .8f);
-                    TobiAudio.Send(characterBody, 3, bodyB + Vector3.up);
-                    Kit.Log("RAIJIN_CLONE_SWAP from=" + bodyA + " to=" + bodyB);
+                    clone.MoveTo(ownerFoot);
+                    Marks.Flash(cloneFoot + Vector3.up, 1f);
+                    Marks.Flash(ownerFoot + Vector3.up, .8f);
+                    TobiAudio.Send(characterBody, 3, cloneFoot + Vector3.up);
+                    Kit.Log("RAIJIN_CLONE_SWAP from=" + ownerFoot + " to=" + cloneFoot);
                 }
             }
             if (v) v.Play(characterMotor.isGrounded ? "Land_Heavy" : "Air_Apex", 1.2f, 0, true, .03f);

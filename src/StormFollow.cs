@@ -298,8 +298,8 @@ namespace TobiramaSenju
             // the model's body may be missing at first; look it up again
             if (!body)
             {
-                var dead = GetComponentInParent<CharacterModel>();
-                if (dead) body = dead.body;
+                var model = GetComponentInParent<CharacterModel>();
+                if (model) body = model.body;
             }
 
             if (body)
@@ -360,15 +360,15 @@ namespace TobiramaSenju
                 // through whole. A pure sideways bend leaves only w, which normalises to identity.
                 var v = new Vector3(rel.x, rel.y, rel.z);
                 var proj = ax * Vector3.Dot(v, ax);
-                var swingLike = new Quaternion(proj.x, proj.y, proj.z, rel.w);
+                var twist = new Quaternion(proj.x, proj.y, proj.z, rel.w);
                 const float eps = 1e-5f;
-                var mag = Mathf.Sqrt(swingLike.x * swingLike.x + swingLike.y * swingLike.y + swingLike.z * swingLike.z + swingLike.w * swingLike.w);
+                var mag = Mathf.Sqrt(twist.x * twist.x + twist.y * twist.y + twist.z * twist.z + twist.w * twist.w);
                 // The magnitude is near zero only for a half-turn bend with no roll, where the
                 // roll is undefined; identity avoids dividing by it.
-                swingLike = mag < eps ? Quaternion.identity : new Quaternion(swingLike.x / mag, swingLike.y / mag, swingLike.z / mag, swingLike.w / mag);
+                twist = mag < eps ? Quaternion.identity : new Quaternion(twist.x / mag, twist.y / mag, twist.z / mag, twist.w / mag);
                 // twistF scales the roll angle. With f = 0.5, a 90° roll of the child gives the
                 // twist bone 45°, applied on top of its rest offset from the parent.
-                twistBone[i].rotation = pa * Quaternion.Slerp(Quaternion.identity, swingLike, twistF[i]) * twistRest[i];
+                twistBone[i].rotation = pa * Quaternion.Slerp(Quaternion.identity, twist, twistF[i]) * twistRest[i];
             }
         }
 

@@ -115,7 +115,7 @@ namespace TobiramaSenju
             ring = new Mesh();
             ring.name = "Tobirama shock ring";
             var rv = new List<Vector3>();
-            var rn = new List<Vector2>();
+            var ruv = new List<Vector2>();
             var ri = new List<int>();
             const int RSEG = 48;
             // Runs to RSEG inclusive: 49 rim points, the last one repeating the first so the UVs
@@ -126,7 +126,7 @@ namespace TobiramaSenju
                 float a = i * Mathf.PI * 2f / RSEG;
                 Vector3 d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                 rv.Add(d * 0.72f); rv.Add(d);
-                rn.Add(new Vector2(i / 12f, 0f)); rn.Add(new Vector2(i / 12f, 1f));
+                ruv.Add(new Vector2(i / 12f, 0f)); ruv.Add(new Vector2(i / 12f, 1f));
                 if (i < RSEG)
                 {
                     int b = i * 2;
@@ -135,7 +135,7 @@ namespace TobiramaSenju
                 }
             }
             ring.SetVertices(rv);
-            ring.SetUVs(0, rn);
+            ring.SetUVs(0, ruv);
             ring.SetTriangles(ri, 0);
             White(ring);
             ring.RecalculateNormals();

@@ -744,8 +744,8 @@ namespace TobiramaSenju
             float h = pos.y - gY;
             // The first tag in a ground field never airbursts; any other tag that is not stuck and
             // is more than 1.1 m above ground does.
-            bool nocturneAir = (tg.gen > 0 || airField) && !tg.stuckTo && h > 1.1f;
-            if (nocturneAir) explodedAir++; else if (tg.stuckTo) explodedStuck++; else explodedGround++;
+            bool airBurst = (tg.gen > 0 || airField) && !tg.stuckTo && h > 1.1f;
+            if (airBurst) explodedAir++; else if (tg.stuckTo) explodedStuck++; else explodedGround++;
             // Tags made by AddTag keep size 0 unless set, so they burst at 3.2; the first tag's
             // size is set to 3.
             float size = tg.size > 0f ? tg.size : 3.2f;
@@ -759,7 +759,7 @@ namespace TobiramaSenju
             // The first three generations always burst fully, later ones 62% of the time. The
             // first tag is exempt from the live-fireball cap, and the cap drops from 8 to 5 after
             // two seconds of age.
-            if (nocturneAir)
+            if (airBurst)
             {
                 if (full)
                 {
@@ -791,7 +791,7 @@ namespace TobiramaSenju
             // shaken again on the next beat.
             if (tg.gen == 0) { Shake(0.8f, 0.4f); lastShake = Time.time; recentPops = 0; }
             Kit.Log("TANDEM_BURST gen=" + tg.gen + " t=" + age.ToString("0.000") + " h=" + h.ToString("0.0") + " r=" + Flat(pos - center).ToString("0.0")
-                + (nocturneAir ? " AIR" : tg.stuckTo ? " STUCK" : " GROUND") + (tg.style != null ? " " + tg.style : "") + " size=" + size.ToString("0.0")
+                + (airBurst ? " AIR" : tg.stuckTo ? " STUCK" : " GROUND") + (tg.style != null ? " " + tg.style : "") + " size=" + size.ToString("0.0")
                 + " kids=" + made + (full ? " FULL" : " POP") + " liveFull=" + LiveFull());
         }
 
@@ -925,12 +925,12 @@ namespace TobiramaSenju
                 // The tiers fire 0.12, 0.24 and 0.36 s after the final, at 35%, 55% and 75% of the
                 // radius above the centre.
                 float tierR = radius * (0.35f + 0.2f * i);
-                float up2 = Mathf.Sqrt(Mathf.Max(0.5f, radius / 20f));
+                float up = Mathf.Sqrt(Mathf.Max(0.5f, radius / 20f));
                 float v = SplashLook.CameraFade(finalGround + Vector3.up * tierR, 16f, 0.12f);
                 for (int k = 0; k < 7; k++)
                 {
-                    Vector2 o = UnityEngine.Random.insideUnitCircle * 2.6f * up2 * (1.3f - 0.25f * i);
-                    StormFx.Emit(flamePs, finalGround + new Vector3(o.x, tierR + UnityEngine.Random.Range(-1.5f, 1.5f), o.y), Vector3.up * UnityEngine.Random.Range(3f, 5f) + new Vector3(o.x, 0f, o.y) * 0.8f, UnityEngine.Random.Range(5f, 7.5f) * up2 * (1.15f - 0.15f * i), UnityEngine.Random.Range(0.6f, 0.8f), new Color(1f, 1f, 1f, v));
+                    Vector2 o = UnityEngine.Random.insideUnitCircle * 2.6f * up * (1.3f - 0.25f * i);
+                    StormFx.Emit(flamePs, finalGround + new Vector3(o.x, tierR + UnityEngine.Random.Range(-1.5f, 1.5f), o.y), Vector3.up * UnityEngine.Random.Range(3f, 5f) + new Vector3(o.x, 0f, o.y) * 0.8f, UnityEngine.Random.Range(5f, 7.5f) * up * (1.15f - 0.15f * i), UnityEngine.Random.Range(0.6f, 0.8f), new Color(1f, 1f, 1f, v));
                 }
             }
 

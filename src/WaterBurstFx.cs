@@ -134,9 +134,9 @@ namespace TobiramaSenju {
 			// back. At t = 0.35 it covers 63% of that growth.
 			float r = 1f + WaveRMax * (1f + WaveDir * e) * (1f - Mathf.Exp(-t / WaveTau));
 			// Adds up to ±16% wobble so the edge is not a clean circle.
-			float abrupt = 1f + 0.07f * Mathf.Sin(5f * a + 2f * t)
+			float wobble = 1f + 0.07f * Mathf.Sin(5f * a + 2f * t)
 				+ 0.05f * Mathf.Sin(9f * a - 3f * t + 1f) + 0.04f * Mathf.Sin(14f * a + 5f * t);
-			return r * abrupt;
+			return r * wobble;
 		}
 		static float Height(float a, float u, float t) {
 			float e = Mathf.Cos(a);
@@ -146,9 +146,9 @@ namespace TobiramaSenju {
 			// A Gaussian band centred at u = 0.82, where the lip sprays from.
 			float crest = ramp * Mathf.Exp(-Sq((u - CrestU) / CrestW));
 			// The centre mound (u = 0) collapses completely by t = 0.30.
-			float buoy = MoundH * (1f - Smooth(t / MoundT)) * (1f - u) * (1f - u);
+			float mound = MoundH * (1f - Smooth(t / MoundT)) * (1f - u) * (1f - u);
 			float foam = 0.2f * (1f - Smooth((t - 0.2f) / 0.4f)) * (1f - u) * u * 4f;
-			return crest + buoy + foam;
+			return crest + mound + foam;
 		}
 		/// <summary>
 		/// Pushes heights outward only beyond u ≈ 0.55, so the crest curls over. The lean grows
@@ -164,7 +164,7 @@ namespace TobiramaSenju {
 		}
 		static float Sq(float x) { return x * x; }
 
-		void Wave(float t, float cam) {
+		void Wave(float t, float camFade) {
 			float s = scale / 9f;
 			// After 1.15 s the mesh is hidden and no longer rebuilt.
 			bool on = t < 1.15f;
@@ -201,7 +201,7 @@ namespace TobiramaSenju {
 					var to = eye - wv[i]; float dist = to.magnitude; to /= Mathf.Max(0.01f, dist);
 					float facing = 1f - Mathf.Abs(Vector3.Dot(n, to));
 					// Vertices within 2.5 m of the camera are invisible, fading in fully by 6.5 m.
-					float alpha = Alpha(ang, u, t) * cam * Mathf.SmoothStep(0f, 1f, (dist - 2.5f) / 4f);
+					float alpha = Alpha(ang, u, t) * camFade * Mathf.SmoothStep(0f, 1f, (dist - 2.5f) / 4f);
 					float effFacing = Mathf.SmoothStep(0f, 1f, (facing - 0.5f) / 0.32f);
 					float band = Mathf.PerlinNoise(ang * 5f + t * 1.5f, u * 5f - t * 3.0f);
 					float foam = Mathf.Clamp01(Mathf.Exp(-Sq((u - 0.7f) / 0.13f)) * 4f * Smooth(t / 0.1f)
@@ -211,7 +211,7 @@ namespace TobiramaSenju {
 					float spec = Mathf.Pow(Mathf.Max(0f, Vector3.Dot(n, view)), 24f)
 						* Mathf.SmoothStep(0f, 1f, (Mathf.PerlinNoise(ang * 9f - t * 2f, u * 7f + t * 2.5f) - 0.45f) / 0.2f);
 					var water = Color.Lerp(new Color(Mathf.Lerp(0.03f, WaveDir, effFacing), Mathf.Lerp(0.17f, 0.9f, effFacing), Mathf.Lerp(0.55f, 1f, effFacing)), Color.white, Mathf.Clamp01(foam + spec));
-					wc[i] = new Color(water.r, water.g, water.b, Mathf.Clamp01((0.62f + MoundT * effFacing + MoundT * spec) * alpha + 0.9f * foam * Alpha(ang, Mathf.Min(u, 0.78f), t) * cam));
+					wc[i] = new Color(water.r, water.g, water.b, Mathf.Clamp01((0.62f + MoundT * effFacing + MoundT * spec) * alpha + 0.9f * foam * Alpha(ang, Mathf.Min(u, 0.78f), t) * camFade));
 				}
 			waveMesh.vertices = wv; waveMesh.normals = wn; waveMesh.colors = wc; waveMesh.uv = wuv;
 			waveMesh.RecalculateBounds();
@@ -289,38 +289,38 @@ namespace TobiramaSenju {
 		}
 		void Animate(float t) {
 			float s = scale / 9f;
-			float cam = SplashLook.CameraFade(transform.position + Vector3.up * 2f, 12f, MoundT);
-			Wave(t, cam);
+			float camFade = SplashLook.CameraFade(transform.position + Vector3.up * 2f, 12f, MoundT);
+			Wave(t, camFade);
 			// Rings leave out the forward bias so they stay circular.
 			float r = (1f + WaveRMax * (1f - Mathf.Exp(-t / WaveTau))) * s;
-			Ring(ringA, t, 0f, life: 0.8f, alpha: .5f, cam: cam, radius: r * 1.02f);
-			Ring(ringB, t, 0.08f, life: .9f, alpha: WaveTau, cam: cam, radius: r * .92f);
-			Ripple(rip1, t, .45f, 1.1f, cam);
-			Ripple(rip2, t, .7f, 1.2f, cam);
-			Ripple(rip3, t, .95f, 1.3f, cam);
+			Ring(ringA, t, 0f, life: 0.8f, alpha: .5f, camFade: camFade, radius: r * 1.02f);
+			Ring(ringB, t, 0.08f, life: .9f, alpha: WaveTau, camFade: camFade, radius: r * .92f);
+			Ripple(rip1, t, .45f, 1.1f, camFade);
+			Ripple(rip2, t, .7f, 1.2f, camFade);
+			Ripple(rip3, t, .95f, 1.3f, camFade);
 			// The wet mark fades from 2.4 s to 4.0 s, before destroy at 4.2 s.
 			float wet = 1f - Mathf.Clamp01((t - 2.4f) / MoundH);
 			decal.transform.localPosition = Vector3.up * 0.05f;
 			decal.transform.localRotation = Quaternion.Euler(90, 0, 0); decal.transform.localScale = Vector3.one * scale * 2f;
 			StormFx.Tint(decal, new Color(0.05f, 0.15f, 0.22f, .55f * wet * Mathf.Clamp01(t / 0.25f)));
 		}
-		void Ring(Renderer r, float t, float delay, float life, float alpha, float cam, float radius) {
+		void Ring(Renderer r, float t, float delay, float life, float alpha, float camFade, float radius) {
 			float x = (t - delay) / life;
 			// A ring is only active while 0 < x < 1 in its own lifetime.
 			r.gameObject.SetActive(x > 0 && x < 1); if (x <= 0 || x >= 1) return;
 			r.transform.localPosition = Vector3.up * .1f;
 			r.transform.localRotation = Quaternion.Euler(0, t * 30, 0);
 			r.transform.localScale = Vector3.one * Mathf.Max(0.5f, radius);
-			StormFx.Tint(r, new Color(.78f, .94f, 1f, alpha * (1f - x) * cam));
+			StormFx.Tint(r, new Color(.78f, .94f, 1f, alpha * (1f - x) * camFade));
 			StormFx.Scroll(r, new Vector2(t * 0.3f, 0), new Vector2(4, 1));
 		}
-		void Ripple(Renderer r, float t, float start, float life, float cam) {
+		void Ripple(Renderer r, float t, float start, float life, float camFade) {
 			float x = (t - start) / life;
 			r.gameObject.SetActive(x > 0 && x < 1); if (x <= 0 || x >= 1) return;
 			r.transform.localPosition = Vector3.up * .06f; r.transform.localRotation = Quaternion.identity;
 			// Grows from 1.5 to scale × 1.5.
 			r.transform.localScale = Vector3.one * Mathf.Lerp(1.5f, scale * 1.5f, StormFx.Ease(x));
-			StormFx.Tint(r, new Color(.75f, .92f, 1f, .28f * (1f - x) * (1f - x) * cam));
+			StormFx.Tint(r, new Color(.75f, .92f, 1f, .28f * (1f - x) * (1f - x) * camFade));
 			StormFx.Scroll(r, new Vector2(0, 0), new Vector2(6, 1));
 		}
 	}
