@@ -782,7 +782,7 @@ namespace TobiramaSenju {
         Sample(s, head, out var p, out var tan);
         // The first 12% of the tube is lifted along the head's up by up to grow metres, so it
         // meets the head.
-        p += headUp * (1f * grow * (1f - Mathf.SmoothStep(0f, 1f, u / 0.12f)));
+        p += headUp * (grow * (1f - Mathf.SmoothStep(0f, 1f, u / 0.12f)));
         ringP[i] = p + Thrash(back, t, tan);
         ringT[i] = tan;
         ringS[i] = s;

@@ -42,7 +42,7 @@ namespace TobiramaSenju
                     float luma = 0f;
                     if (streaks)
                     {
-                        Color sc = streaks.GetPixelBilinear(x / (float)res, y / (float)res);
+                        Color sc = streaks.GetPixelBilinear(u, v);
                         luma = sc.a * (sc.r + sc.g + sc.b) / 3f;
                     }
                     // Colour stays white, and only alpha carries the mask.

@@ -278,7 +278,7 @@ namespace TobiramaSenju
                     glint.transform.localScale = Vector3.one * (kind == 2 ? .34f : .22f);
                 }
                 TrailRenderer trail = root.AddComponent<TrailRenderer>();
-                ((Renderer)trail).sharedMaterial = glow;
+                trail.sharedMaterial = glow;
                 trail.startColor = kind == 2 ? new Color(1, .75f, .1f, .9f) : new Color(.6f, .8f, 1, .6f);
                 trail.endColor = Color.clear;
                 trail.time = .14f;

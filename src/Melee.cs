@@ -87,7 +87,7 @@ namespace TobiramaSenju
                 visual.player[visual.current].time = offset;
             }
             characterBody.SetAimTimer(duration + 1f);
-            if (NetworkServer.active) TobiAudio.Send(characterBody, step == 0 ? 8 : step == 1 ? 11 : 12, default(Vector3?));
+            if (NetworkServer.active) TobiAudio.Send(characterBody, step == 0 ? 8 : step == 1 ? 11 : 12);
         }
 
         public override void FixedUpdate()

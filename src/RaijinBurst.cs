@@ -19,7 +19,7 @@ namespace TobiramaSenju
             if (Kit.SpawnPoint(characterBody, aim, 0.65f, out Vector3 origin, 0.2f))
             {
                 // Muzzle joint unless the front axis is blocked.
-                Transform hand = v ? System.Linq.Enumerable.FirstOrDefault(v.bones, t => t.name == "hand.R") : null;
+                Transform hand = v ? v.bones.FirstOrDefault(t => t.name == "hand.R") : null;
                 if (hand)
                 {
                     Vector3 muzzle = hand.position + aim.direction * .12f;

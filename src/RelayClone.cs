@@ -112,7 +112,7 @@ namespace TobiramaSenju
         /// Always sends full state. The write order must match OnDeserialize exactly.
         /// </summary>
         public override bool OnSerialize(NetworkWriter w, bool initial)
-        { w.Write(ownerId); w.Write(generation); w.Write(expires); w.Write(transform.position); w.Write(target); w.Write(cast); w.Write(started); w.Write(speed); w.Write((byte)phase); WriteMelee(w); return true; }
+        { w.Write(ownerId); w.Write(generation); w.Write(expires); w.Write(transform.position); w.Write(target); w.Write(cast); w.Write(started); w.Write(speed); w.Write(phase); WriteMelee(w); return true; }
         public override void OnDeserialize(NetworkReader r, bool initial)
         { ownerId = r.ReadNetworkId(); generation = r.ReadUInt32(); expires = r.ReadSingle(); transform.position = r.ReadVector3(); target = r.ReadVector3(); cast = r.ReadUInt32(); started = r.ReadSingle(); speed = r.ReadSingle(); phase = r.ReadByte(); ReadMelee(r); }
         private void Start() { visual = GetComponentInChildren<Visual>(); visual.reviewOverride = true; foreach (AnimationState state in Plugin.body.GetComponent<ModelLocator>().modelTransform.GetComponentInChildren<Visual>().player) visual.player.AddClip(state.clip, state.name); visual.Play("Combat_Idle", 1f, 0, false, .1f); ready = true; Bind(); }

@@ -130,7 +130,7 @@ public class ReliableWaterFlight : MonoBehaviour {
                 Vector3 seg=to-from;
                 float frac=seg.sqrMagnitude>.0001f?Mathf.Clamp01(Vector3.Dot(h.corePosition-from,seg)/seg.sqrMagnitude):0f;
                 Vector3 lateral=h.corePosition-(from+seg*frac);float verticalGap=lateral.y;lateral.y=0f;
-                if(lateral.magnitude<=ReliableWaterFlight.PathRadius+h.radius&&verticalGap>-3.5f&&verticalGap<2.5f){
+                if(lateral.magnitude<=PathRadius+h.radius&&verticalGap>-3.5f&&verticalGap<2.5f){
                     Collider c=h.mainHurtBox.GetComponent<Collider>();
                     if(c&&Array.IndexOf(buffer,c,0,n)<0)buffer[n++]=c;
                 }

@@ -193,8 +193,7 @@ namespace TobiramaSenju
                 int hits = 0;
                 foreach (var kv in Victims(r + .5f))
                 {
-                    Vector3 flat = Vector3.ProjectOnPlane(kv.Value.Value - target, Vector3.up).normalized;
-                    Vector3 b = flat * 1500f + Vector3.up * 2200f;
+                    Vector3 b = Vector3.ProjectOnPlane(kv.Value.Value - target, Vector3.up).normalized * 1500f + Vector3.up * 2200f;
                     float mult = Marks.Consume(kv.Key, "tandem"); // Marked victims detonate for double.
                     Kit.Damage(owner, kv.Key, owner.damage * KitTuning.TagFinalDamage.Value * mult, KitTuning.TagProc.Value, kv.Value.Value, crit,
                         "TAG_FINAL" + (mult > 1 ? "_MARKED" : ""), b, DamageType.Generic, DamageSource.Special);

@@ -154,8 +154,7 @@ namespace TobiramaSenju
 
         private void Init()
         {
-            EffectComponent ec = GetComponent<EffectComponent>();
-            data = ec.effectData;
+            data = GetComponent<EffectComponent>().effectData;
             center = data.origin;
             // The radius never drops below 1, whatever scale is sent.
             radius = Mathf.Max(1f, data.scale);
@@ -170,7 +169,7 @@ namespace TobiramaSenju
             interval = cols.b * 0.01f;
             // Alpha 0 still gives one wave, and values above the length of PerGeneration (6) are
             // cut to 6.
-            waves = Mathf.Clamp((int)cols.a, 1, PerGeneration.Length);
+            waves = Mathf.Clamp(cols.a, 1, PerGeneration.Length);
             GameObject ownerObj = data.ResolveNetworkedObjectReference();
             owner = ownerObj ? ownerObj.GetComponent<CharacterBody>() : null;
             // Only the low 31 bits of genericUInt go into the key, so the air flag in the top bit

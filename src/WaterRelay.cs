@@ -96,7 +96,7 @@ public class RelayOwner:MonoBehaviour
  public bool Deploy(){
   // Placement is checked again here, so a refused server check spawns nothing and charges nothing.
   if(!NetworkServer.active||!body.healthComponent.alive||Slot.stock<1||!WaterRelay.Placement(body,out Vector3 foot,out _))return false;
-  var o=Instantiate(WaterRelay.prefab,foot,Quaternion.identity);var c=o.GetComponent<RelayClone>();c.ownerId=body.netId;c.owner=body;c.generation=c.generation=++generation;c.expires=Run.FixedTimeStamp.now.t+WaterRelay.Life.Value;c.target=WaterRelay.Target(body,new Ray(body.inputBank.aimOrigin,body.inputBank.aimDirection));
+  var o=Instantiate(WaterRelay.prefab,foot,Quaternion.identity);var c=o.GetComponent<RelayClone>();c.ownerId=body.netId;c.owner=body;c.generation=++generation;c.expires=Run.FixedTimeStamp.now.t+WaterRelay.Life.Value;c.target=WaterRelay.Target(body,new Ray(body.inputBank.aimOrigin,body.inputBank.aimDirection));
   // The new clone is stored before the old one is ended, so only one clone per owner stays live.
   // Pay also restarts the recharge from this deployment.
   o.SetActive(true);NetworkServer.Spawn(o);var old=clone;clone=c;Pay(generation);if(old)old.End(true);RelaySmoke.Emit(foot);Kit.Log("RELAY_DEPLOY generation="+generation+" foot="+foot+" expiry="+c.expires);return true;
