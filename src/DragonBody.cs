@@ -181,13 +181,13 @@ namespace TobiramaSenju {
       // instead.
       var castDir = Vector3.ProjectOnPlane(heading, Vector3.up).sqrMagnitude > 0.01f ? heading : forward;
       // a wall just ahead takes the dive; otherwise it lands on the ground below the impact
-      if (Physics.SphereCast(at, Rise, castDir, out var wallHit, 3f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && wallHit.normal.y <= 0.55f)
-        point = wallHit.point + wallHit.normal * Rise;
+      if (Physics.SphereCast(at, 0.4f, castDir, out var wallHit, 3f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore) && wallHit.normal.y <= 0.55f)
+        point = wallHit.point + wallHit.normal * 0.4f;
       else if (Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out var ground, 41f, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
         point = ground.point + Vector3.up * 0.35f + Vector3.ProjectOnPlane(heading, Vector3.up).normalized * 0.8f;
       // a recent slam nearby that didn't hit a wall decides where the water pours in
       string reason = "local";
-      if (ReliableWaterFlight.RecentSlam(at, JawBite, out var slam) && !slam.reason.StartsWith("wall")) {
+      if (ReliableWaterFlight.RecentSlam(at, 25f, out var slam) && !slam.reason.StartsWith("wall")) {
         var dir = slam.dir.sqrMagnitude > 0.01f ? slam.dir.normalized : Vector3.ProjectOnPlane(heading, Vector3.up).normalized;
         // A large-enemy slam pours in straight above its point. Any other slam pours in 1.2 m past
         // it along the slam direction.
@@ -200,7 +200,7 @@ namespace TobiramaSenju {
       }
       crashPoint = point;
       // a committed dive is already close, so it finishes fast; otherwise the dive takes 0.16-0.4 s
-      diveTime = commit ? Mathf.Clamp(Vector3.Distance(crashFrom, crashPoint) / 70f, 0.04f, 0.12f) : Mathf.Clamp(Vector3.Distance(crashFrom, crashPoint) / MaxPitch, 0.16f, Rise);
+      diveTime = commit ? Mathf.Clamp(Vector3.Distance(crashFrom, crashPoint) / 70f, 0.04f, 0.12f) : Mathf.Clamp(Vector3.Distance(crashFrom, crashPoint) / 50f, 0.16f, 0.4f);
       Kit.Log($"DRAGON_CRASH id={GetInstanceID()} at={at:F1} point={point:F1} clamps={clamps} minCamDist={minCam:0.0} lateralMax={latMax:0.00} snaps={snapCount} snapMean={(snapCount > 0 ? snapSum / snapCount : 0f):0.0} snapMin={(snapCount > 0 ? snapMinDeg : 0f):0.0} snapMax={snapMaxDeg:0.0} lunges={lungeCount} cracks={lashCount}");
     }
 
@@ -261,7 +261,7 @@ namespace TobiramaSenju {
       if (t < Rise) return;                       // emerge upward for the first beat
       float fwdSpeed = ProjSpeed();
       float ease = Mathf.SmoothStep(0f, 1f, (t - Rise) / 0.3f);   // ease the sway in after the rise
-      if (nextLunge < 0f) { nextLunge = t + UnityEngine.Random.Range(LungeDur, 0.3f); nextBite = t + UnityEngine.Random.Range(Rise, 0.6f); swayPh = UnityEngine.Random.Range(0f, 6.28f); }
+      if (nextLunge < 0f) { nextLunge = t + UnityEngine.Random.Range(0.15f, 0.3f); nextBite = t + UnityEngine.Random.Range(0.4f, 0.6f); swayPh = UnityEngine.Random.Range(0f, 6.28f); }
       swayPh += swayW * dt;
       // The period is only re-picked when the phase wraps, so the sine stays continuous. The
       // angular speed is 7.0-8.4 rad/s.
@@ -322,7 +322,7 @@ namespace TobiramaSenju {
       // a wall or ceiling in the way — dive where it stops, so the water doesn't tunnel through geometry
       if (Physics.SphereCast(proj, 0.45f, fwd, out var hit, window, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
           && hit.normal.y <= 0.55f)                               // floors/ramps are fine, that's the landing
-      { Commit(t, hit.point + hit.normal * Rise, Mathf.Clamp(hit.distance / sp, 0.12f, 0.22f), "wall"); return; }
+      { Commit(t, hit.point + hit.normal * 0.4f, Mathf.Clamp(hit.distance / sp, 0.12f, 0.22f), "wall"); return; }
       // the projectile's remaining life; dive at where it ends when 0.05-0.2 s are left
       float life = KitTuning.WaterLife.Value - t;
       // t counts from Begin. The window applies to the remaining time against the configured life.
@@ -664,9 +664,9 @@ namespace TobiramaSenju {
         if (!root || !tip) continue;
         var along = tip.position - root.position;
         if (along.sqrMagnitude < 1e-6f) continue;
-        // PeakR (0.72) serves as the blend fraction toward pointing straight back. The flutter
+        // 0.72 is the blend fraction toward pointing straight back. The flutter
         // swings ±8 degrees.
-        var want = Vector3.Slerp(along.normalized, -fwd, PeakR);
+        var want = Vector3.Slerp(along.normalized, -fwd, 0.72f);
         root.rotation = Quaternion.AngleAxis(8f * Mathf.Sin(t * 11f + i), up) * Quaternion.FromToRotation(along, want) * root.rotation;
       }
     }

@@ -93,7 +93,7 @@ namespace TobiramaSenju
                 uint newSkin = (uint)(skin >= 2 ? 1 : 0);
                 bool japanese = skin % 2 == 1;
                 // In the Voices slot, variant 0 is Japanese and 1 is English.
-                uint variant = (uint)(japanese ? 0 : 1);
+                uint variant = (uint)(japanese ? VoiceLoadout.Lang.Japanese : VoiceLoadout.Lang.English);
 
                 var loadout = new Loadout();
                 // Starts from the profile's current loadout, so other bodies and slots keep their

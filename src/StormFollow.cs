@@ -132,7 +132,7 @@ namespace TobiramaSenju
                     mat.name = "TobiramaStorm_" + Path.GetFileNameWithoutExtension(name) + (isFace ? "_Face" : "");
                     mat.color = isFace ? FaceTint : Color.white;
                     if (mat.HasProperty("_SpecularStrength")) mat.SetFloat("_SpecularStrength", 0.06f);
-                    if (mat.HasProperty("_Cull")) mat.SetInt("_Cull", 0); // faces both sides
+                    if (mat.HasProperty("_Cull")) mat.SetInt("_Cull", (int)CullMode.Off); // faces both sides
                     // An empty texture name leaves the material untextured.
                     if (name != "")
                     {

@@ -285,7 +285,7 @@ namespace TobiramaSenju
                 // The speed that just reaches the rise height under LobG is taken 10% faster. The
                 // burst time is set at 0.86 of the time to the top, so the tag bursts near its
                 // peak. For example, rise 4 gives sqrt(2 * 18 * 4) * 1.1 = 13.2 and 13.2 / 18 *
-                // 0.86 = 0.63 s. LobG must stay equal to the lob gravity in Fly.
+                // 0.86 = 0.63 s. LobG is also the lob gravity in Fly.
                 vspeed = Mathf.Sqrt(2f * LobG * rise) * 1.1f;
                 apex = vspeed / LobG * 0.86f;
                 style = "lob";
@@ -382,7 +382,7 @@ namespace TobiramaSenju
             float size = Mathf.Lerp(0.7f, 0.5f, gen / 5f);
             tg.t.localScale = new Vector3(size, size * 2f, 1f);
             TrailRenderer tr = tg.t.GetComponent<TrailRenderer>();
-            if (tr) tr.widthMultiplier = ScatterTime;
+            if (tr) tr.widthMultiplier = 0.24f;
 
             // An enemy close to the aimed point catches the tag, and it sticks to them.
             CharacterBody best = null;
@@ -409,7 +409,7 @@ namespace TobiramaSenju
                 if (n.sqrMagnitude < 0.01f) n = from - best.corePosition;
                 n.y = 0f;
                 n = n.sqrMagnitude > 0.01f ? n.normalized : Vector3.forward;
-                Vector3 spot = best.corePosition + n * Mathf.Max(ThrowTime, best.radius * 0.85f) + Vector3.up * ((float)rng.NextDouble() - ThrowTime) * Mathf.Max(0.5f, best.radius);
+                Vector3 spot = best.corePosition + n * Mathf.Max(0.3f, best.radius * 0.85f) + Vector3.up * ((float)rng.NextDouble() - 0.3f) * Mathf.Max(0.5f, best.radius);
                 tg.to = spot;
                 tg.normal = n;
                 tg.stuckTo = model;
@@ -551,7 +551,7 @@ namespace TobiramaSenju
                 {
                     tg.landed = true;
                     int burst = tg.gen == 0 ? 26 : 6;
-                    for (int i = 0; i < burst; i++) StormFx.Emit(fusePs, TagPos(tg) + Vector3.up * ThrowTime, UnityEngine.Random.insideUnitSphere * 3f + Vector3.up * 2f, UnityEngine.Random.Range(0.1f, 0.2f), UnityEngine.Random.Range(0.2f, 0.4f), Color.white);
+                    for (int i = 0; i < burst; i++) StormFx.Emit(fusePs, TagPos(tg) + Vector3.up * 0.3f, UnityEngine.Random.insideUnitSphere * 3f + Vector3.up * 2f, UnityEngine.Random.Range(0.1f, 0.2f), UnityEngine.Random.Range(0.2f, 0.4f), Color.white);
                     if (tg.gen == 0) StormFx.Emit(glowPs, TagPos(tg), Vector3.zero, 1.6f, 0.25f, new Color(1f, 0.7f, 0.4f, 0.6f));
                 }
                 if (tg.stuckTo)
@@ -654,7 +654,7 @@ namespace TobiramaSenju
             // Motion is integrated per frame with gravity and drag for each throw style.
             if (tg.style == "lob")
             {
-                tg.vel += Vector3.up * (-18f) * dt;
+                tg.vel += Vector3.up * (-LobG) * dt;
                 tg.vel *= Mathf.Exp(-0.3f * dt);
             }
             else if (tg.style == "zip")
@@ -697,7 +697,7 @@ namespace TobiramaSenju
                     if (d.magnitude > b.radius + 0.55f) continue;
                     Transform model = b.modelLocator && b.modelLocator.modelTransform ? b.modelLocator.modelTransform : b.transform;
                     Vector3 n = d.sqrMagnitude > 0.01f ? d.normalized : Vector3.up;
-                    Vector3 spot = b.corePosition + n * Mathf.Max(ThrowTime, b.radius * 0.85f);
+                    Vector3 spot = b.corePosition + n * Mathf.Max(0.3f, b.radius * 0.85f);
                     tg.landed = true;
                     tg.pos = spot;
                     tg.normal = n;
@@ -730,7 +730,7 @@ namespace TobiramaSenju
         }
         private void SparkLand(Tag tg)
         {
-            for (int i = 0; i < 6; i++) StormFx.Emit(fusePs, tg.pos + Vector3.up * ThrowTime, UnityEngine.Random.insideUnitSphere * 3f + Vector3.up * 2f, UnityEngine.Random.Range(0.1f, 0.2f), UnityEngine.Random.Range(0.2f, 0.4f), Color.white);
+            for (int i = 0; i < 6; i++) StormFx.Emit(fusePs, tg.pos + Vector3.up * 0.3f, UnityEngine.Random.insideUnitSphere * 3f + Vector3.up * 2f, UnityEngine.Random.Range(0.1f, 0.2f), UnityEngine.Random.Range(0.2f, 0.4f), Color.white);
         }
 
         private void Detonate(Tag tg, float age)
@@ -783,7 +783,7 @@ namespace TobiramaSenju
             int kids = ChildCount(tg);
             int made = 0;
             // Children leave from just above the burst, and only those Fling accepts are counted.
-            for (int i = 0; i < kids; i++) if (Fling(tg, pos + Vector3.up * ThrowTime, age) != null) made++;
+            for (int i = 0; i < kids; i++) if (Fling(tg, pos + Vector3.up * 0.3f, age) != null) made++;
 
             recentPops++;
             // The first burst gets its own strong shake and resets the counter, so it is not
@@ -948,7 +948,7 @@ namespace TobiramaSenju
             {
                 // A column of smoke rising over the centre.
                 columnDone = true;
-                for (int i = 0; i < SecN; i++)
+                for (int i = 0; i < 10; i++)
                 {
                     Vector2 o = UnityEngine.Random.insideUnitCircle * radius * 0.1f;
                     StormFx.Emit(smokePs, finalGround + new Vector3(o.x, (8f + i * 1.7f) * Mathf.Sqrt(Mathf.Max(0.5f, radius / 20f)), o.y), Vector3.up * UnityEngine.Random.Range(7f, 11f), UnityEngine.Random.Range(7f, 10f) * (1f + i * 0.05f), UnityEngine.Random.Range(5f, 6.5f), new Color(1f, 1f, 1f, 0.9f));
@@ -1043,7 +1043,7 @@ namespace TobiramaSenju
                 Vector3 off = UnityEngine.Random.insideUnitSphere;
                 off.y = Mathf.Abs(off.y) + 0.3f;
                 // The final's embers fly 1.5 times faster, scaled further by the square root of S.
-                StormFx.Emit(emberPs, c, off.normalized * UnityEngine.Random.Range(6f, LobG) * (big ? 1.5f * Mathf.Sqrt(S) : 1f), UnityEngine.Random.Range(0.08f, 0.2f), UnityEngine.Random.Range(0.5f, 1.3f), Color.white);
+                StormFx.Emit(emberPs, c, off.normalized * UnityEngine.Random.Range(6f, 18f) * (big ? 1.5f * Mathf.Sqrt(S) : 1f), UnityEngine.Random.Range(0.08f, 0.2f), UnityEngine.Random.Range(0.5f, 1.3f), Color.white);
             }
             int rocks = air ? 0 : big ? 36 : 5;
             for (int i = 0; i < rocks; i++)

@@ -50,22 +50,22 @@ namespace TobiramaSenju {
 			fx.decal.enabled = false;
 
 			fx.drops = StormFx.System(g, "Drops", SplashLook.droplet, 460, 1.8f, true, 0f);
-			StormFx.Fade(fx.drops, new Color(0.93f, 0.98f, 1f), new Color(0.70f, 0.90f, 1f), 0.85f, 0.55f, WaveDir);
+			StormFx.Fade(fx.drops, new Color(0.93f, 0.98f, 1f), new Color(0.70f, 0.90f, 1f), 0.85f, 0.55f, 0.6f);
 			SplashLook.Cap(fx.drops, 0.016f); Streak(fx.drops, 1.1f, 0.04f); Streak(fx.drops, 1.1f, 0.03f);
 			fx.lipSpray = StormFx.System(g, "LipSpray", SplashLook.droplet, 260, 1.2f, true, 0f);
-			StormFx.Fade(fx.lipSpray, Color.white, new Color(0.85f, 0.95f, 1f), 0.95f, WaveDir, 0.8f);
+			StormFx.Fade(fx.lipSpray, Color.white, new Color(0.85f, 0.95f, 1f), 0.95f, 0.6f, 0.8f);
 			SplashLook.Cap(fx.lipSpray, 0.040f); Streak(fx.lipSpray, 1.0f, 0.025f);
 			fx.splashA = StormFx.System(g, "SplashUp", SplashLook.splashUp, 40, 0.8f, false, 0f);
 			StormFx.Fade(fx.splashA, Color.white, new Color(0.85f, 0.95f, 1f), 1f, 0.9f, 1.25f);
-			SplashLook.Strip(fx.splashA, 8); SplashLook.Cap(fx.splashA, MoundT);
+			SplashLook.Strip(fx.splashA, 8); SplashLook.Cap(fx.splashA, 0.3f);
 			fx.splashB = StormFx.System(g, "SplashCrown", SplashLook.splashCrownSprite, 30, 0.5f, false, 0f);
 			StormFx.Fade(fx.splashB, Color.white, new Color(0.85f, 0.95f, 1f), 1f, 0.9f, 1.2f);
 			SplashLook.Strip(fx.splashB, 8); SplashLook.Cap(fx.splashB, 0.25f);
-			fx.foamPs = StormFx.System(g, "FoamSkim", SplashLook.foam, 90, MoundT, false, 1.2f);
+			fx.foamPs = StormFx.System(g, "FoamSkim", SplashLook.foam, 90, 0.3f, false, 1.2f);
 			StormFx.Fade(fx.foamPs, Color.white, Color.white, 0.32f, 0.22f, 2.2f);
 			SplashLook.Cap(fx.foamPs, 0.12f);
 			fx.mist = StormFx.System(g, "Mist", SplashLook.mist, 40, -0.05f, false, 0.9f);
-			StormFx.Fade(fx.mist, Color.white, Color.white, MoundT, 0.20f, 2.4f);
+			StormFx.Fade(fx.mist, Color.white, Color.white, 0.3f, 0.20f, 2.4f);
 			SplashLook.Cap(fx.mist, 0.18f);
 		}
 		public static void Streak(ParticleSystem ps, float len, float vel) {
@@ -90,8 +90,8 @@ namespace TobiramaSenju {
 				// Distance to the camera boosts particle and wave size. At 36 m this gives min(2,
 				// 1.6) + 1.4·(7/90) ≈ 1.71. From 119 m on it gives 1.6 + 1.4 = 3.0. With no camera
 				// it is 1.
-				far = cam ? Mathf.Clamp(Vector3.Distance(cam.transform.position, transform.position) / 18f, 1f, MoundH) +
-					CrestH * Mathf.Clamp01((Vector3.Distance(cam.transform.position, transform.position) - 29f) / 90f) : 1f;
+				far = cam ? Mathf.Clamp(Vector3.Distance(cam.transform.position, transform.position) / 18f, 1f, 1.6f) +
+					1.4f * Mathf.Clamp01((Vector3.Distance(cam.transform.position, transform.position) - 29f) / 90f) : 1f;
 				waveMesh = new Mesh { name = "Tobirama crash wave" };
 				waveMesh.MarkDynamic();
 				// 19 × 73 = 1387 vertices.
@@ -132,7 +132,7 @@ namespace TobiramaSenju {
 			// Radius eases out with time constant 0.35 s and is biased toward local +Z by cos a.
 			// For large t it reaches 1 + 7.5·1.6 = 13 at the front and 1 + 7.5·0.4 = 4 at the
 			// back. At t = 0.35 it covers 63% of that growth.
-			float r = 1f + WaveRMax * (1f + WaveDir * e) * (1f - Mathf.Exp(-t / WaveTau));
+			float r = WaveR0 + WaveRMax * (1f + WaveDir * e) * (1f - Mathf.Exp(-t / WaveTau));
 			// Adds up to ±16% wobble so the edge is not a clean circle.
 			float wobble = 1f + 0.07f * Mathf.Sin(5f * a + 2f * t)
 				+ 0.05f * Mathf.Sin(9f * a - 3f * t + 1f) + 0.04f * Mathf.Sin(14f * a + 5f * t);
@@ -142,7 +142,7 @@ namespace TobiramaSenju {
 			float e = Mathf.Cos(a);
 			float envelope = 1f + 0.20f * Mathf.Sin(3f * a + 2f * t) + 0.10f * Mathf.Sin(5f * a - t + 2f);
 			// The crest rises over the first 0.15 s and dies out between 0.25 s and 1.0 s.
-			float ramp = CrestH * (1f + 0.5f * e) * envelope * Smooth(t / 0.15f) * (1f - Smooth((t - 0.25f) / 0.75f));
+			float ramp = CrestH * (1f + CrestDir * e) * envelope * Smooth(t / 0.15f) * (1f - Smooth((t - 0.25f) / 0.75f));
 			// A Gaussian band centred at u = 0.82, where the lip sprays from.
 			float crest = ramp * Mathf.Exp(-Sq((u - CrestU) / CrestW));
 			// The centre mound (u = 0) collapses completely by t = 0.30.
@@ -154,9 +154,9 @@ namespace TobiramaSenju {
 		/// Pushes heights outward only beyond u ≈ 0.55, so the crest curls over. The lean grows
 		/// toward 0.9 × 1.6 after 0.7 s.
 		/// </summary>
-		static float Lean(float u, float t) { return 0.9f * Smooth((u - 0.55f) / 0.4f) * (1f + WaveDir * Smooth((t - 0.2f) / 0.5f)); }
+		static float Lean(float u, float t) { return 0.9f * Smooth((u - 0.55f) / 0.4f) * (1f + 0.6f * Smooth((t - 0.2f) / 0.5f)); }
 		static float Alpha(float a, float u, float t) {
-			float sweep = 1f - Smooth((t - 0.4f) / WaveTau);
+			float sweep = 1f - Smooth((t - 0.4f) / 0.35f);
 			float edges = 1f - Smooth((t - 0.15f) / 0.45f) * (1f - u);
 			float inner = 1f - Smooth((u - 0.8f) / 0.2f);
 			float cell = 0.85f + 0.15f * Mathf.Sin(4f * a + 2f * t);
@@ -205,13 +205,13 @@ namespace TobiramaSenju {
 					float effFacing = Mathf.SmoothStep(0f, 1f, (facing - 0.5f) / 0.32f);
 					float band = Mathf.PerlinNoise(ang * 5f + t * 1.5f, u * 5f - t * 3.0f);
 					float foam = Mathf.Clamp01(Mathf.Exp(-Sq((u - 0.7f) / 0.13f)) * 4f * Smooth(t / 0.1f)
-						+ Mathf.SmoothStep(0f, 1f, (facing - WaveDir) / 0.26f) * 0.8f)
-						* Mathf.SmoothStep(0f, 1f, (band - MoundT) / 0.12f);
+						+ Mathf.SmoothStep(0f, 1f, (facing - 0.6f) / 0.26f) * 0.8f)
+						* Mathf.SmoothStep(0f, 1f, (band - 0.3f) / 0.12f);
 					var view = (to + Vector3.up).normalized;
 					float spec = Mathf.Pow(Mathf.Max(0f, Vector3.Dot(n, view)), 24f)
 						* Mathf.SmoothStep(0f, 1f, (Mathf.PerlinNoise(ang * 9f - t * 2f, u * 7f + t * 2.5f) - 0.45f) / 0.2f);
-					var water = Color.Lerp(new Color(Mathf.Lerp(0.03f, WaveDir, effFacing), Mathf.Lerp(0.17f, 0.9f, effFacing), Mathf.Lerp(0.55f, 1f, effFacing)), Color.white, Mathf.Clamp01(foam + spec));
-					wc[i] = new Color(water.r, water.g, water.b, Mathf.Clamp01((0.62f + MoundT * effFacing + MoundT * spec) * alpha + 0.9f * foam * Alpha(ang, Mathf.Min(u, 0.78f), t) * camFade));
+					var water = Color.Lerp(new Color(Mathf.Lerp(0.03f, 0.6f, effFacing), Mathf.Lerp(0.17f, 0.9f, effFacing), Mathf.Lerp(0.55f, 1f, effFacing)), Color.white, Mathf.Clamp01(foam + spec));
+					wc[i] = new Color(water.r, water.g, water.b, Mathf.Clamp01((0.62f + 0.3f * effFacing + 0.3f * spec) * alpha + 0.9f * foam * Alpha(ang, Mathf.Min(u, 0.78f), t) * camFade));
 				}
 			waveMesh.vertices = wv; waveMesh.normals = wn; waveMesh.colors = wc; waveMesh.uv = wuv;
 			waveMesh.RecalculateBounds();
@@ -227,9 +227,9 @@ namespace TobiramaSenju {
 				// Forward drops fly up to 1.5× as fast, backward ones 0.5×.
 				float v = Random.Range(7f, 20f) * (1f + 0.5f * e) * gs;
 				float el = Random.Range(10f, 45f) * Mathf.Deg2Rad;
-				StormFx.Emit(drops, transform.position + dir * Random.Range(MoundT, 1.5f) * s + up * Random.Range(MoundT, 1.2f) * s,
+				StormFx.Emit(drops, transform.position + dir * Random.Range(0.3f, 1.5f) * s + up * Random.Range(0.3f, 1.2f) * s,
 					dir * (v * Mathf.Cos(el)) + up * (v * Mathf.Sin(el)),
-					Random.Range(0.08f, 0.2f) * s * far, Random.Range(0.8f, CrestH), Color.white);
+					Random.Range(0.08f, 0.2f) * s * far, Random.Range(0.8f, 1.4f), Color.white);
 			}
 			for (int i = 0; i < 30; i++) {
 				// 30 puffs at 12° steps cover the full circle.
@@ -237,7 +237,7 @@ namespace TobiramaSenju {
 				float e = Dir(dir);
 				StormFx.Emit(foamPs, transform.position + dir * Random.Range(1.2f, 2.5f) * s + up * 0.15f,
 					dir * Random.Range(9f, 15f) * (1f + 0.45f * e) * s,
-					Random.Range(1.2f, 2f) * s, Random.Range(WaveDir, 1f), Color.white);
+					Random.Range(1.2f, 2f) * s, Random.Range(0.6f, 1f), Color.white);
 			}
 		}
 		void Lip(float t) {
@@ -269,9 +269,9 @@ namespace TobiramaSenju {
 				float a = Dir(dir);
 				// This is Front's radius at t = 0.12 without its wobble. Here a is already the
 				// cosine of the angle.
-				float rr = (1f + WaveRMax * (1f + WaveDir * a) * (1f - Mathf.Exp(-0.12f / WaveTau))) * CrestU * s;
+				float rr = (WaveR0 + WaveRMax * (1f + WaveDir * a) * (1f - Mathf.Exp(-0.12f / WaveTau))) * CrestU * s;
 				float hh = Random.Range(1.8f, 2.8f) * (1f + 0.25f * a) * s;
-				SplashLook.EmitUpright(splashB, transform.position + dir * rr + up * (0.2f + hh * MoundT),
+				SplashLook.EmitUpright(splashB, transform.position + dir * rr + up * (0.2f + hh * 0.3f),
 					dir * (9f * (1f + 0.45f * a)) * Mathf.Sqrt(s) + up * 2.5f, hh, Random.Range(0.4f, 0.5f),
 					new Color(0.72f, 0.88f, 1f, 0.45f));
 			}
@@ -282,24 +282,24 @@ namespace TobiramaSenju {
 			for (int i = 0; i < 7; i++) {
 				var dir = Quaternion.AngleAxis(i * 36f + Random.Range(-16f, 16f), up) * fwd;
 				float a = Dir(dir);
-				StormFx.Emit(mist, transform.position + dir * Random.Range(2f, 7f) * (1f + MoundT * a) * s + up * Random.Range(0.2f, 2.4f) * s,
-					dir * Random.Range(1f, 3.5f) + up * Random.Range(MoundT, CrestH),
-					Random.Range(MoundH, 4.6f) * s, Random.Range(0.7f, 2.1f), new Color(1f, 1f, 1f, Random.Range(0.5f, 1f)));
+				StormFx.Emit(mist, transform.position + dir * Random.Range(2f, 7f) * (1f + 0.3f * a) * s + up * Random.Range(0.2f, 2.4f) * s,
+					dir * Random.Range(1f, 3.5f) + up * Random.Range(0.3f, 1.4f),
+					Random.Range(1.6f, 4.6f) * s, Random.Range(0.7f, 2.1f), new Color(1f, 1f, 1f, Random.Range(0.5f, 1f)));
 			}
 		}
 		void Animate(float t) {
 			float s = scale / 9f;
-			float camFade = SplashLook.CameraFade(transform.position + Vector3.up * 2f, 12f, MoundT);
+			float camFade = SplashLook.CameraFade(transform.position + Vector3.up * 2f, 12f, 0.3f);
 			Wave(t, camFade);
 			// Rings leave out the forward bias so they stay circular.
-			float r = (1f + WaveRMax * (1f - Mathf.Exp(-t / WaveTau))) * s;
+			float r = (WaveR0 + WaveRMax * (1f - Mathf.Exp(-t / WaveTau))) * s;
 			Ring(ringA, t, 0f, life: 0.8f, alpha: .5f, camFade: camFade, radius: r * 1.02f);
-			Ring(ringB, t, 0.08f, life: .9f, alpha: WaveTau, camFade: camFade, radius: r * .92f);
+			Ring(ringB, t, 0.08f, life: .9f, alpha: .35f, camFade: camFade, radius: r * .92f);
 			Ripple(rip1, t, .45f, 1.1f, camFade);
 			Ripple(rip2, t, .7f, 1.2f, camFade);
 			Ripple(rip3, t, .95f, 1.3f, camFade);
 			// The wet mark fades from 2.4 s to 4.0 s, before destroy at 4.2 s.
-			float wet = 1f - Mathf.Clamp01((t - 2.4f) / MoundH);
+			float wet = 1f - Mathf.Clamp01((t - 2.4f) / 1.6f);
 			decal.transform.localPosition = Vector3.up * 0.05f;
 			decal.transform.localRotation = Quaternion.Euler(90, 0, 0); decal.transform.localScale = Vector3.one * scale * 2f;
 			StormFx.Tint(decal, new Color(0.05f, 0.15f, 0.22f, .55f * wet * Mathf.Clamp01(t / 0.25f)));

@@ -140,7 +140,7 @@ namespace TobiramaSenju
                 {
                     float graze = Mathf.Clamp01((M - 0.25f) * 2f) * fade * mul * 0.6f;
                     float sp = Mathf.SmoothStep(0f, 1f, (Mathf.PerlinNoise(lv.x * 4f, lv.y * 4f - time * 2f) - 0.35f) / 0.2f);
-                    rc[i] = Color.Lerp(rc[i], new Color(1f, 1f, 1f, 1f) * graze * sp, 0.7f);
+                    rc[i] = Color.Lerp(rc[i], Color.white * graze * sp, 0.7f);
                 }
             }
 
