@@ -61,7 +61,7 @@ namespace TobiramaSenju
         }
 
         /// <summary>
-        /// Build must already have run on the body's model, or source is null and the loop throws.
+        /// Build must already have run on the body's model, or source is null and this throws.
         /// Display skins keep the body's order, so skin indices match between body and display.
         /// </summary>
         public static void BuildDisplay(GameObject display, GameObject body)

@@ -266,7 +266,7 @@ namespace TobiramaSenju {
       // The period is only re-picked when the phase wraps, so the sine stays continuous. The
       // angular speed is 7.0-8.4 rad/s.
       if (swayPh > 2f * Mathf.PI) { swayPh -= 2f * Mathf.PI; swayW = 2f * Mathf.PI / UnityEngine.Random.Range(SwayPeriodMin, SwayPeriodMax); }
-      // The amplitude wanders between 0.45 and 0.6 m.
+      // The amplitude wanders between 0.3 and 0.6 m.
       float swayAmp = SwayAmp * (0.75f + 0.25f * Mathf.Sin(t * 1.3f + seed));
       prevOffL = offL;
       offL = swayAmp * Mathf.Sin(swayPh) * ease;   // sine = zero-velocity pass at each end of the run

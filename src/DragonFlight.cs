@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace TobiramaSenju
 {
-    // <summary>
-    // The living water body bound to a flight.
-    // </summary>
+    /// <summary>
+    /// Drives a living water body (DragonBody) along this object's flight.
+    /// </summary>
     public class DragonFlight : MonoBehaviour
     {
         DragonBody body;

@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace TobiramaSenju
 {
-    // <summary>
-    // The dragon's skinned mesh and named skeleton.
-    // </summary>
+    /// <summary>
+    /// The dragon's skinned mesh and named skeleton.
+    /// </summary>
     public static class DragonRig
     {
         /// <summary>
@@ -278,7 +278,7 @@ namespace TobiramaSenju
             built.anim.cullingType = AnimationCullingType.AlwaysAnimate;
             foreach (AnimationClip clip in clips) built.anim.AddClip(clip, clip.name);
             built.restRot = restRot;
-            // The rig must contain a bone ending in "_trall"; at -1 the next line indexes out of
+            // The rig must contain a bone ending in "_trall"; at -1 the trallRest line below indexes out of
             // range.
             built.trall = Array.FindIndex(data.bones, b => b.name.EndsWith("_trall"));
             Transform T(string s) { int i = Array.FindIndex(data.bones, b => b.name.EndsWith(s)); return i < 0 ? null : built.bones[i]; }

@@ -410,7 +410,7 @@ namespace TobiramaSenju
                 // The span is floored at 0.1 s so a zero span cannot divide by zero.
                 float t = Mathf.Clamp01((age - delay) / Mathf.Max(0.1f, span));
                 const int pearls = 128;
-                // Three tags show for the first half second, then 12 more plus 30 per second,
+                // Three tags show for the first half second, then 12 plus 30 per second,
                 // capped at 128. At age 2 that is 12 + 45 = 57, and all 128 show at about 4.37 s.
                 int target = age < 0.5f ? 3 : Mathf.Clamp(12 + Mathf.FloorToInt((age - 0.5f) * 30f), 3, pearls);
                 for (int i = 0; i < pearls; i++)

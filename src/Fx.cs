@@ -248,7 +248,7 @@ namespace TobiramaSenju
             ring.transform.localPosition = Vector3.down * .9f * scale;
             ring.transform.localScale = Vector3.one * (.5f + 3f * StormFx.Ease(t / .3f)) * scale;
             StormFx.Tint(ring, new Color(1, .9f, .5f, .8f * (1 - Mathf.Clamp01(t / .35f)) * vis));
-            // Every part's fade reaches zero by .35 s, well before the .6 s teardown.
+            // Every part's fade reaches zero by .55 s, before the .6 s teardown.
             if (t > .6f) Destroy(gameObject);
         }
     }

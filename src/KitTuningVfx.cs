@@ -211,7 +211,7 @@ namespace TobiramaSenju
             Texture2D waterTexture = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
             {
-                // n stays within ±0.3, so the channels range about 0.6..1.05, 0.45..1.05 and
+                // n stays within ±0.3, so the channels range about 0..0.6, 0.45..1.05 and
                 // 0.6..1.2 before storage.
                 float n = (Mathf.Sin(x * .36f + y * .54f) + Mathf.Sin(x * .9f - y * .13f)) * .15f;
                 waterTexture.SetPixel(x, y, new Color(.3f + n, .75f + n, .9f + n));

@@ -104,7 +104,7 @@ namespace TobiramaSenju
                         || Physics.Linecast(pos, victimPoint, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                         || Physics.Linecast(pos, corePoint, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                     // Read before the add, so only the swing's first victim requests the sound.
-                    bool first = victims.Count == 0; // only the first victim plays the hit sound
+                    bool first = victims.Count == 0;
                     victims.Add(hurt.healthComponent);
                     Vector3 push = flatDelta.normalized * MeleeTuning.Force[hit] + Vector3.up * MeleeTuning.Lift[hit];
                     var di = new DamageInfo

@@ -85,7 +85,7 @@ namespace TobiramaSenju
             }
         }
         public override void OnExit()
-        { // Interrupted recalls preserve their server-owned return intent.
+        {
             // Only the peer that is both authority and server releases the anchor here, with no
             // impulse.
             if (!completed && isAuthority && NetworkServer.active && runtime != null && runtime.anchor)

@@ -1,7 +1,7 @@
 using RoR2;
 using UnityEngine.Networking;
 namespace TobiramaSenju {
-// Preserve the native fall interaction, then restore the same information as a measured survivability factor.
+// Halves fall damage taken by the character on the server and logs the resulting health loss.
 public static class ShinobiLanding {
     public static float LastInput,LastApplied,LastLoss;public static int Hits;
     public static void Init(){On.RoR2.HealthComponent.TakeDamage+=Reduce;}

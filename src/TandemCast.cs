@@ -36,7 +36,7 @@ namespace TobiramaSenju
             Kit.Log("TAGS_AIM airburst=" + air + " target=" + target + " pitch="
                 + (Mathf.Asin(Mathf.Clamp(aim.direction.y, -1f, 1f)) * Mathf.Rad2Deg).ToString("0.0"));
         }
-        // Held aim into a point in space; forward pitch past the threshold arms an airburst.
+        // Turns the aim into a point in space. The pitch is clamped, and the point is an airburst when nothing is struck within range.
         public static Vector3 AirPoint(Ray aim, out bool air)
         {
             Vector3 flat = Vector3.ProjectOnPlane(aim.direction, Vector3.up);
@@ -118,7 +118,7 @@ namespace TobiramaSenju
             active = true;
             KitVfx.Field(b, target, id, start, hand, air);
         }
-        // Closest damageable by xz distance from center; one count per body.
+        // Victims a ring wave has hit; they take bonus damage on every later wave.
         readonly System.Collections.Generic.HashSet<HealthComponent> stuck = new System.Collections.Generic.HashSet<HealthComponent>();
         /// <summary>
         /// Maps each health component to its closest point and that point's horizontal distance
@@ -139,7 +139,7 @@ namespace TobiramaSenju
                 // far below as above.
                 Vector3 from = target + Vector3.up * Mathf.Clamp(tc.y - target.y, air ? -above : .3f, above);
                 Vector3 p = c.ClosestPoint(from);
-                // Either witness keeps a randomly posed actor while its reachable core remains in range.
+                // A clear line to either the closest point or the core keeps the victim.
                 if (Physics.Linecast(from, p, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                     && Physics.Linecast(from, tc, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
                 Vector3 flat = p - target; flat.y = 0;
@@ -166,7 +166,7 @@ namespace TobiramaSenju
                 foreach (var kv in Victims(outer + .5f))
                 {
                     float d = kv.Value.Key;
-                    // Thin edge bands about .75 m preserve the storm edge at .5 m large.
+                    // The band reaches .75 m inside the previous wave's radius and .5 m past this wave's radius.
                     bool ring = d > inner - .75f && d <= outer + .5f;
                     // A victim is marked before lingers is read, so it takes ring and bonus damage
                     // on its ring wave. It then takes bonus damage on every later wave that finds
@@ -194,7 +194,7 @@ namespace TobiramaSenju
                 foreach (var kv in Victims(r + .5f))
                 {
                     Vector3 b = Vector3.ProjectOnPlane(kv.Value.Value - target, Vector3.up).normalized * 1500f + Vector3.up * 2200f;
-                    float mult = Marks.Consume(kv.Key, "tandem"); // Marked victims detonate for double.
+                    float mult = Marks.Consume(kv.Key, "tandem"); // Marked victims take 1 + MarkBonus times the damage.
                     Kit.Damage(owner, kv.Key, owner.damage * KitTuning.TagFinalDamage.Value * mult, KitTuning.TagProc.Value, kv.Value.Value, crit,
                         "TAG_FINAL" + (mult > 1 ? "_MARKED" : ""), b, DamageType.Generic, DamageSource.Special);
                     hits++;
@@ -207,7 +207,7 @@ namespace TobiramaSenju
             if (final && age > FinalTime + FinalGap) { active = false; if (owner) Kit.Runtime(owner).tags.Remove(this); Destroy(this); Kit.Log("TAG_DONE"); }
         }
         public void Cancel()
-        { // Source death: stop both the timed waves and the final event.
+        { // Stops both the timed waves and the final blast (owner death, interruption, or a newer field taking its place).
             // A second Cancel, or a Cancel after completion, does nothing.
             if (!active) return;
             active = false;

@@ -484,7 +484,7 @@ namespace TobiramaSenju
             // One shake per beat at most, however many popped.
             if (Time.time - lastShake > 0.2f && recentPops > 0)
             {
-                // Amplitude runs from 0.35 for one pop to 1.19 for six or more.
+                // Amplitude runs from 0.49 for one pop to 1.19 for six or more.
                 Shake(0.35f + 0.14f * Mathf.Min(recentPops, 6), 0.3f);
                 lastShake = Time.time;
                 recentPops = 0;

@@ -36,7 +36,7 @@ namespace TobiramaSenju
         public static void Source(CharacterBody b, Vector3 aim, float scale, float release)
         {
             Vector3 flat = Vector3.ProjectOnPlane(aim, Vector3.up);
-            // Aim within about 84° of vertical has too little horizontal part to trust, so this
+            // Aim within about 6° of vertical has too little horizontal part to trust, so this
             // falls back to facing, then to world forward.
             if (flat.sqrMagnitude < .01f) flat = b.characterDirection ? b.characterDirection.forward : Vector3.forward;
             flat.Normalize();

@@ -5,10 +5,10 @@ using UnityEngine;
 
 namespace TobiramaSenju
 {
-    // <summary>
-    // World-space translucent water drawn by skinning the hidden source body's mesh
-    // to its bones every frame, so the visible water follows the dragon.
-    // </summary>
+    /// <summary>
+    /// World-space translucent water drawn by skinning the hidden source body's mesh
+    /// to its bones every frame, so the visible water follows the dragon.
+    /// </summary>
     public class WaterSkin
     {
         readonly SkinnedMeshRenderer src;
