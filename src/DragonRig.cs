@@ -278,8 +278,8 @@ namespace TobiramaSenju
             built.anim.cullingType = AnimationCullingType.AlwaysAnimate;
             foreach (AnimationClip clip in clips) built.anim.AddClip(clip, clip.name);
             built.restRot = restRot;
-            // The rig must contain a bone ending in "_trall"; at -1 the trallRest line below indexes out of
-            // range.
+            // The rig must contain a bone ending in "_trall"; at -1 the trallRest line below
+            // indexes out of range.
             built.trall = Array.FindIndex(data.bones, b => b.name.EndsWith("_trall"));
             Transform T(string s) { int i = Array.FindIndex(data.bones, b => b.name.EndsWith(s)); return i < 0 ? null : built.bones[i]; }
             built.trallRest = built.bones[built.trall].localRotation;

@@ -158,8 +158,8 @@ namespace TobiramaSenju
                 var triangles = new List<int>();
                 const int radialCount = 9;
                 const int angularCount = 7;
-                // 9 × 7 = 63 vertices and 8 × 6 quads. The inner loop runs over the angle, so index =
-                // radial * angularCount + angular.
+                // 9 × 7 = 63 vertices and 8 × 6 quads. The inner loop runs over the angle, so
+                // index = radial * angularCount + angular.
                 for (int radial = 0; radial < radialCount; radial++) for (int angular = 0; angular < angularCount; angular++)
                 {
                     float ny = radial / (float)(radialCount - 1);

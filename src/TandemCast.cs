@@ -36,7 +36,8 @@ namespace TobiramaSenju
             Kit.Log("TAGS_AIM airburst=" + air + " target=" + target + " pitch="
                 + (Mathf.Asin(Mathf.Clamp(aim.direction.y, -1f, 1f)) * Mathf.Rad2Deg).ToString("0.0"));
         }
-        // Turns the aim into a point in space. The pitch is clamped, and the point is an airburst when nothing is struck within range.
+        // Turns the aim into a point in space. The pitch is clamped, and the point is an airburst
+        // when nothing is struck within range.
         public static Vector3 AirPoint(Ray aim, out bool air)
         {
             Vector3 flat = Vector3.ProjectOnPlane(aim.direction, Vector3.up);
@@ -166,7 +167,8 @@ namespace TobiramaSenju
                 foreach (var kv in Victims(outer + .5f))
                 {
                     float d = kv.Value.Key;
-                    // The band reaches .75 m inside the previous wave's radius and .5 m past this wave's radius.
+                    // The band reaches .75 m inside the previous wave's radius and .5 m past this
+                    // wave's radius.
                     bool ring = d > inner - .75f && d <= outer + .5f;
                     // A victim is marked before lingers is read, so it takes ring and bonus damage
                     // on its ring wave. It then takes bonus damage on every later wave that finds
